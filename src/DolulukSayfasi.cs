@@ -140,7 +140,7 @@ public static class DolulukSayfasi
 
         // The empty-room card appears only when the filtered floor list has no rooms.
         UIElement sag = sol.Count == 0 ? Ui.Kart(Ui.Bos("Bu binada oda tanımlı değil.", "yatak",
-            Ui.Buton("Oda ekle", "ana", "ekle", () => { if (Gezgin.YeniKayit("oda", new ae<long>(bina.Id)) != null) b.Yenile(); }))) : Ui.Izgara(sol, 2, 14, 300);
+            Ui.Buton("Oda ekle", "ana", "ekle", () => { if (Gezgin.YeniKayit("oda", new { bina_id = bina.Id }) != null) b.Yenile(); }))) : Ui.Izgara(sol, 2, 14, 300);
 
         // Despite the names, "soldaki" holds the room grid (or the empty-building card) and goes
         // in column 0. "sagda" is the side panel in the fixed 390-pixel column 2. Column 1 is only

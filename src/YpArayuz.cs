@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Veri;
-using ALMERO.Arayuz;
+using CY.Veri;
+using CY.Arayuz;
 
 namespace YurtPusula
 {
-    /// <summary>Pano kartları ve kayıt detayındaki özetler — sürücü nesnelerini ALMERO.Arayuz kuruluşuna çevirir.</summary>
+    /// <summary>Pano kartları ve kayıt detayındaki özetler — sürücü nesnelerini CY.Arayuz kuruluşuna çevirir.</summary>
     public static class YpArayuz
     {
         /// <summary>Doluluk yüzdesine göre renk.</summary>
@@ -282,7 +282,7 @@ namespace YurtPusula
                 long? yid = y?.Id;
                 long bid = b.Id;
                 satirlar.Add(new object[] { b.Metin("ad"), rozet, sayim });
-                hedefler.Add(() => Gezgin.Sayfa("yoklama-al", yid.HasValue ? (object)new { yoklama = yid.Value, bina = bid } : new { bina = bid }));
+                hedefler.Add(() => Gezgin.Sayfa("yoklama-al", yid.HasValue ? (object)new { id = yid.Value, bina = bid } : new { bina = bid }));
             }
             return Ui.Tablo(new TabloSutunu[] { "Bina", new TabloSutunu("Akşam yoklaması", false, "Auto", 0, false), "Sayım" }, satirlar, null, i => hedefler[i](), "Bina yok.");
         }
@@ -372,7 +372,7 @@ namespace YurtPusula
                     Ui.Istatistik("İmzalı", N(imzali), "onay", "yesil"),
                     Ui.Istatistik("Yeniden kayıt", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor", N(bu) + " / " + N(yeniden) + " öğrenci")
                 }, 3, 10, 140),
-                Ui.Buton("Toplu yeniden kayıt", "hayalet", "yenile", () => Gezgin.Sayfa("doluluk", new { filtre = "yeniden" })));
+                Ui.Buton("Toplu yeniden kayıt", "hayalet", "yenile", () => Gezgin.Sayfa("doluluk", new { sekme = "yeniden" })));
         }
 
         /// <summary>Açık arıza talepleri ve SLA.</summary>

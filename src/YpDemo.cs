@@ -1,4 +1,4 @@
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace YurtPusula;
 
@@ -358,8 +358,8 @@ public static class YpDemo
             // school name is then replaced below.
             var (okul, bolum) = Universiteler[az % Universiteler.Length];
             DateTime dogum = lise
-                ? new DateTime(bugun.Year - (int)ALMERO.Veri.Demo.Sayi(15, 17), (int)ALMERO.Veri.Demo.Sayi(1, 12), (int)ALMERO.Veri.Demo.Sayi(1, 28))
-                : new DateTime(bugun.Year - (int)ALMERO.Veri.Demo.Sayi(18, 23), (int)ALMERO.Veri.Demo.Sayi(1, 12), (int)ALMERO.Veri.Demo.Sayi(1, 28));
+                ? new DateTime(bugun.Year - (int)Demo.Sayi(15, 17), (int)Demo.Sayi(1, 12), (int)Demo.Sayi(1, 28))
+                : new DateTime(bugun.Year - (int)Demo.Sayi(18, 23), (int)Demo.Sayi(1, 12), (int)Demo.Sayi(1, 28));
             // The home town follows the same az index, so students eight or fourteen places apart
             // share a university or town.
             string memleket = Memleketler[az % Memleketler.Length];
@@ -371,19 +371,19 @@ public static class YpDemo
                 ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins, ["durum"] = "on_kayit",
                 ["ogrenim_duzeyi"] = lise ? "ortaogretim" : (az % 9 == 0 ? "lisansustu" : (az % 7 == 0 ? "hazirlik" : "lisans")),
                 ["dogum_tarihi"] = T(dogum), ["okul"] = lise ? Liseler[az % Liseler.Length] : okul,
-                ["bolum_sinif"] = lise ? $"{ALMERO.Veri.Demo.Sayi(9, 12)}. sınıf" : $"{bolum} {ALMERO.Veri.Demo.Sayi(1, 4)}. sınıf",
-                ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["eposta"] = ALMERO.Veri.Tr.KisaAdYap(ad + "." + sad, ".") + "@ogrenci.demo",
-                ["kaynak"] = ALMERO.Veri.Demo.Sec(new[] { "tavsiye", "internet", "sosyal_medya", "okul", "eski_ogrenci" }),
+                ["bolum_sinif"] = lise ? $"{Demo.Sayi(9, 12)}. sınıf" : $"{bolum} {Demo.Sayi(1, 4)}. sınıf",
+                ["telefon"] = Demo.Telefon(), ["eposta"] = Tr.KisaAdYap(ad + "." + sad, ".") + "@ogrenci.demo",
+                ["kaynak"] = Demo.Sec(new[] { "tavsiye", "internet", "sosyal_medya", "okul", "eski_ogrenci" }),
                 ["uyruk"] = yabanci ? "yabanci" : "tc",
-                ["tckn"] = yabanci ? Ykn(az * 7919 + 1234567) : ALMERO.Veri.Demo.Tckn(),
-                ["pasaport_no"] = yabanci ? (az == 7 ? "C0" + ALMERO.Veri.Demo.Sayi(1000000, 9999999) : "AZ" + ALMERO.Veri.Demo.Sayi(1000000, 9999999)) : null,
+                ["tckn"] = yabanci ? Ykn(az * 7919 + 1234567) : Demo.Tckn(),
+                ["pasaport_no"] = yabanci ? (az == 7 ? "C0" + Demo.Sayi(1000000, 9999999) : "AZ" + Demo.Sayi(1000000, 9999999)) : null,
                 ["ulke"] = yabanci ? (az == 7 ? "Azerbaycan" : "Kazakistan") : null,
                 ["ikamet_izni_bitis"] = yabanci ? T(az == 7 ? Gun(42) : Gun(260)) : null,
                 ["dogum_yeri"] = yabanci ? (az == 7 ? "Bakü" : "Almatı") : memleket,
-                ["baba_adi"] = ALMERO.Veri.Demo.Sec(new[] { "Mehmet", "Ahmet", "Hasan", "Hüseyin", "İbrahim", "Osman", "Kemal" }),
-                ["anne_adi"] = ALMERO.Veri.Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Hatice", "Zehra", "Sevgi", "Nurcan" }),
+                ["baba_adi"] = Demo.Sec(new[] { "Mehmet", "Ahmet", "Hasan", "Hüseyin", "İbrahim", "Osman", "Kemal" }),
+                ["anne_adi"] = Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Hatice", "Zehra", "Sevgi", "Nurcan" }),
                 ["memleket_adresi"] = memleket + " merkez",
-                ["acil_kisi_ad"] = ALMERO.Veri.Demo.AdSoyad(), ["acil_kisi_tel"] = ALMERO.Veri.Demo.Telefon(),
+                ["acil_kisi_ad"] = Demo.AdSoyad(), ["acil_kisi_tel"] = Demo.Telefon(),
                 ["kvkk_aydinlatma_tarihi"] = az % 11 == 0 ? null : T(donemBasi.AddDays(-30)),
                 ["kvkk_acik_riza"] = az % 6 == 0 ? 1 : 0
             }, s: s);
@@ -391,7 +391,7 @@ public static class YpDemo
             // Kardeş örneği: bazı velilerin telefonu daha önceki bir veliyle aynı.
             string vTel = az == 30 && okulVelileri.TryGetValue(5, out var quLise) ? quLise
                         : az == 26 && okulVelileri.TryGetValue(12, out var quUni) ? quUni
-                        : ALMERO.Veri.Demo.Telefon();
+                        : Demo.Telefon();
             // This must be stored after vTel is chosen, so that later indexes (5 and 12) can be
             // read back by az 30 and 26.
             okulVelileri[az] = vTel;
@@ -400,16 +400,16 @@ public static class YpDemo
             // university students it is the other way round.
             app.Kaydet("veli", new Kayit
             {
-                ["ogrenci_id"] = ogrId, ["ad_soyad"] = ALMERO.Veri.Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Sevgi", "Nurcan", "Gülay" }) + " " + sad,
+                ["ogrenci_id"] = ogrId, ["ad_soyad"] = Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Sevgi", "Nurcan", "Gülay" }) + " " + sad,
                 ["yakinlik"] = "anne", ["telefon"] = vTel,
-                ["tckn"] = ALMERO.Veri.Demo.Tckn(),
+                ["tckn"] = Demo.Tckn(),
                 ["eposta"] = $"veli{az}@posta.demo", ["birincil"] = 1, ["izin_onay_yetkisi"] = 1,
                 ["odeme_sorumlusu"] = lise ? 0 : 1,
                 ["portal_aktif"] = lise ? 1 : 0,
                 ["bildirim_kanallari"] = "whatsapp,eposta",
                 ["bildirim_turleri"] = "yoklama,izin,odeme,disiplin,kargo",
                 ["kvkk_onay_tarihi"] = T(donemBasi.AddDays(-30)),
-                ["meslek"] = ALMERO.Veri.Demo.Sec(new[] { "Öğretmen", "Ev hanımı", "Hemşire", "Memur", "Esnaf" }),
+                ["meslek"] = Demo.Sec(new[] { "Öğretmen", "Ev hanımı", "Hemşire", "Memur", "Esnaf" }),
                 ["adres"] = memleket + " merkez"
             }, s: s);
 
@@ -417,11 +417,11 @@ public static class YpDemo
             if (lise)
                 app.Kaydet("veli", new Kayit
                 {
-                    ["ogrenci_id"] = ogrId, ["ad_soyad"] = ALMERO.Veri.Demo.Sec(new[] { "Mehmet", "Ahmet", "Hasan", "Kemal", "Osman" }) + " " + sad,
-                    ["yakinlik"] = "baba", ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["tckn"] = ALMERO.Veri.Demo.Tckn(),
+                    ["ogrenci_id"] = ogrId, ["ad_soyad"] = Demo.Sec(new[] { "Mehmet", "Ahmet", "Hasan", "Kemal", "Osman" }) + " " + sad,
+                    ["yakinlik"] = "baba", ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(),
                     ["birincil"] = 0, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1,
                     ["bildirim_kanallari"] = "sms,whatsapp", ["bildirim_turleri"] = "yoklama,izin,odeme",
-                    ["meslek"] = ALMERO.Veri.Demo.Sec(new[] { "Mühendis", "Çiftçi", "Şoför", "Esnaf", "Polis" })
+                    ["meslek"] = Demo.Sec(new[] { "Mühendis", "Çiftçi", "Şoför", "Esnaf", "Polis" })
                 }, s: s);
 
             ogrenciler.Add(new Ogr { Id = ogrId, Yatak = kv.Id, Cinsiyet = cins, Lise = lise, Bina = bina, Ad = $"{ad} {sad}" });
@@ -460,7 +460,7 @@ public static class YpDemo
             // Contracts for students who start on term day are signed in the summer before. Every
             // fourth one is signed on 20 August, the rest on a random day in July.
             DateTime imza = yeni || gecKayit ? baslangic
-                : i % 4 == 0 ? new DateTime(aySenesi, 8, 20) : new DateTime(aySenesi, 7, (int)ALMERO.Veri.Demo.Sayi(5, 28));
+                : i % 4 == 0 ? new DateTime(aySenesi, 8, 20) : new DateTime(aySenesi, 7, (int)Demo.Sayi(5, 28));
             // Index digit 3 pays in a single instalment, digit 6 in 5, all others in 10.
             int taksitSayisi = i % 10 == 3 ? 1 : i % 10 == 6 ? 5 : 10;
 
@@ -479,7 +479,7 @@ public static class YpDemo
             // so the move-in is not in the future.
             DateTime giris = baslangic.Date
                 .AddHours(yeni ? (i == ogrenciler.Count - 1 ? Math.Min(simdi.Hour, 10) : 15) : 14)
-                .AddMinutes(ALMERO.Veri.Demo.Sayi(0, 50));
+                .AddMinutes(Demo.Sayi(0, 50));
             // If random minutes still push it past now, it is pulled back to 20 minutes ago.
             if (giris > simdi) giris = simdi.AddMinutes(-20);
             // A new arrival's KBS notice stays pending. For others, index remainder 13 == 5 is
@@ -522,12 +522,12 @@ public static class YpDemo
                 if (i == 19 && t.Id == taksitler.LastOrDefault()?.Id)
                     tutar = Math.Round(tutar / 2, 0);
                 // Payment falls 0–3 days before the due date and is never after today.
-                DateTime dT = Cevir.Tarih(t.Metin("vade_tarihi"))!.Value.AddDays(-ALMERO.Veri.Demo.Sayi(0, 3));
+                DateTime dT = Cevir.Tarih(t.Metin("vade_tarihi"))!.Value.AddDays(-Demo.Sayi(0, 3));
                 if (dT > bugun) dT = bugun;
                 app.Kaydet("tahsilat", new Kayit
                 {
                     ["tarih"] = T(dT), ["ogrenci_id"] = o.Id, ["sozlesme_id"] = o.Sozlesme,
-                    ["tutar"] = tutar, ["odeme_yontemi"] = ALMERO.Veri.Demo.Sec(odem),
+                    ["tutar"] = tutar, ["odeme_yontemi"] = Demo.Sec(odem),
                     ["alan_personel"] = muhKul,
                     ["aciklama"] = t.Metin("aciklama"), ["banka_hesap"] = "Ziraat Bankası Tepebaşı"
                 }, s: s);
@@ -599,11 +599,11 @@ public static class YpDemo
                     // Students on leave get no movement for yesterday. Their exit is written with
                     // the leave request instead.
                     if (izinOgrenci.Contains(o.Id) && i <= 1) continue;   // izinlilerin dünkü hareketi izin kaydıyla gelir
-                    DateTime cikis = gun.AddHours(o.Lise ? 7 : 8).AddMinutes(ALMERO.Veri.Demo.Sayi(5, 55));
-                    DateTime giris = gun.AddHours(o.Lise ? ALMERO.Veri.Demo.Sayi(16, 19) : ALMERO.Veri.Demo.Sayi(17, 21)).AddMinutes(ALMERO.Veri.Demo.Sayi(0, 55));
+                    DateTime cikis = gun.AddHours(o.Lise ? 7 : 8).AddMinutes(Demo.Sayi(5, 55));
+                    DateTime giris = gun.AddHours(o.Lise ? Demo.Sayi(16, 19) : Demo.Sayi(17, 21)).AddMinutes(Demo.Sayi(0, 55));
                     // Two days ago three students come back after 23:00, past B's and A's closing
                     // time, so the late lists are filled.
-                    if (i == 2 && gecKalanlar.Contains(o.Id)) { giris = gun.AddHours(23).AddMinutes(ALMERO.Veri.Demo.Sayi(35, 55)); }
+                    if (i == 2 && gecKalanlar.Contains(o.Id)) { giris = gun.AddHours(23).AddMinutes(Demo.Sayi(35, 55)); }
                     if (i == 2 && o.Id == liseGec) { giris = gun.AddHours(21).AddMinutes(50); }
                     if (i == 3 && o.Id == ogrenciler[8].Id) { giris = gun.AddHours(22).AddMinutes(25); }
                     Hareket(app, o.Id, cikis, "cikis", "usb_okuyucu");
@@ -618,15 +618,15 @@ public static class YpDemo
             // Bugün: sabah çıkışı ve öğle dönüşü; henüz olmamış saatler yazılmaz.
             foreach (var o in ogrenciler.Where(x => !izinOgrenci.Contains(x.Id) && !yeniIdler.Contains(x.Id)))
             {
-                DateTime sabah = bugun.AddHours(o.Lise ? 7 : 8).AddMinutes(ALMERO.Veri.Demo.Sayi(5, 55));
+                DateTime sabah = bugun.AddHours(o.Lise ? 7 : 8).AddMinutes(Demo.Sayi(5, 55));
                 // 80% of students leave in the morning. Times after five minutes ago are not
                 // written.
-                if (sabah < simdi.AddMinutes(-5) && ALMERO.Veri.Demo.Olasilik(80)) Hareket(app, o.Id, sabah, "cikis", "usb_okuyucu");
-                DateTime gidis = bugun.AddHours(12).AddMinutes(ALMERO.Veri.Demo.Sayi(0, 90));
+                if (sabah < simdi.AddMinutes(-5) && Demo.Olasilik(80)) Hareket(app, o.Id, sabah, "cikis", "usb_okuyucu");
+                DateTime gidis = bugun.AddHours(12).AddMinutes(Demo.Sayi(0, 90));
                 // Returning at midday needs a morning exit already written in time. 10% of returns
                 // are keyed in by hand.
-                if (sabah < simdi.AddMinutes(-5) && gidis < simdi.AddMinutes(-5) && ALMERO.Veri.Demo.Olasilik(45))
-                    Hareket(app, o.Id, gidis, "giris", ALMERO.Veri.Demo.Olasilik(10) ? "elle" : "usb_okuyucu");
+                if (sabah < simdi.AddMinutes(-5) && gidis < simdi.AddMinutes(-5) && Demo.Olasilik(45))
+                    Hareket(app, o.Id, gidis, "giris", Demo.Olasilik(10) ? "elle" : "usb_okuyucu");
             }
         });
 
@@ -641,7 +641,7 @@ public static class YpDemo
             ["ogrenci_id"] = evci.Id, ["tur"] = "hafta_sonu_evci",
             ["cikis_planlanan"] = TS(evciCikis.AddMinutes(-15)), ["donus_planlanan"] = TS(simdi.AddDays(1).Date.AddHours(19)),
             ["gidilecek_adres"] = "Sivrihisar, aile evi",
-            ["gidilecek_kisi_tel"] = ALMERO.Veri.Demo.Telefon(), ["veli_onay_durumu"] = "onaylandi", ["onaylayan_veli_id"] = evciVeli,
+            ["gidilecek_kisi_tel"] = Demo.Telefon(), ["veli_onay_durumu"] = "onaylandi", ["onaylayan_veli_id"] = evciVeli,
             ["veli_onay_kanali"] = "telefon", ["veli_onay_zamani"] = TS(evciCikis.AddHours(-26)), ["veli_onayi_alan_personel"] = mdrKul,
             ["yurt_onay_durumu"] = "onaylandi", ["onaylayan_personel"] = mdrKul
         }, s: s);
@@ -654,7 +654,7 @@ public static class YpDemo
             ["ogrenci_id"] = geciken.Id, ["tur"] = "gece_disarida",
             ["cikis_planlanan"] = TS(gecCikis.AddMinutes(-10)), ["donus_planlanan"] = TS(simdi.AddHours(-3)),
             ["gidilecek_adres"] = "Odunpazarı, kuzeninin evi",
-            ["gidilecek_kisi_tel"] = ALMERO.Veri.Demo.Telefon(),
+            ["gidilecek_kisi_tel"] = Demo.Telefon(),
             ["yurt_onay_durumu"] = "onaylandi", ["onaylayan_personel"] = mdrKul
         }, s: s);
         Yp.TopluKipte(() => Hareket(app, geciken.Id, gecCikis, "cikis", "usb_okuyucu"));
@@ -737,7 +737,7 @@ public static class YpDemo
                 app.Kaydet("yoklama", new Kayit
                 {
                     ["durum"] = "kapandi",
-                    ["kapanis_zamani"] = tarih + " 22:" + ALMERO.Veri.Demo.Sayi(10, 40).ToString("00", Yp.Inv) + ":00"
+                    ["kapanis_zamani"] = tarih + " 22:" + Demo.Sayi(10, 40).ToString("00", Yp.Inv) + ":00"
                 }, yId, s: s);
                 Yp.YoklamaSonradanGelenler(app, yId);
             }
@@ -775,14 +775,14 @@ public static class YpDemo
             {
                 ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins, ["ogrenim_duzeyi"] = "lisans",
                 ["dogum_tarihi"] = T(new DateTime(bugun.Year - 23, 3, 14)), ["okul"] = "Anadolu Üniversitesi",
-                ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["tckn"] = ALMERO.Veri.Demo.Tckn(),
+                ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(),
                 ["kaynak"] = "internet", ["durum"] = "on_kayit",
                 ["kvkk_aydinlatma_tarihi"] = T(new DateTime(aySenesi - 1, 8, 1))
             }, s: s);
             app.Kaydet("veli", new Kayit
             {
                 ["ogrenci_id"] = oId, ["ad_soyad"] = "Nermin " + sad, ["yakinlik"] = "anne",
-                ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["birincil"] = 1, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1
+                ["telefon"] = Demo.Telefon(), ["birincil"] = 1, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1
             }, s: s);
             // Contracts sit in last year's term. Installments are read back right after saving, so
             // they must be generated when the contract is saved.
@@ -823,11 +823,11 @@ public static class YpDemo
         {
             ["ad"] = "Gökhan", ["soyad"] = "Ersoy", ["cinsiyet"] = "erkek", ["ogrenim_duzeyi"] = "lisans",
             ["dogum_tarihi"] = T(new DateTime(bugun.Year - 27, 5, 2)), ["okul"] = "Eskişehir Teknik Üniversitesi",
-            ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["tckn"] = ALMERO.Veri.Demo.Tckn(), ["kaynak"] = "tavsiye", ["durum"] = "ayrildi",
+            ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(), ["kaynak"] = "tavsiye", ["durum"] = "ayrildi",
             ["ayrilis_tarihi"] = $"{aySenesi-3}-06-27"
         }, s: s);
         app.Kaydet("veli", new Kayit { ["ogrenci_id"] = ayrilanZ, ["ad_soyad"] = "Selim Ersoy", ["yakinlik"] = "baba",
-            ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["birincil"] = 1 }, s: s);
+            ["telefon"] = Demo.Telefon(), ["birincil"] = 1 }, s: s);
 
         // Ön kayıt aşamasındaki yeni öğrenciler
         var ySoz = new System.Collections.Generic.List<long>();
@@ -838,10 +838,10 @@ public static class YpDemo
                 ["ogrenim_duzeyi"] = blokYatak ? "ortaogretim" : "lisans",
                 ["dogum_tarihi"] = T(new DateTime(bugun.Year - (blokYatak ? 16 : 19), 6, 11)),
                 ["okul"] = blokYatak ? Liseler[0] : "Anadolu Üniversitesi",
-                ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["tckn"] = ALMERO.Veri.Demo.Tckn(),
-                ["kaynak"] = ALMERO.Veri.Demo.Sec(new[]{"internet","sosyal_medya","tavsiye"}), ["durum"] = "on_kayit" }, s: s);
-            app.Kaydet("veli", new Kayit { ["ogrenci_id"] = öId, ["ad_soyad"] = ALMERO.Veri.Demo.Sec(new[]{"Hülya","Derya","Canan"}) + " " + sad,
-                ["yakinlik"] = "anne", ["telefon"] = ALMERO.Veri.Demo.Telefon(), ["birincil"] = 1, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1 }, s: s);
+                ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(),
+                ["kaynak"] = Demo.Sec(new[]{"internet","sosyal_medya","tavsiye"}), ["durum"] = "on_kayit" }, s: s);
+            app.Kaydet("veli", new Kayit { ["ogrenci_id"] = öId, ["ad_soyad"] = Demo.Sec(new[]{"Hülya","Derya","Canan"}) + " " + sad,
+                ["yakinlik"] = "anne", ["telefon"] = Demo.Telefon(), ["birincil"] = 1, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1 }, s: s);
             ySoz.Add(öId);
         }
         long rA302 = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = 'A-302-1'");
@@ -915,8 +915,8 @@ public static class YpDemo
             app.Kaydet("kapi_defteri", new Kayit
             {
                 ["kayit_turu"] = "ziyaretci", ["ogrenci_id"] = o.Id, ["giris_zamani"] = TS(g), ["cikis_teslim_zamani"] = TS(g.AddMinutes(40 + 10 * k)),
-                ["ziyaretci_ad_soyad"] = ALMERO.Veri.Demo.AdSoyad(), ["ziyaretci_tckn"] = ALMERO.Veri.Demo.Tckn(), ["ziyaretci_telefon"] = ALMERO.Veri.Demo.Telefon(),
-                ["yakinlik"] = ALMERO.Veri.Demo.Sec(new[]{"anne","baba","kardes","akraba","arkadas"}), ["ziyaret_yeri"] = k % 3 == 0 ? "gorusme_odasi" : "lobi",
+                ["ziyaretci_ad_soyad"] = Demo.AdSoyad(), ["ziyaretci_tckn"] = Demo.Tckn(), ["ziyaretci_telefon"] = Demo.Telefon(),
+                ["yakinlik"] = Demo.Sec(new[]{"anne","baba","kardes","akraba","arkadas"}), ["ziyaret_yeri"] = k % 3 == 0 ? "gorusme_odasi" : "lobi",
                 ["kaydeden"] = gvlKul
             }, s: s);
         }
@@ -928,7 +928,7 @@ public static class YpDemo
             app.Kaydet("kapi_defteri", new Kayit
             {
                 ["kayit_turu"] = "ziyaretci", ["ogrenci_id"] = ogrenciler[4].Id, ["giris_zamani"] = TS(g),
-                ["ziyaretci_ad_soyad"] = "Sevim Kaya", ["ziyaretci_tckn"] = ALMERO.Veri.Demo.Tckn(), ["ziyaretci_telefon"] = ALMERO.Veri.Demo.Telefon(),
+                ["ziyaretci_ad_soyad"] = "Sevim Kaya", ["ziyaretci_tckn"] = Demo.Tckn(), ["ziyaretci_telefon"] = Demo.Telefon(),
                 ["yakinlik"] = "anne", ["ziyaret_yeri"] = "lobi", ["kaydeden"] = gvlKul
             }, s: s);
             // Misafir odasında yatılı kalan ziyaretçi (henüz çıkmadı)
@@ -936,8 +936,8 @@ public static class YpDemo
             {
                 ["kayit_turu"] = "ziyaretci", ["ogrenci_id"] = ogrenciler[18].Id,
                 ["giris_zamani"] = TS(simdi.AddHours(-26)),
-                ["ziyaretci_ad_soyad"] = "Yasemin Doğan", ["ziyaretci_tckn"] = ALMERO.Veri.Demo.Tckn(),
-                ["ziyaretci_telefon"] = ALMERO.Veri.Demo.Telefon(), ["yakinlik"] = "kardes",
+                ["ziyaretci_ad_soyad"] = "Yasemin Doğan", ["ziyaretci_tckn"] = Demo.Tckn(),
+                ["ziyaretci_telefon"] = Demo.Telefon(), ["yakinlik"] = "kardes",
                 ["ziyaret_yeri"] = "gorusme_odasi", ["yatili"] = 1, ["kaydeden"] = gvlKul, ["not"] = "Misafir odasında bir gece konaklıyor."
             }, s: s);
         }
@@ -955,7 +955,7 @@ public static class YpDemo
             long kId = app.Kaydet("kapi_defteri", new Kayit
             {
                 ["kayit_turu"] = "kargo_emanet", ["ogrenci_id"] = o.Id, ["giris_zamani"] = TS(g),
-                ["kargo_firmasi"] = firma[k % firma.Length], ["takip_no"] = ALMERO.Veri.Demo.Sayi(100000000, 999999999).ToString(Yp.Inv),
+                ["kargo_firmasi"] = firma[k % firma.Length], ["takip_no"] = Demo.Sayi(100000000, 999999999).ToString(Yp.Inv),
                 ["paket_adedi"] = k % 4 == 0 ? 2 : 1, ["kaydeden"] = gvlKul
             }, s: s);
             if (k >= 3)

@@ -647,7 +647,7 @@ public static class YpRaporlar
             Ui.Kolonlar(
                 (Dagilim("Fesih nedeni", nedenSecenek.Select((n) => (n.Value, (long)fesihler.Count((f) => f.Metin("fesih_nedeni") == n.Key))), "Feshedilen sözleşme yok."), 1),
                 (Ui.Kart(Ui.Tablo(["Kaynak", "Başvuru:sag", "Sözleşme:sag", "Dönüşüm:sag"], kaynakSat, null, bos: "Kaynağı girilmiş öğrenci yok."), "Ön kayıt kaynağına göre dönüşüm"), 1)),
-            Ui.Buton("Toplu yeniden kayıt", "ikincil", "yenile", () => Gezgin.Sayfa("doluluk", new { Deger = "yeniden" })),
+            Ui.Buton("Toplu yeniden kayıt", "ikincil", "yenile", () => Gezgin.Sayfa("doluluk", new { sekme = "yeniden" })),
         ]);
     }
 }

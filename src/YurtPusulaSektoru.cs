@@ -380,19 +380,19 @@ public sealed class YurtPusulaSektoru : ArayuzSektoru
             ?? app.Listele("yoklama", new Kosul(), "tarih DESC", 1).FirstOrDefault();
         if (aciklYoklama is not null)
         {
-            yield return new EkranSenaryosu("sayfa-yoklama-al-liste", "s:yoklama-al", new { yoklama = aciklYoklama.Id });
+            yield return new EkranSenaryosu("sayfa-yoklama-al-liste", "s:yoklama-al", new { id = aciklYoklama.Id });
         }
 
         var kapanmis = app.Listele("yoklama", new Kosul { ["durum"] = "kapandi", ["yok_sayisi >"] = 0 }, "tarih DESC", 1).FirstOrDefault();
         if (kapanmis is not null)
         {
-            yield return new EkranSenaryosu("sayfa-yoklama-al-kapandi", "s:yoklama-al", new { yoklama = kapanmis.Id });
+            yield return new EkranSenaryosu("sayfa-yoklama-al-kapandi", "s:yoklama-al", new { id = kapanmis.Id });
         }
 
         var hareketUyari = app.Listele("giris_cikis", new Kosul { ["uyari !="] = "yok" }, "zaman DESC", 1).FirstOrDefault();
         if (hareketUyari is not null)
         {
-            yield return new EkranSenaryosu("sayfa-kapi-uyari", "s:kapi", new { hareket = hareketUyari.Id });
+            yield return new EkranSenaryosu("sayfa-kapi-uyari", "s:kapi", new { son = hareketUyari.Id });
         }
 
         yield return new EkranSenaryosu("sayfa-kapi-defter", "s:kapi", new { sekme = "defter" });
@@ -401,7 +401,7 @@ public sealed class YurtPusulaSektoru : ArayuzSektoru
         if (kbsB is not null)
         {
             // The selection key has the form "entity:type:id", for example "yerlesim:giris:42".
-            yield return new EkranSenaryosu("sayfa-kbs-alanlar", "s:kbs", new { secili = kbsB.Varlik + ":" + kbsB.Tur + ":" + kbsB.Kayit.Id });
+            yield return new EkranSenaryosu("sayfa-kbs-alanlar", "s:kbs", new { sec = kbsB.Varlik + ":" + kbsB.Tur + ":" + kbsB.Kayit.Id });
         }
 
         // Only a guardian with a linked user account can open the parent panel, so the scenario
