@@ -1,0 +1,50 @@
+using CY.Veri;
+using Xunit;
+
+namespace YurtPusula.Testler;
+
+/// <summary>Demonun kullanıcıya ilk görünüşü ve teknisyenin yalnız kendi arızalarını görmesi.</summary>
+public sealed class GunlukIslemlerTesti : IDisposable
+{
+    private readonly string _yol = Path.Combine(Path.GetTempPath(), "gi-" + Guid.NewGuid().ToString("N") + ".db");
+
+    public void Dispose() => File.Delete(_yol);
+
+    [Fact]
+    public void DemoIlkGorunus()
+    {
+        using var app = DemoKurulum.Ac(new YurtPusulaSektoru(), _yol);
+        Assert.Equal(3, app.Say("bina", new Kosul()));
+        var harita = Yp.YatakHaritasi(app, Tr.Bugun());
+        foreach (var kod in new[] { "A-204-4", "B-104-1", "C-101-4", "C-103-4" })
+        {
+            long yatak = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = ?", kod);
+            Assert.True(yatak > 0 && (!harita.TryGetValue(yatak, out var h) || h.Durum == "bos"), kod + " boş olmalı");
+        }
+        var imzali = app.Listele("sozlesme", new Kosul { ["durum"] = new[] { "imzalandi", "aktif" } });
+        Assert.NotEmpty(imzali);
+        Assert.All(imzali, s => Assert.True(app.Say("taksit", new Kosul { ["sozlesme_id"] = s.Id, ["tur"] = "taksit" }) > 0));
+        Assert.True(app.Say("tahsilat_dagitim", new Kosul()) > 0);
+        Assert.True(app.Say("giris_cikis", new Kosul { ["uyari"] = "kapanis_sonrasi" }) > 0);
+        Assert.True(app.Say("giris_cikis", new Kosul { ["uyari"] = "izinsiz_gece_cikisi" }) > 0);
+        Assert.True(app.Say("yoklama", new Kosul { ["durum"] = "acik" }) > 0 && app.Say("yoklama", new Kosul { ["durum"] = "kapandi" }) > 0);
+        Assert.NotEmpty(Yp.KbsBekleyenler(app));
+        Assert.NotEmpty(Yp.IzinGecikmeTara(app));
+    }
+
+    [Fact]
+    public void TeknisyenYalnizKendisineAtananArizalariGorur()
+    {
+        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
+        app.Kimlik.OturumAc(app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici"));
+        long t1 = app.KullaniciOlustur("Teknik Bir", "t1@test.local", "Test12345", "teknik");
+        long t2 = app.KullaniciOlustur("Teknik İki", "t2@test.local", "Test12345", "teknik");
+        long Ariza(long? atanan) => app.Kaydet("talep_ariza", new Kayit
+            { ["ortak_alan"] = "Çamaşırhane", ["kategori"] = "elektrik", ["aciklama"] = "Makine çalışmıyor.", ["atanan"] = atanan });
+        long benim = Ariza(t1);
+        Ariza(t2);
+        Ariza(null);
+        app.Kimlik.OturumAc(t1);
+        Assert.Equal([benim], app.Motor.ListeSorgula("talep_ariza", new ListeIstegi()).Kayitlar.Select(k => k.Id));
+    }
+}
