@@ -41,10 +41,10 @@ public static partial class Yp
         long ogr = k.Tam("ogrenci_id");
         var o = app.Bul("ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
         if (o.Metin("durum") == "ayrildi") throw new Hata("Yurttan ayrılmış öğrencinin kapı hareketi kaydedilemez.");
-        if (M(k["zaman"]).Length == 0) k["zaman"] = Simdi();
+        BosIse(k, "zaman", Simdi());
         string zaman = M(k["zaman"]);
         var t = Zt(zaman);
-        if (M(k["yon"]).Length == 0) k["yon"] = SonHareket(app, ogr, zaman, k.Id)?.Metin("yon") == "giris" ? "cikis" : "giris";
+        BosIse(k, "yon", SonHareket(app, ogr, zaman, k.Id)?.Metin("yon") == "giris" ? "cikis" : "giris");
         BosIse(k, "kaynak", "elle");
         BosIse(k, "kaydeden", KullaniciId(app));
         if (app.Say("giris_cikis", new Kosul { ["ogrenci_id"] = ogr, ["id !="] = k.Id, ["zaman >"] = Ts(t.AddSeconds(-60)), ["zaman <"] = Ts(t.AddSeconds(60)) }) > 0)
@@ -107,16 +107,17 @@ public static partial class Yp
     public static Kayit? SonHareket(Uygulama app, long ogrenciId, string zaman, long haricId) =>
         app.Listele("giris_cikis", new Kosul { ["ogrenci_id"] = ogrenciId, ["zaman <="] = zaman, ["id !="] = haricId }, "zaman DESC, id DESC", 1).FirstOrDefault();
 
-    /// <summary>İzin onay akışı: reşit olmayanda veli + yurt onayı, veli yetkisi, telefon damgası, çakışma ve rol kuralı.</summary>
+    /// <summary>İzin onay akışı: lise öğrencisinde veli + yurt onayı, veli yetkisi, telefon damgası, çakışma ve rol kuralı.</summary>
     public static void IzinOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         long ogr = k.Tam("ogrenci_id");
         var o = app.Bul("ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
         if (string.CompareOrdinal(k.Metin("donus_planlanan"), k.Metin("cikis_planlanan")) <= 0)
             throw new Hata("Planlanan dönüş çıkıştan sonra olmalı.");
-        bool resit = !ResitDegil(o);
-        k["veli_onay_gerekli"] = resit ? 0 : 1;
-        if (resit) k["veli_onay_durumu"] = "gerekmez";
+        // İki kademeli onay lise (ortaöğretim) öğrencisi içindir; yükseköğretimde yurt onayı yeter.
+        bool veliGerekir = OgrenciTuru(o) == "ortaogretim";
+        k["veli_onay_gerekli"] = veliGerekir ? 1 : 0;
+        if (!veliGerekir) k["veli_onay_durumu"] = "gerekmez";
         else if (k.Metin("veli_onay_durumu") is "" or "gerekmez") k["veli_onay_durumu"] = "bekliyor";
         BosIse(k, "yurt_onay_durumu", "bekliyor");
         string veli = k.Metin("veli_onay_durumu"), yurt = k.Metin("yurt_onay_durumu");
@@ -135,7 +136,7 @@ public static partial class Yp
         if (yurt != M(eski?["yurt_onay_durumu"]) && yurt is "onaylandi" or "reddedildi")
         {
             if (!OnayVerebilir(app)) throw new Hata("İzin kararını yalnız yurt müdürü verebilir.");
-            if (yurt == "onaylandi" && !resit && veli != "onaylandi") throw new Hata("Veli onayı alınmadan yurt onayı verilemez.");
+            if (yurt == "onaylandi" && veliGerekir && veli != "onaylandi") throw new Hata("Veli onayı alınmadan yurt onayı verilemez.");
             BosIse(k, "onaylayan_personel", KullaniciId(app));
         }
 
@@ -187,7 +188,7 @@ public static partial class Yp
     {
         BosIse(k, "durum", "acik");
         BosIse(k, "tur", "aksam");
-        if (M(k["tarih"]).Length == 0) k["tarih"] = Tr.Bugun();
+        BosIse(k, "tarih", Tr.Bugun());
         BosIse(k, "yapan_personel", KullaniciId(app));
         if (M(k["planlanan_saat"]).Length == 0)
             k["planlanan_saat"] = M(app.Bul("bina", k.Tam("bina_id"))?["aksam_yoklama_saati"]) is { Length: >= 5 } s ? s[..5] : "22:00";
@@ -201,7 +202,7 @@ public static partial class Yp
         {
             var satirlar = kalemler.Count > 0 ? kalemler : app.Kalemler("yoklama", k.Id);
             if (satirlar.Any(x => x.Metin("durum") is "" or "belirsiz")) throw new Hata("Belirsiz öğrenci varken yoklama kapatılamaz.");
-            if (M(k["kapanis_zamani"]).Length == 0) k["kapanis_zamani"] = Simdi();
+            BosIse(k, "kapanis_zamani", Simdi());
         }
     }
 
@@ -381,7 +382,7 @@ public static partial class Yp
         if (d == "kapandi" && k.Metin("ceza_turu") != "sozlu_uyari" && !k.Bool("veli_bildirildi"))
             throw new Hata("Veli bilgilendirilmeden tutanak kapatılamaz (sözlü uyarı hariç).");
         BosIse(k, "karar_veren", KullaniciId(app));
-        if (M(k["karar_tarihi"]).Length == 0) k["karar_tarihi"] = Tr.Bugun();
+        BosIse(k, "karar_tarihi", Tr.Bugun());
         if (k.Bool("veli_bildirildi") && M(k["veli_bildirim_zamani"]).Length == 0) k["veli_bildirim_zamani"] = Simdi();
     }
 
@@ -400,7 +401,7 @@ public static partial class Yp
     {
         BosIse(k, "kayit_turu", "ziyaretci");
         bool kargo = k.Metin("kayit_turu") == "kargo_emanet", cikti = M(k["cikis_teslim_zamani"]).Length > 0;
-        if (M(k["giris_zamani"]).Length == 0) k["giris_zamani"] = Simdi();
+        BosIse(k, "giris_zamani", Simdi());
         BosIse(k, "kaydeden", KullaniciId(app));
         BosIse(k, "durum", kargo ? (cikti ? "teslim_edildi" : "teslim_bekliyor") : cikti ? "cikti" : "iceride");
         if (!kargo && k.Bool("yatili") && Cevir.Bos(k["kbs_durumu"])) k["kbs_durumu"] = "bekliyor";
@@ -410,7 +411,7 @@ public static partial class Yp
     public static void TalepOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         if (k.Bool("ogrenci_kusurlu") && k.Tam("ogrenci_id") == 0) throw new Hata("Öğrenci kusurlu hasarda öğrenci seçilmeli.");
-        if (M(k["acilis_zamani"]).Length == 0) k["acilis_zamani"] = Simdi();
+        BosIse(k, "acilis_zamani", Simdi());
         BosIse(k, "oncelik", "normal");
         BosIse(k, "durum", "acik");
         if (k.Metin("durum") == "tamamlandi" && M(k["kapanis_zamani"]).Length == 0) k["kapanis_zamani"] = Simdi();
@@ -454,7 +455,7 @@ public static partial class Yp
     public static void SaglikOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         if (!k.Bool("acik_riza")) throw new Hata("Sağlık verisi açık rıza olmadan kaydedilemez (KVKK m.6).");
-        if (M(k["acik_riza_tarihi"]).Length == 0) k["acik_riza_tarihi"] = Tr.Bugun();
+        BosIse(k, "acik_riza_tarihi", Tr.Bugun());
         BosIse(k, "kaydeden", KullaniciId(app));
         if (k.Tam("ogrenci_id") > 0)
             app.Kaydet("ogrenci", new Kayit { ["kvkk_acik_riza"] = 1, ["acik_riza_tarihi"] = k["acik_riza_tarihi"] }, k.Tam("ogrenci_id"), s: KaydetSecenek.SessizSecenek);
@@ -525,7 +526,7 @@ public static partial class Yp
     {
         var (cubuklar, toplam) = Code39Cubuklar(kod);
         var s = new StringBuilder(FormattableString.Invariant(
-            $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"-10 0 {toplam + 20} {yukseklik}\" height=\"{yukseklik}\" preserveAspectRatio=\"none\"><rect x=\"-10\" width=\"{toplam + 20}\" height=\"{yukseklik}\" fill=\"#fff\"/>"));
+            $"<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"-10 0 {toplam + 20} {yukseklik}\" width=\"{toplam + 20}\" height=\"{yukseklik}\"><rect x=\"-10\" width=\"{toplam + 20}\" height=\"{yukseklik}\" fill=\"#fff\"/>"));
         foreach (var (x, gen) in cubuklar) s.Append(FormattableString.Invariant($"<rect x=\"{x}\" width=\"{gen}\" height=\"{yukseklik}\"/>"));
         return s.Append("</svg>").ToString();
     }

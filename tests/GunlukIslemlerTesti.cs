@@ -23,7 +23,7 @@ public sealed class GunlukIslemlerTesti : IDisposable
         }
         var imzali = app.Listele("sozlesme", new Kosul { ["durum"] = new[] { "imzalandi", "aktif" } });
         Assert.NotEmpty(imzali);
-        Assert.All(imzali, s => Assert.True(app.Say("taksit", new Kosul { ["sozlesme_id"] = s.Id, ["tur"] = "taksit" }) > 0));
+        Assert.All(imzali, s => Assert.True(app.Say("taksit", new Kosul { ["sozlesme_id"] = s.Id }) > 0));
         Assert.True(app.Say("tahsilat_dagitim", new Kosul()) > 0);
         Assert.True(app.Say("giris_cikis", new Kosul { ["uyari"] = "kapanis_sonrasi" }) > 0);
         Assert.True(app.Say("giris_cikis", new Kosul { ["uyari"] = "izinsiz_gece_cikisi" }) > 0);

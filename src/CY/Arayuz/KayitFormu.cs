@@ -124,7 +124,6 @@ internal sealed class AlanGirdileri(Uygulama app)
 /// <summary>Kayıt formu: alanlar, kalem satırları; ana pencerede kayıt ekranı ya da yeni kayıt penceresi.</summary>
 internal sealed class KayitFormu
 {
-    private readonly Varlik _v;
     private readonly Kayit _k;
     private readonly bool _yeni;
     private readonly List<Girdi> _girdiler;
@@ -132,13 +131,13 @@ internal sealed class KayitFormu
 
     private KayitFormu(Uygulama app, string varlik, Kayit k, bool yeni, IEnumerable<Kayit> kalemler)
     {
-        _v = app.Varlik(varlik);
+        var v = app.Varlik(varlik);
         _k = k;
         _yeni = yeni;
         var girdiler = new AlanGirdileri(app);
-        _girdiler = _v.Alanlar.Values.Where(a => !(yeni && (a.Sanal || a.Tur == "numara"))).Select(a => girdiler.Yap(varlik, a, k[a.Ad])).ToList();
+        _girdiler = v.Alanlar.Values.Where(a => !(yeni && (a.Sanal || a.Tur == "numara"))).Select(a => girdiler.Yap(varlik, a, k[a.Ad])).ToList();
         Form = Ui.Form(_girdiler.Select(g => (g.Oge, g.Genislik)).ToArray());
-        if (_v.Kalem is not { } kt) return;
+        if (v.Kalem is not { } kt) return;
 
         var kv = app.Varlik(kt.Varlik);
         var alanlar = kv.Alanlar.Values.Where(a => a.Ad != kt.Anahtar && !a.Sanal && a.Tur != "numara").ToList();
@@ -221,7 +220,7 @@ internal sealed class KayitFormu
         if (f.KalemKarti != null) sol.Children.Add(f.KalemKarti);
         sol.IsEnabled = yazar;
         var ekler = app.Davranis.DetayEkleri.TryGetValue(varlik, out var l)
-            ? l.Select(fn => AnaPencere.Oge(AnaPencere.Guvenli(() => fn(k, app)))).OfType<UIElement>().ToArray() : [];
+            ? l.Select(fn => AnaPencere.Oge(AnaPencere.Guvenli(() => fn(k, app)))).OfType<UIElement>().Select(e => (UIElement)Ui.Kart(e)).ToArray() : [];
         UIElement govde = ekler.Length == 0 ? sol : Ui.Kolonlar((sol, 1.4), (Ui.Dikey(16, ekler), 1));
         var s = new SayfaIcerigi(dugmeler.Children.Count == 0 ? govde : Ui.Dikey(8, dugmeler, govde), v.Tekil + (ad.Length > 0 ? " — " + ad : ""));
         if (!yazar) return s;

@@ -41,7 +41,7 @@ public static class BelgeBicim
 
     private static void Kodla(StringBuilder sb, char c) => sb.Append(c switch
     {
-        '&' => "&amp;", '<' => "&lt;", '>' => "&gt;", '"' => "&quot;", '\n' => "<br>", '\r' => "",
+        '&' => "&amp;", '<' => "&lt;", '>' => "&gt;", '\n' => "<br>", '\r' => "",
         _ => c.ToString(),
     });
 

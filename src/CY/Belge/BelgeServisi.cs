@@ -28,7 +28,7 @@ public static class BelgeServisi
         var k = app.Bul(varlik, id);
         if (k == null || !Uygun(app, belgeKodu, k)) return null;
         var baslik = app.Sema.Belgeler.FirstOrDefault(b => b.Kod == belgeKodu)?.Baslik ?? belgeKodu;
-        var b = Yazici(app, baslik, BelgeBicim.Kacis(app.GorunumAdi(varlik, id)), null, DateTime.Today, false);
+        var b = Yazici(app, baslik, BelgeBicim.Kacis(app.GorunumAdi(varlik, id)), null, Saat.Bugun, false);
         app.Davranis.BelgeYazicilari[belgeKodu](b, k, app);
         return b.Html();
     }
