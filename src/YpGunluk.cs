@@ -357,14 +357,14 @@ public static partial class Yp
     public static KbsUyumu KbsUyum(Uygulama app, string bas, string bit)
     {
         var satirlar = KbsSatirlari(app, ["bekliyor", "bildirildi"], bas + " 00:00:00", bit + " 23:59:59")
-            .Where(s => s.Kayit.Metin(s.Varlik == "kapi_defteri" ? "kbs_durumu" : "kbs_" + s.Tur + "_durumu") == "bildirildi" || s.KalanSaat < 0)
+            .Where(s => Bildirildi(s) || s.KalanSaat < 0)
             .Select(s => s with
             {
-                Sonuc = s.Kayit.Metin(s.Varlik == "kapi_defteri" ? "kbs_durumu" : "kbs_" + s.Tur + "_durumu") != "bildirildi" ? "eksik"
-                    : s.Bildirim is null || string.CompareOrdinal(s.Bildirim, s.Son) <= 0 ? "zamaninda" : "gec",
+                Sonuc = !Bildirildi(s) ? "eksik" : s.Bildirim is null || string.CompareOrdinal(s.Bildirim, s.Son) <= 0 ? "zamaninda" : "gec",
             })
             .OrderBy(s => s.Zaman, StringComparer.Ordinal).ToList();
         int zamaninda = satirlar.Count(s => s.Sonuc == "zamaninda");
+        static bool Bildirildi(KbsSatiri s) => s.Kayit.Metin(s.Varlik == "kapi_defteri" ? "kbs_durumu" : "kbs_" + s.Tur + "_durumu") == "bildirildi";
         return new KbsUyumu(satirlar.Count, zamaninda, satirlar.Count(s => s.Sonuc == "gec"), satirlar.Count(s => s.Sonuc == "eksik"),
             satirlar.Count == 0 ? 100m : Yuvarla(zamaninda * 100m / satirlar.Count, 1), satirlar);
     }
