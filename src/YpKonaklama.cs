@@ -344,7 +344,6 @@ public static partial class Yp
             k["kdv_dahil"] = donem.Bool("fiyatlar_kdv_dahil") ? 1 : 0;
             k["azami_indirim"] = Cevir.Bos(donem["azami_indirim"]) ? 100m : donem.Ondalik("azami_indirim");
         }
-        if (string.CompareOrdinal(k.Metin("baslangic"), k.Metin("bitis")) > 0) throw new Hata("Sözleşme başlangıcı bitişten sonra olamaz.");
         if (eski is null || k.Tam("yatak_id") != eski.Tam("yatak_id") || k.Tam("ogrenci_id") != eski.Tam("ogrenci_id")
             || k.Metin("baslangic") != eski.Metin("baslangic") || k.Metin("bitis") != eski.Metin("bitis"))
         {
