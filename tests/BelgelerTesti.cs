@@ -89,7 +89,7 @@ public sealed class BelgelerTesti(BelgelerTesti.Demo d) : IClassFixture<Belgeler
         var iz = Ilk("SELECT * FROM `izin` WHERE `yurt_onay_durumu` = 'onaylandi'");
         Assert.Contains(iz.Metin("izin_no"), Belge("izin", iz.Id, "izin-belgesi"));
 
-        var yk = Ilk("SELECT * FROM `yoklama` WHERE `id` IN (SELECT `yoklama_id` FROM `yoklama_kalem`)");
+        var yk = Ilk("SELECT * FROM `yoklama` ORDER BY `id` IN (SELECT `yoklama_id` FROM `yoklama_kalem`) DESC");
         var cizelge = Belge("yoklama", yk.Id, "yoklama-cizelgesi");
         var kalemler = App.Kalemler("yoklama", yk.Id);
         Assert.Equal(kalemler.Count, cizelge.Split("<tr style=\"height:20pt\">").Length - 1);
