@@ -71,7 +71,7 @@ public static partial class Yp
     public static string TarihMetni(DateTime d) => d.ToString("yyyy-MM-dd", Inv);
 
     /// <summary>Tarih ya da zamanın gün kısmı (yyyy-MM-dd).</summary>
-    public static string Gun(object? x) => Cevir.Tarih(M(x)) is { } t ? TarihMetni(t) : "";
+    public static string Gun(object? x) => Alan.TarihCoz(M(x)) ?? "";
 
     /// <summary>b − a gün (tarih kısmı); biri boşsa 0.</summary>
     public static int GunFark(object? a, object? b) =>

@@ -26,12 +26,11 @@ public static partial class Yp
     [ThreadStatic] private static bool _toplu;
 
     private static DateTime Zt(object? x) => Cevir.Tarih(M(x)) ?? DateTime.MinValue;
-    private static string Ts(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", Inv);
 
     /// <summary>Öğrencinin verilen anda (o an yerleşimi yoksa bugün) kaldığı bina.</summary>
     private static Kayit? ZamandakiBina(Uygulama app, long ogr, string zaman) =>
         (OgrenciYerlesimi(app, ogr, zaman) ?? OgrenciYerlesimi(app, ogr)) is { } y && YatakBilgi(app, y.Tam("yatak_id")) is { } yb
-            ? app.Bul("bina", yb.Tam("bina_id")) : null;
+            ? KayitOku(app, "bina", yb.Tam("bina_id")) : null;
 
     // ── Kapı hareketleri ve izin ───────────────────────────────────
 
@@ -39,24 +38,24 @@ public static partial class Yp
     public static void HareketOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         long ogr = k.Tam("ogrenci_id");
-        var o = app.Bul("ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
-        if (o.Metin("durum") == "ayrildi") throw new Hata("Yurttan ayrılmış öğrencinin kapı hareketi kaydedilemez.");
+        var o = KayitOku(app, "ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
+        if (eski is null && o.Metin("durum") == "ayrildi") throw new Hata("Yurttan ayrılmış öğrencinin kapı hareketi kaydedilemez.");
         BosIse(k, "zaman", Simdi());
         string zaman = M(k["zaman"]);
         var t = Zt(zaman);
         BosIse(k, "yon", SonHareket(app, ogr, zaman, k.Id)?.Metin("yon") == "giris" ? "cikis" : "giris");
         BosIse(k, "kaynak", "elle");
         BosIse(k, "kaydeden", KullaniciId(app));
-        if (app.Say("giris_cikis", new Kosul { ["ogrenci_id"] = ogr, ["id !="] = k.Id, ["zaman >"] = Ts(t.AddSeconds(-60)), ["zaman <"] = Ts(t.AddSeconds(60)) }) > 0)
+        if (app.Say("giris_cikis", new Kosul { ["ogrenci_id"] = ogr, ["id !="] = k.Id, ["zaman >"] = M(t.AddSeconds(-60)), ["zaman <"] = M(t.AddSeconds(60)) }) > 0)
             throw new Hata("Aynı öğrenci 60 saniye içinde ikinci kez okutulamaz.");
 
         bool giris = k.Metin("yon") == "giris";
         long tol = app.SektorAyarTam("izin_tolerans_dk", 30), gec = 0;
         string uyari = "yok";
-        // Girişte dışarıdaki izne, çıkışta penceresi bu anı kapsayan onaylı izne bağlanır.
-        var izin = giris
+        // Bağlı izin korunur; yoksa girişte dışarıdaki izne, çıkışta penceresi bu anı kapsayan onaylı izne bağlanır.
+        var izin = k.Tam("izin_id") > 0 ? KayitOku(app, "izin", k.Tam("izin_id")) : giris
             ? app.Listele("izin", new Kosul { ["ogrenci_id"] = ogr, ["durum"] = new[] { "disarida", "gecikti" }, ["cikis_gercek <="] = zaman }, "cikis_gercek DESC", 1).FirstOrDefault()
-            : app.Listele("izin", new Kosul { ["ogrenci_id"] = ogr, ["durum"] = "onayli", ["cikis_planlanan <="] = Ts(t.AddMinutes(tol)), ["donus_planlanan >="] = zaman }, "cikis_planlanan ASC", 1).FirstOrDefault();
+            : app.Listele("izin", new Kosul { ["ogrenci_id"] = ogr, ["durum"] = "onayli", ["cikis_planlanan <="] = M(t.AddMinutes(tol)), ["donus_planlanan >="] = zaman }, "cikis_planlanan ASC", 1).FirstOrDefault();
         if (izin is not null)
         {
             long dk = giris ? Dk(izin["donus_planlanan"], zaman) : 0;
@@ -99,7 +98,7 @@ public static partial class Yp
         yon ??= SonHareket(app, o.Id, "9999", 0)?.Metin("yon") == "giris" ? "cikis" : "giris";
         return app.Kaydet("giris_cikis", new Kayit
         {
-            ["ogrenci_id"] = o.Id, ["zaman"] = Simdi(), ["yon"] = yon, ["kapi"] = kapi, ["kaynak"] = kaynak, ["kaydeden"] = KullaniciId(app),
+            ["ogrenci_id"] = o.Id, ["zaman"] = Simdi(), ["yon"] = yon, ["kapi"] = kapi, ["kaynak"] = kaynak,
         });
     }
 
@@ -111,7 +110,7 @@ public static partial class Yp
     public static void IzinOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         long ogr = k.Tam("ogrenci_id");
-        var o = app.Bul("ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
+        var o = KayitOku(app, "ogrenci", ogr) ?? throw new Hata("Öğrenci seçilmeli.");
         if (string.CompareOrdinal(k.Metin("donus_planlanan"), k.Metin("cikis_planlanan")) <= 0)
             throw new Hata("Planlanan dönüş çıkıştan sonra olmalı.");
         // İki kademeli onay lise (ortaöğretim) öğrencisi içindir; yükseköğretimde yurt onayı yeter.
@@ -124,9 +123,10 @@ public static partial class Yp
 
         if (veli != M(eski?["veli_onay_durumu"]) && veli is "onaylandi" or "reddedildi")
         {
+            if (Rol(app) == "ogrenci") throw new Hata("Veli kararını öğrenci giremez.");
             // Veli panelinden gelen karar, oturumdaki veliye ve portal kanalına yazılır.
             if (Rol(app) == "veli") { k["onaylayan_veli_id"] = KullaniciVelisi(app, ogr)?.Id; k["veli_onay_kanali"] = "portal"; }
-            var v = app.Bul("veli", k.Tam("onaylayan_veli_id"));
+            var v = KayitOku(app, "veli", k.Tam("onaylayan_veli_id"));
             if (v is null || v.Tam("ogrenci_id") != ogr || !v.Bool("izin_onay_yetkisi"))
                 throw new Hata("Karar, öğrencinin izin onay yetkili velisinden alınmalı.");
             BosIse(k, "veli_onay_kanali", "telefon");
@@ -141,8 +141,10 @@ public static partial class Yp
         }
 
         string d = k.Metin("durum");
-        if (d is not ("disarida" or "dondu" or "gecikti" or "iptal"))
-            d = veli == "reddedildi" || yurt == "reddedildi" ? "reddedildi" : yurt == "onaylandi" && veli is "onaylandi" or "gerekmez" ? "onayli" : "talep";
+        bool onay = yurt == "onaylandi" && veli is "onaylandi" or "gerekmez";
+        // Dışarıda/döndü/gecikti yalnız onaylı izinde kalır; iptal her zaman.
+        if (d != "iptal" && !(onay && d is "disarida" or "dondu" or "gecikti"))
+            d = veli == "reddedildi" || yurt == "reddedildi" ? "reddedildi" : onay ? "onayli" : "talep";
         // Gerçek dönüşü girilmiş (geçmiş) izin kapanmış sayılır.
         if (d == "onayli" && M(k["donus_gercek"]).Length > 0) { d = "dondu"; k["gecikme_dk"] = Math.Max(0, Dk(k["donus_planlanan"], k["donus_gercek"])); }
         else if (d == "onayli" && M(k["cikis_gercek"]).Length > 0) d = "disarida";
@@ -159,7 +161,7 @@ public static partial class Yp
     /// <summary>Dönüşü tolerans süresini aşan dışarıdaki izinleri "gecikti" yapar; geciken izinleri döndürür.</summary>
     public static List<Kayit> IzinGecikmeTara(Uygulama app)
     {
-        string simdi = Simdi(), sinir = Ts(Saat.Simdi.AddMinutes(-app.SektorAyarTam("izin_tolerans_dk", 30)));
+        string simdi = Simdi(), sinir = M(Saat.Simdi.AddMinutes(-app.SektorAyarTam("izin_tolerans_dk", 30)));
         foreach (var iz in app.Listele("izin", new Kosul { ["durum"] = new[] { "disarida", "gecikti" }, ["donus_planlanan <"] = sinir }))
             app.Db.Guncelle("izin", new Kayit { ["durum"] = "gecikti", ["gecikme_dk"] = Dk(iz["donus_planlanan"], simdi) }, iz.Id);
         return app.Listele("izin", new Kosul { ["durum"] = "gecikti" }, "donus_planlanan ASC");
@@ -191,7 +193,7 @@ public static partial class Yp
         BosIse(k, "tarih", Tr.Bugun());
         BosIse(k, "yapan_personel", KullaniciId(app));
         if (M(k["planlanan_saat"]).Length == 0)
-            k["planlanan_saat"] = M(app.Bul("bina", k.Tam("bina_id"))?["aksam_yoklama_saati"]) is { Length: >= 5 } s ? s[..5] : "22:00";
+            k["planlanan_saat"] = M(KayitOku(app, "bina", k.Tam("bina_id"))?["aksam_yoklama_saati"]) is { Length: >= 5 } s ? s[..5] : "22:00";
         if (app.Say("yoklama", new Kosul
             {
                 ["bina_id"] = k.Tam("bina_id"), ["tarih"] = k.Metin("tarih"), ["tur"] = k.Metin("tur"),
@@ -283,7 +285,7 @@ public static partial class Yp
             var gun = Zt(r["tarih"]);
             if (!TimeSpan.TryParse(M(r["planlanan_saat"]), Inv, out var saat)) continue;
             string gelis = M(app.Db.DegerMetin("SELECT MIN(`zaman`) FROM `giris_cikis` WHERE `ogrenci_id` = ? AND `yon` = 'giris' AND `zaman` > ? AND `zaman` < ?",
-                r.Tam("ogrenci_id"), Ts(gun.Add(saat)), Ts(gun.AddDays(1).Add(GeceBitis))));
+                r.Tam("ogrenci_id"), M(gun.Add(saat)), M(gun.AddDays(1).Add(GeceBitis))));
             if (gelis.Length < 16) continue;
             Isaretle(app, r.Id, "gec_geldi", gelis[11..16], null);
             n++;
@@ -327,9 +329,9 @@ public static partial class Yp
     {
         bool misafir = satir.Varlik == "kapi_defteri";
         long ogr = satir.Kayit.Tam("ogrenci_id");
-        var o = misafir ? new Kayit { ["ad"] = satir.Kayit["ziyaretci_ad_soyad"], ["tckn"] = satir.Kayit["ziyaretci_tckn"] } : app.Bul("ogrenci", ogr) ?? new Kayit();
+        var o = misafir ? new Kayit { ["ad"] = satir.Kayit["ziyaretci_ad_soyad"], ["tckn"] = satir.Kayit["ziyaretci_tckn"] } : KayitOku(app, "ogrenci", ogr) ?? new Kayit();
         var yb = misafir ? null : YatakBilgi(app, satir.Kayit.Tam("yatak_id"));
-        var bina = yb is not null ? app.Bul("bina", yb.Tam("bina_id")) : OgrenciBinasi(app, ogr);
+        var bina = yb is not null ? KayitOku(app, "bina", yb.Tam("bina_id")) : OgrenciBinasi(app, ogr);
         return
         [
             ("Bildirim", misafir ? "Yatılı misafir girişi" : satir.Tur == "giris" ? "Giriş" : "Çıkış"),
@@ -431,8 +433,8 @@ public static partial class Yp
     }
 
     /// <summary>Açılıştan kapanışa (açıksa şimdiye) geçen saat.</summary>
-    public static decimal SureSaat(Kayit talep) => M(talep["acilis_zamani"]).Length == 0 ? 0m
-        : Yuvarla(Dk(talep["acilis_zamani"], M(talep["kapanis_zamani"]) is { Length: > 0 } z ? z : Simdi()) / 60m, 2);
+    public static decimal SureSaat(Kayit talep) =>
+        Yuvarla(Dk(talep["acilis_zamani"], M(talep["kapanis_zamani"]) is { Length: > 0 } z ? z : Simdi()) / 60m, 2);
 
     /// <summary>Önceliğe göre SLA saati: sektör ayarı sla_saat_&lt;öncelik&gt; (acil 4, normal 24, düşük 72).</summary>
     public static int SlaSaat(Uygulama app, string oncelik) =>

@@ -40,14 +40,14 @@ public static partial class Yp
 
     public static Dictionary<long, YatakHali> YatakHaritasi(Uygulama app, string tarih) => YatakHalleri(app, tarih, null, null);
 
-    /// <summary>Yatakların o günkü hali; bina ya da yatak süzgeci isteğe bağlı.</summary>
+    /// <summary>Yatakların o günkü hali (ileri tarihte açık yerleşim sözleşme bitişine kadar sürer); bina ya da yatak süzgeci isteğe bağlı.</summary>
     private static Dictionary<long, YatakHali> YatakHalleri(Uygulama app, string tarih, long? binaId, long? yatakId)
     {
         var an = tarih == Tr.Bugun() ? Simdi() : tarih + " 23:59:59";
         var dolu = app.Db.Satirlar(
                 "SELECT ye.`yatak_id`, ye.`ogrenci_id`, s.`bitis` FROM `yerlesim` ye LEFT JOIN `sozlesme` s ON s.`id` = ye.`sozlesme_id` "
-                + "WHERE ye.`giris_zamani` <= ? AND (ye.`cikis_zamani` IS NULL OR ye.`cikis_zamani` > ?) AND (? IS NULL OR ye.`yatak_id` = ?)",
-                an, an, yatakId, yatakId)
+                + "WHERE ye.`giris_zamani` <= ? AND (ye.`cikis_zamani` > ? OR ye.`cikis_zamani` IS NULL AND (? <= ? OR COALESCE(s.`bitis`, '9999-12-31') >= ?)) "
+                + "AND (? IS NULL OR ye.`yatak_id` = ?)", an, an, tarih, Tr.Bugun(), tarih, yatakId, yatakId)
             .GroupBy(r => r.Tam("yatak_id")).ToDictionary(g => g.Key, g => g.First());
         var rezerve = app.Db.Satirlar(
                 "SELECT `yatak_id`, `ogrenci_id`, `baslangic` FROM `sozlesme` WHERE `durum` IN ('taslak','imzalandi') "
@@ -183,19 +183,16 @@ public static partial class Yp
     }
 
     /// <summary>Öğrencinin o anki (null = şimdi) yerleşimi.</summary>
-    public static Kayit? OgrenciYerlesimi(Uygulama app, long ogrenciId, string? zaman = null)
-    {
-        var z = zaman ?? Simdi();
-        return app.Db.Satir("SELECT * FROM `yerlesim` WHERE `ogrenci_id` = ? AND `giris_zamani` <= ? AND (`cikis_zamani` IS NULL OR `cikis_zamani` > ?) "
-            + "ORDER BY `giris_zamani` DESC LIMIT 1", ogrenciId, z, z);
-    }
+    public static Kayit? OgrenciYerlesimi(Uygulama app, long ogrenciId, string? zaman = null) => AnlikYerlesim(app, "ogrenci_id", ogrenciId, zaman);
 
     /// <summary>Yataktaki o anki (null = şimdi) yerleşim.</summary>
-    public static Kayit? AktifYerlesim(Uygulama app, long yatakId, string? zaman = null)
+    public static Kayit? AktifYerlesim(Uygulama app, long yatakId, string? zaman = null) => AnlikYerlesim(app, "yatak_id", yatakId, zaman);
+
+    private static Kayit? AnlikYerlesim(Uygulama app, string alan, long id, string? zaman)
     {
         var z = zaman ?? Simdi();
-        return app.Db.Satir("SELECT * FROM `yerlesim` WHERE `yatak_id` = ? AND `giris_zamani` <= ? AND (`cikis_zamani` IS NULL OR `cikis_zamani` > ?) "
-            + "ORDER BY `giris_zamani` DESC LIMIT 1", yatakId, z, z);
+        return app.Db.Satir("SELECT * FROM `yerlesim` WHERE `" + alan + "` = ? AND `giris_zamani` <= ? AND (`cikis_zamani` IS NULL OR `cikis_zamani` > ?) "
+            + "ORDER BY `giris_zamani` DESC LIMIT 1", id, z, z);
     }
 
     public static string? OgrenciYatagi(Uygulama app, long ogrenciId) =>
@@ -320,7 +317,7 @@ public static partial class Yp
             if (durum == "feshedildi" && eskiDurum != "feshedildi")
             {
                 BosIse(k, "fesih_tarihi", Tr.Bugun());
-                var f = FesihHesapla(app, k, kendi, k.Metin("fesih_tarihi"));
+                var f = FesihHesap(app, k, k.Metin("fesih_tarihi"));
                 k["hak_edilen_ucret"] = f.HakEdilen;
                 k["iade_veya_borc"] = f.IadeVeyaBorc;
             }
@@ -513,8 +510,6 @@ public static partial class Yp
         if (k.Ondalik("tutar") <= 0) throw new Hata("Borç tutarı sıfırdan büyük olmalı.");
         BosIse(k, "vade_tarihi", Tr.Bugun());
         BosIse(k, "aciklama", app.Goster("taksit", "tur", k["tur"]));
-        BosIse(k, "durum", "bekliyor");
-        if (eski is null) { k["odenen"] = 0m; k["kalan"] = k.Ondalik("tutar"); }
     }
 
     public static void TaksitSilOnce(Kayit k, Uygulama app)
@@ -586,9 +581,7 @@ public static partial class Yp
     // ── Fesih ve ilişik kesme ──────────────────────────────────────
 
     /// <summary>Fesih hesabı (tarih null → fesih tarihi, o da yoksa bugün); kayıtsız kopyada da çalışır.</summary>
-    public static FesihSonucu FesihHesap(Uygulama app, Kayit sozlesme, string? tarih) => FesihHesapla(app, sozlesme, sozlesme.Id, tarih);
-
-    private static FesihSonucu FesihHesapla(Uygulama app, Kayit s, long id, string? tarih)
+    public static FesihSonucu FesihHesap(Uygulama app, Kayit s, string? tarih)
     {
         var t = M(tarih).Length > 0 ? tarih! : s.Metin("fesih_tarihi").Length > 0 ? s.Metin("fesih_tarihi") : Tr.Bugun();
         int gun = Math.Max(0, GunFark(s["baslangic"], t) + 1), ay = (gun + 29) / 30;
@@ -599,8 +592,8 @@ public static partial class Yp
             : KayitOku(app, "donem", s.Tam("donem_id"))?.Ondalik("fesih_ihbar_ay") ?? 0m;
         var ihbar = Yuvarla(aylik * ihbarAy, 2);
         var hak = Math.Min(net, aylik * ay + ihbar);
-        var odenen = id > 0 ? app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
-            + "AND COALESCE(`durum`,'') <> 'iptal' AND `tur` IN ('pesinat','taksit','fesih')", id) : 0m;
+        var odenen = app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
+            + "AND COALESCE(`durum`,'') <> 'iptal' AND `tur` IN ('pesinat','taksit','fesih')", s.Id);
         return new(gun, ay, aylik, ihbarAy, ihbar, hak, odenen, odenen - hak);
     }
 
@@ -740,14 +733,16 @@ public static partial class Yp
                 else if (!DonemdeYatakBos(app, a.Sozlesme.Tam("yatak_id"), hedef.Metin("baslangic"), hedef.Metin("bitis"), id))
                     atlanan.Add(ad + ": yatağı hedef dönemde dolu.");
                 else
-                {
-                    app.Kaydet("sozlesme", new Kayit
+                    try
                     {
-                        ["ogrenci_id"] = id, ["donem_id"] = hedefDonemId, ["yatak_id"] = a.Sozlesme["yatak_id"],
-                        ["yemek_paketi"] = a.Sozlesme["yemek_paketi"], ["odeyen_veli_id"] = a.Sozlesme["odeyen_veli_id"], ["durum"] = "taslak",
-                    });
-                    uretilen++;
-                }
+                        app.Kaydet("sozlesme", new Kayit
+                        {
+                            ["ogrenci_id"] = id, ["donem_id"] = hedefDonemId, ["yatak_id"] = a.Sozlesme["yatak_id"],
+                            ["yemek_paketi"] = a.Sozlesme["yemek_paketi"], ["odeyen_veli_id"] = a.Sozlesme["odeyen_veli_id"], ["durum"] = "taslak",
+                        });
+                        uretilen++;
+                    }
+                    catch (Hata h) { atlanan.Add(ad + ": " + h.Message); }
             }
             app.DenetimYaz("toplu_yeniden_kayit", "donem", hedefDonemId,
                 uretilen.ToString(Inv) + " taslak sözleşme üretildi, " + atlanan.Count.ToString(Inv) + " öğrenci atlandı.");

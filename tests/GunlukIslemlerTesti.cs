@@ -30,6 +30,25 @@ public sealed class GunlukIslemlerTesti : IDisposable
         Assert.True(app.Say("yoklama", new Kosul { ["durum"] = "acik" }) > 0 && app.Say("yoklama", new Kosul { ["durum"] = "kapandi" }) > 0);
         Assert.NotEmpty(Yp.KbsBekleyenler(app));
         Assert.NotEmpty(Yp.IzinGecikmeTara(app));
+        // İzne bağlı çıkışa not eklemek bağı ve uyarıyı değiştirmez.
+        var bagli = app.Listele("giris_cikis", new Kosul { ["izin_id >"] = 0, ["yon"] = "cikis" }, null, 1).Single();
+        app.Kaydet("giris_cikis", new Kayit { ["not"] = "düzeltme" }, bagli.Id);
+        var sonra = app.Bul("giris_cikis", bagli.Id)!;
+        Assert.Equal((bagli.Tam("izin_id"), bagli.Metin("uyari")), (sonra.Tam("izin_id"), sonra.Metin("uyari")));
+    }
+
+    [Fact]
+    public void OgrenciIzniniKendisiOnaylayamaz()
+    {
+        using var app = DemoKurulum.Ac(new YurtPusulaSektoru(), _yol);
+        var lise = app.Listele("ogrenci", new Kosul { ["ogrenim_duzeyi"] = "ortaogretim", ["durum"] = "aktif" }, null, 1).Single();
+        long veli = app.Db.DegerTam("SELECT `id` FROM `veli` WHERE `ogrenci_id` = ? AND `izin_onay_yetkisi` = 1", lise.Id);
+        long kul = app.KullaniciOlustur("Lise", "l@test.local", "Test12345", "ogrenci");
+        app.Db.Guncelle("ogrenci", new Kayit { ["kullanici_id"] = kul }, lise.Id);
+        app.Kimlik.OturumAc(kul);
+        var izin = new Kayit { ["ogrenci_id"] = lise.Id, ["cikis_planlanan"] = "2030-01-04 17:00:00", ["donus_planlanan"] = "2030-01-06 19:00:00", ["durum"] = "disarida" };
+        Assert.Throws<Hata>(() => app.Kaydet("izin", izin.Kopya().Birlestir(new Kayit { ["veli_onay_durumu"] = "onaylandi", ["onaylayan_veli_id"] = veli })));
+        Assert.Equal("talep", app.Bul("izin", app.Kaydet("izin", izin))!.Metin("durum"));
     }
 
     [Fact]

@@ -98,6 +98,22 @@ public sealed class KonaklamaKurallariTesti : IDisposable
     }
 
     [Fact]
+    public void YenidenKayitHataliOgrenciyiAtlarIleriTarihteYatakRezerve()
+    {
+        var yataklar = Yataklar();
+        long o1 = Ogrenci(), o2 = Ogrenci();
+        Sozlesme(o1, yataklar[0]);
+        _app.Db.Guncelle("sozlesme", new Kayit { ["yemek_paketi"] = "tam_pansiyon" }, Sozlesme(o2, yataklar[1]));
+        _app.Kaydet("yerlesim", new Kayit { ["ogrenci_id"] = o1, ["yatak_id"] = yataklar[0], ["giris_zamani"] = "2026-09-01 10:00:00" });
+        long hedef = _app.Kaydet("donem", new Kayit { ["ad"] = "2099", ["baslangic"] = "2099-09-01", ["bitis"] = "2100-06-30" }, null,
+            [new Kayit { ["bina_id"] = _bina, ["oda_tipi"] = "uc", ["yemek_paketi"] = "kahvalti_aksam", ["aylik_ucret"] = 9900m }]);
+        var (uretilen, atlanan) = Yp.TopluYenidenKayit(_app, _donem, hedef, [o1, o2]);
+        Assert.Equal(1, uretilen);
+        Assert.Contains("tarife", Assert.Single(atlanan));
+        Assert.Equal("rezerve", Yp.YatakHaritasi(_app, "2099-09-15")[yataklar[0]].Durum);
+    }
+
+    [Fact]
     public void SanalAlanlarBuldaVarListeledeYok()
     {
         long yatak = Yataklar()[0];

@@ -22,18 +22,28 @@ public static class Baslat
         {
             e.Handled = true;
             Ileti.HataGoster(Ileti.HataMetni(e.Exception));
+            // Açık pencere kalmadıysa (ör. ana pencere kurulamadı) süreç görünmez kalmasın.
+            if (!wpf.Windows.OfType<Window>().Any(w => w.IsVisible)) wpf.Shutdown(1);
         };
         var klasor = Yollar.UygulamaKlasoru(sektor);
-        Directory.CreateDirectory(klasor);
-        using var sirket = new Uygulama(sektor, Path.Combine(klasor, "veri.db"));
-        GirisAc(sektor, sirket, klasor);
-        var kod = wpf.Run();
-        _demo?.Dispose();
-        return kod;
+        Uygulama sirket;
+        try { sirket = new Uygulama(sektor, Path.Combine(klasor, "veri.db")); }
+        catch (Exception ex)
+        {
+            Ileti.HataGoster(Ileti.HataMetni(ex));
+            return 1;
+        }
+        using (sirket)
+        {
+            GirisAc(sektor, sirket, klasor);
+            var kod = wpf.Run();
+            _demo?.Dispose();
+            return kod;
+        }
     }
 
-    /// <summary>Giriş ekranı; oturum açılınca ana pencere, ana pencereden çıkışta yeniden giriş ekranı.
-    /// Pencereler başka yoldan kapanınca program biter.</summary>
+    /// <summary>Giriş ekranı; oturum açılınca ana pencere, ana pencereden çıkışta aynı veritabanının giriş ekranı
+    /// (demodan çıkınca demo hesaplarıyla girilebilir). Pencereler başka yoldan kapanınca program biter.</summary>
     private static void GirisAc(ArayuzSektoru sektor, Uygulama sirket, string klasor)
     {
         var giris = new GirisPenceresi(sektor, sirket, klasor);
@@ -48,7 +58,7 @@ public static class Baslat
             Application.Current.MainWindow = ana;
             ana.Closed += (_, _) =>
             {
-                if (ana.CikisYapildi) GirisAc(sektor, sirket, klasor);
+                if (ana.CikisYapildi) GirisAc(sektor, app, klasor);
                 else Application.Current.Shutdown();
             };
             ana.Show();

@@ -27,7 +27,7 @@ internal static class BelgePenceresi
         };
         w.SetResourceReference(Window.BackgroundProperty, "KartBrush");
         var yazdir = Ui.Buton("Yazdır", "ana", "yazdir", () => web.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.Browser));
-        var pdf = Ui.Buton("PDF olarak kaydet", "ikincil", "pdf", async () => await PdfYaz(app, web, html, belgeKodu + "-" + id));
+        var pdf = Ui.Buton("PDF olarak kaydet", "ikincil", "pdf", async () => await PdfYaz(app, web, false, belgeKodu + "-" + id));
         var kapat = Ui.Buton("Kapat", "hayalet", "kapat", w.Close);
         yazdir.IsEnabled = pdf.IsEnabled = false;
         var cubuk = Ui.Yatay(8, yazdir, pdf, kapat);
@@ -52,10 +52,13 @@ internal static class BelgePenceresi
         CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = Path.Combine(Yollar.UygulamaKlasoru(app.Sektor), "WebView2") },
     };
 
-    /// <summary>HTML'i yükler ve gezinme bitene dek bekler.</summary>
+    /// <summary>HTML'i geçici dosyadan yükler (NavigateToString 2 MB ile sınırlı; kart ve çizelgeler aşabilir)
+    /// ve gezinme bitene dek bekler.</summary>
     internal static async Task Goster(WebView2 web, string html)
     {
         await web.EnsureCoreWebView2Async();
+        var dosya = Path.Combine(Path.GetTempPath(), "cy-belge-" + Guid.NewGuid().ToString("N") + ".html");
+        await File.WriteAllTextAsync(dosya, html);
         var bitti = new TaskCompletionSource();
         void Tamam(object? s, CoreWebView2NavigationCompletedEventArgs e)
         {
@@ -63,12 +66,13 @@ internal static class BelgePenceresi
             bitti.TrySetResult();
         }
         web.NavigationCompleted += Tamam;
-        web.NavigateToString(html);
+        web.CoreWebView2.Navigate(new Uri(dosya).AbsoluteUri);
         await bitti.Task;
+        File.Delete(dosya);
     }
 
     /// <summary>Yüklü sayfayı A4 (belgenin @page yönüyle) PDF olarak Yollar.AktarimKlasoru'na yazar ve açar.</summary>
-    internal static async Task PdfYaz(Uygulama app, WebView2 web, string html, string dosyaAdi)
+    internal static async Task PdfYaz(Uygulama app, WebView2 web, bool yatay, string dosyaAdi)
     {
         Directory.CreateDirectory(app.Yollar.AktarimKlasoru);
         var yol = Path.Combine(app.Yollar.AktarimKlasoru, dosyaAdi + ".pdf");
@@ -77,7 +81,7 @@ internal static class BelgePenceresi
         ayar.PageHeight = 11.69;
         ayar.ShouldPrintBackgrounds = true;
         ayar.ShouldPrintHeaderAndFooter = false;
-        if (html.Contains("A4 landscape", StringComparison.Ordinal)) ayar.Orientation = CoreWebView2PrintOrientation.Landscape;
+        if (yatay) ayar.Orientation = CoreWebView2PrintOrientation.Landscape;
         if (!await web.CoreWebView2.PrintToPdfAsync(yol, ayar))
             throw new Hata("PDF yazılamadı (dosya açık olabilir): " + yol);
         app.Bildir("basari", "PDF kaydedildi: " + yol);

@@ -22,7 +22,7 @@ public static class DisaAktar
         try
         {
             await BelgePenceresi.Goster(web, html);
-            await BelgePenceresi.PdfYaz(app, web, html, dosyaAdi);
+            await BelgePenceresi.PdfYaz(app, web, belge.Yatay, dosyaAdi);
         }
         finally
         {

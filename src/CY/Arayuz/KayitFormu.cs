@@ -87,7 +87,10 @@ internal sealed class AlanGirdileri(Uygulama app)
             }
             case "baglanti" when a.Hedef != null:
             {
-                var x = Ui.AramaliSecim(ad, Secenekler(a.Hedef), m, "Aramak için yazın…", a.Zorunlu);
+                // Görme yetkisi olmayan saklı değer de seçenekte kalır.
+                var l = Secenekler(a.Hedef);
+                if (Cevir.TamVeyaNull(d) is { } i && l.All(o => o.Deger != m)) l = [new(m, app.GorunumAdi(a.Hedef, i)), .. l];
+                var x = Ui.AramaliSecim(ad, l, m, "Aramak için yazın…", a.Zorunlu);
                 return new(a, x, g, () => Id(x.SeciliDeger));
             }
             default:
@@ -110,13 +113,15 @@ internal sealed class AlanGirdileri(Uygulama app)
             ? t.ToString(@"hh\:mm", Inv) : throw new Hata(a.Baslik + ": saati SS:dd biçiminde yazın (ör. 22:30).");
     }
 
-    /// <summary>Kullanıcılar ("") ya da hedef varlığın kayıtları, görünüm adlarıyla.</summary>
+    /// <summary>Kullanıcılar ("") ya da hedef kayıtları görünüm adlarıyla: hedefi okuyabilen kullanıcıya ListeKosul'uyla
+    /// (veli yalnız kendi öğrencisini görür), okuyamayana bütün adlar (güvenlik ziyaret edilen öğrenciyi seçer).</summary>
     private List<SecimOgesi> Secenekler(string hedef)
     {
         if (_secenekler.TryGetValue(hedef, out var l)) return l;
         l = hedef == ""
             ? app.Kullanicilar().Select(u => new SecimOgesi(u.Id.ToString(Inv), u.Metin("ad_soyad"))).ToList()
-            : app.Listele(hedef, new Kosul(), app.Varlik(hedef).Siralama).Select(k => new SecimOgesi(k.Id.ToString(Inv), app.GorunumAdi(hedef, k.Id))).ToList();
+            : (app.Kimlik.Izin(hedef, "oku") ? app.Motor.ListeSorgula(hedef, new ListeIstegi()).Kayitlar : app.Listele(hedef, new Kosul(), app.Varlik(hedef).Siralama))
+                .Select(k => new SecimOgesi(k.Id.ToString(Inv), app.GorunumAdi(hedef, k.Id))).ToList();
         return _secenekler[hedef] = l;
     }
 }
@@ -155,7 +160,7 @@ internal sealed class KayitFormu
         KalemKarti = Ui.Kart(Ui.Dikey(8,
             Ui.Kolonlar([.. alanlar.Select(a => ((UIElement)Ui.Kalin(a.Baslik + (a.Zorunlu ? " *" : "")), 1.0)), (new Border(), 0.4)]),
             panel,
-            Ui.Buton("Satır ekle", "ikincil", "ekle", () => SatirEkle(Varsayilanlar(app, kv)))), kv.Baslik);
+            Ui.Buton("Satır ekle", "ikincil", "ekle", () => SatirEkle(app.Varsayilanlar(kv)))), kv.Baslik);
     }
 
     public FrameworkElement Form { get; }
@@ -183,16 +188,6 @@ internal sealed class KayitFormu
         return g.Alan.Zorunlu && Cevir.Bos(d) ? throw new Hata(onek + g.Alan.Baslik + " boş bırakılamaz.") : d;
     }
 
-    /// <summary>Yeni kaydın başlangıcı: sema varsayılanları ve Davranis.Varsayilan.</summary>
-    private static Kayit Varsayilanlar(Uygulama app, Varlik v)
-    {
-        var k = new Kayit();
-        foreach (var a in v.Alanlar.Values.Where(a => a.Varsayilan != null && !a.Sanal)) k[a.Ad] = a.Varsayilan;
-        if (app.Davranis.Varsayilanlar.TryGetValue(v.Ad, out var d))
-            foreach (var (ad, fn) in d) k[ad] = fn(app);
-        return k;
-    }
-
     /// <summary>Ana pencerede kayıt ekranı: işlem ve belge düğmeleri, form, kalemler, DetayEk panelleri;
     /// yazma izniyle Kaydet ve Sil.</summary>
     internal static object Ciz(Uygulama app, string varlik, long id)
@@ -210,7 +205,7 @@ internal sealed class KayitFormu
             var islem = v.Islemler[i];
             if (!app.Davranis.IslemKosullari.TryGetValue((varlik, i), out var kosul) || kosul(k, app))
                 dugmeler.Children.Add(Ui.Buton(islem.Baslik, "ikincil", islem.Ikon,
-                    () => Gezgin.Sayfa(islem.Sayfa, new Dictionary<string, object?> { ["v"] = varlik, ["id"] = id })));
+                    () => Gezgin.Sayfa(islem.Sayfa, new { v = varlik, id })));
         }
         foreach (var b in BelgeServisi.Belgeler(app, varlik, k))
             dugmeler.Children.Add(Ui.Buton(b.Baslik, "hayalet", "yazdir", () => Gezgin.Yazdir(varlik, id, b.Kod)));
@@ -246,7 +241,7 @@ internal sealed class KayitFormu
     internal static long? YeniPencere(Uygulama app, string varlik, Dictionary<string, object?> onDegerler)
     {
         var v = app.Varlik(varlik);
-        var k = Varsayilanlar(app, v);
+        var k = app.Varsayilanlar(v);
         foreach (var (ad, d) in onDegerler) k[ad] = d;
         var f = new KayitFormu(app, varlik, k, true, []);
         long? id = null;

@@ -217,25 +217,16 @@ public sealed class IzgaraPaneli : Panel
     private double HucreGenisligi(double genislik, int s) =>
         double.IsInfinity(genislik) ? (HucreTaban > 0 ? HucreTaban : double.PositiveInfinity) : Math.Max(0, (genislik - Bosluk * (s - 1)) / s);
 
-    private List<double> Satirlar = [];
-
     protected override Size MeasureOverride(Size kisit)
     {
         var ogeler = Gorunen();
-        foreach (UIElement c in InternalChildren) if (c.Visibility == Visibility.Collapsed) c.Measure(new Size());
         var s = SutunSayisi(kisit.Width, ogeler.Count);
         var hg = HucreGenisligi(kisit.Width, s);
-        Satirlar = [];
-        double enGenis = 0;
-        for (var i = 0; i < ogeler.Count; i++)
-        {
-            ogeler[i].Measure(new Size(hg, double.PositiveInfinity));
-            if (i % s == 0) Satirlar.Add(0);
-            Satirlar[^1] = Math.Max(Satirlar[^1], ogeler[i].DesiredSize.Height);
-            enGenis = Math.Max(enGenis, ogeler[i].DesiredSize.Width);
-        }
-        var genislik = double.IsInfinity(hg) ? enGenis * s + Bosluk * (s - 1) : hg * s + Bosluk * (s - 1);
-        return new Size(ogeler.Count == 0 ? 0 : genislik, Satirlar.Sum() + Bosluk * Math.Max(0, Satirlar.Count - 1));
+        foreach (UIElement c in InternalChildren) c.Measure(new Size(hg, double.PositiveInfinity));
+        if (ogeler.Count == 0) return new Size();
+        var satirlar = ogeler.Chunk(s).Select(r => r.Max(c => c.DesiredSize.Height)).ToList();
+        var genislik = (double.IsInfinity(hg) ? ogeler.Max(c => c.DesiredSize.Width) : hg) * s + Bosluk * (s - 1);
+        return new Size(genislik, satirlar.Sum() + Bosluk * (satirlar.Count - 1));
     }
 
     protected override Size ArrangeOverride(Size alan)
@@ -244,12 +235,11 @@ public sealed class IzgaraPaneli : Panel
         var s = SutunSayisi(alan.Width, ogeler.Count);
         var hg = HucreGenisligi(alan.Width, s);
         double y = 0;
-        for (var i = 0; i < ogeler.Count; i++)
+        foreach (var satir in ogeler.Chunk(s))
         {
-            var satir = i / s;
-            if (i > 0 && i % s == 0) y += Satirlar[satir - 1] + Bosluk;
-            var boy = satir < Satirlar.Count ? Satirlar[satir] : ogeler[i].DesiredSize.Height;
-            ogeler[i].Arrange(new Rect(i % s * (hg + Bosluk), y, hg, boy));
+            var boy = satir.Max(c => c.DesiredSize.Height);
+            for (var j = 0; j < satir.Length; j++) satir[j].Arrange(new Rect(j * (hg + Bosluk), y, hg, boy));
+            y += boy + Bosluk;
         }
         return alan;
     }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
 using CY.Veri;
 
@@ -118,8 +119,8 @@ public static partial class Ui
         return g;
     }
 
-    /// <summary>Yazarak süzülen seçim: kutuya yazılan metni içeren seçenekler açılır listede görünür; seçilmezse
-    /// SeciliDeger yazılan metindir.</summary>
+    /// <summary>Yazarak süzülen seçim: kutuya yazılan metni içeren seçenekler açılır listede görünür; listeden
+    /// seçilmedikçe SeciliDeger null'dır.</summary>
     public static SecimGirdisi AramaliSecim(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili, string? yerTutucu = null, bool zorunlu = false)
     {
         var g = new SecimGirdisi(ogeler.ToList(), secili, true);
@@ -226,8 +227,8 @@ public sealed class SecimGirdisi : GirdiAlani
 
     public event EventHandler? Degisti;
 
-    /// <summary>Seçilen değer; aramalıda seçilmemişse yazılan metin, düzde seçilmemişse null.</summary>
-    public string? SeciliDeger => _secilen?.Deger ?? (_aramali ? Arama.Text : null);
+    /// <summary>Listeden seçilen değer; seçilmemişse null.</summary>
+    public string? SeciliDeger => _secilen?.Deger;
 
     internal SecimGirdisi(List<SecimOgesi> ogeler, string? secili, bool aramali)
     {
@@ -255,6 +256,7 @@ public sealed class SecimGirdisi : GirdiAlani
             Suz(Arama.Text);
         };
         Arama.GotKeyboardFocus += (_, _) => Suz(_secilen == null ? Arama.Text : "");
+        Arama.LostKeyboardFocus += (_, _) => { if (!_sonuclar.IsKeyboardFocusWithin) Acilir.IsOpen = false; };
         Arama.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.Down && _sonuclar.Items.Count > 0)
@@ -310,7 +312,7 @@ public sealed class SecimGirdisi : GirdiAlani
 
 public sealed class TarihGirdisi : GirdiAlani
 {
-    public DatePicker Secici { get; } = new() { MinHeight = 30, VerticalContentAlignment = VerticalAlignment.Center };
+    public DatePicker Secici { get; } = new() { MinHeight = 30, VerticalContentAlignment = VerticalAlignment.Center, Language = XmlLanguage.GetLanguage("tr-TR") };
     public DateTime? Deger => Secici.SelectedDate?.Date;
 }
 

@@ -51,9 +51,7 @@ public static partial class Ui
             Grid.SetColumn(kutu, 1);
             g.Children.Add(kutu);
         }
-        var kart = new Border { Child = g, CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Padding = new Thickness(14) };
-        kart.SetResourceReference(Border.BackgroundProperty, "KartBrush");
-        kart.SetResourceReference(Border.BorderBrushProperty, "KenarBrush");
+        var kart = Kart(g);
         if (tikla != null) Tiklanir(kart, tikla, "KartBrush");
         return kart;
     }
@@ -84,11 +82,11 @@ public static partial class Ui
     /// <summary>Seçim değerinin rengi: olumlu yeşil, bekleyen sarı, süren mavi, dikkat turuncu, olumsuz kırmızı, kapanmış gri.</summary>
     private static readonly Dictionary<string, string> SecimRenkleri = new[]
     {
-        ("yesil", "aktif odendi onayli onaylandi imzalandi tamamlandi giris var gonderildi teslim_edildi dondu kapandi karar_verildi"),
-        ("sari", "bekliyor taslak kismi talep kuyrukta acik rezerve on_kayit belirsiz teslim_bekliyor atandi"),
-        ("mavi", "islemde iceride izinli disarida raporlu"),
-        ("turuncu", "cikis bakimda gec_geldi kapanis_sonrasi izin_donus_gecikmesi ayrilacak"),
-        ("kirmizi", "gecikti reddedildi feshedildi kara_liste yok izinsiz_gece_cikisi"),
+        ("yesil", "aktif odendi onayli imzalandi tamamlandi giris gonderildi bildirildi dondu kapandi"),
+        ("sari", "bekliyor taslak kismi talep kuyrukta acik atandi"),
+        ("mavi", "islemde disarida"),
+        ("turuncu", "cikis bakimda kapanis_sonrasi izin_donus_gecikmesi"),
+        ("kirmizi", "gecikti reddedildi feshedildi kara_liste izinsiz_gece_cikisi"),
     }.SelectMany(x => x.Item2.Split(' ').Select(d => (d, x.Item1))).ToDictionary(x => x.d, x => x.Item1);
 
     /// <summary>Seçim alanı değerinin etiketi (app.Goster), değere uyan renkte; boş değer "—".</summary>

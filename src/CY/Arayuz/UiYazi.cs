@@ -15,7 +15,7 @@ public static partial class Ui
     /// <summary>Simge sözcüğü → glif.</summary>
     private static readonly Dictionary<string, string> Glifler = new()
     {
-        ["alet"] = "\uE90F", ["belge"] = "\uE8A5", ["bina"] = "\uE80F", ["cikis"] = "\uE89B", ["cuzdan"] = "\uE8C7",
+        ["alet"] = "\uE90F", ["belge"] = "\uE8A5", ["bilgi"] = "\uE946", ["bina"] = "\uE80F", ["cikis"] = "\uE89B", ["cuzdan"] = "\uE8C7",
         ["daire_carpi"] = "\uEA39", ["duzenle"] = "\uE70F", ["ekle"] = "\uE710", ["excel"] = "\uE9F9", ["filtre"] = "\uE71C",
         ["geri"] = "\uE72B", ["giris"] = "\uE8B5", ["grafik"] = "\uE9D2", ["hesap"] = "\uE8EF", ["ileri"] = "\uE72A",
         ["indir"] = "\uE896", ["izgara"] = "\uE8A9", ["kalkan"] = "\uEA18", ["kapat"] = "\uE711", ["kaydet"] = "\uE74E",
@@ -83,21 +83,14 @@ public static partial class Ui
         return t;
     }
 
-    /// <summary>Parçalı metin: string düz (içindeki **…** kalın), (string Metin, bool Kalin) ikilisi kalın ya da düz.</summary>
+    /// <summary>Parçalı metin: string düz, (string Metin, bool Kalin) ikilisi kalın ya da düz.</summary>
     public static TextBlock ZenginYazi(params object[] parcalar)
     {
         var t = Yazi("");
         foreach (var p in parcalar)
-        {
-            if (p is ITuple { Length: 2 } ikili && ikili[0] is string m && ikili[1] is bool k)
-                t.Inlines.Add(new Run(m) { FontWeight = k ? FontWeights.SemiBold : FontWeights.Normal });
-            else
-            {
-                var bolumler = Cevir.Metin(p).Split("**");
-                for (var i = 0; i < bolumler.Length; i++)
-                    if (bolumler[i].Length > 0) t.Inlines.Add(new Run(bolumler[i]) { FontWeight = i % 2 == 1 ? FontWeights.SemiBold : FontWeights.Normal });
-            }
-        }
+            t.Inlines.Add(p is ITuple { Length: 2 } ikili && ikili[0] is string m && ikili[1] is bool k
+                ? new Run(m) { FontWeight = k ? FontWeights.SemiBold : FontWeights.Normal }
+                : new Run(Cevir.Metin(p)));
         return t;
     }
 
@@ -106,12 +99,14 @@ public static partial class Ui
     {
         var (renk, ikon) = tur switch
         {
-            "bilgi" => ("mavi", "\uE946"),
-            "hata" => ("kirmizi", "\uEA39"),
-            "basari" => ("yesil", "\uE930"),
-            _ => ("turuncu", "\uE7BA"),
+            "bilgi" => ("mavi", "bilgi"),
+            "hata" => ("kirmizi", "daire_carpi"),
+            "basari" => ("yesil", "onay"),
+            _ => ("turuncu", "uyari"),
         };
-        var simge = new TextBlock { Text = ikon, FontFamily = IkonFontu, FontSize = 16, Margin = new Thickness(0, 1, 10, 0) };
+        var simge = Ikon(ikon, 16)!;
+        simge.Margin = new Thickness(0, 1, 10, 0);
+        simge.VerticalAlignment = VerticalAlignment.Top;
         simge.SetResourceReference(TextBlock.ForegroundProperty, RenkPaleti.Anahtar(renk));
         var yazilar = Dikey(2);
         if (baslik != null) yazilar.Children.Add(Kalin(baslik));

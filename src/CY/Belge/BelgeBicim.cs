@@ -4,7 +4,7 @@ using System.Text;
 namespace CY.Belge;
 
 /// <summary>Paragraf hizası.</summary>
-public enum Hiza { Sol, Orta, Sag, IkiYana }
+public enum Hiza { Sol, Orta, IkiYana }
 
 /// <summary>Yan yana bilgi kutularından biri; null satırlar atlanır.</summary>
 public sealed record KutuIcerigi(string Baslik, IReadOnlyList<string?> Satirlar);

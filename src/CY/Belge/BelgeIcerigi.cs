@@ -77,7 +77,7 @@ public class BelgeIcerigi
 
     /// <summary>Paragraf: hiza, küçük punto, punto büyüklüğü.</summary>
     public void Paragraf(string metin, Hiza hiza = Hiza.IkiYana, bool kucuk = false, double? boyut = null) =>
-        Ekle($"<p class=\"{hiza switch { Hiza.Sol => "sol", Hiza.Orta => "orta", Hiza.Sag => "sag", _ => "iki" }}{(kucuk ? " kucuk" : "")}\""
+        Ekle($"<p class=\"{hiza switch { Hiza.Sol => "sol", Hiza.Orta => "orta", _ => "iki" }}{(kucuk ? " kucuk" : "")}\""
             + (boyut is { } b ? $" style=\"font-size:{Pt(b)}\"" : "") + $">{Html(metin)}</p>");
 
     /// <summary>İmza blokları (yalnız roller).</summary>
@@ -113,7 +113,7 @@ public sealed class BelgeYazici(string baslik, string? altBaslik, string? firma,
         header { display: flex; justify-content: space-between; align-items: flex-end; border-bottom: 1.5pt solid #222; padding-bottom: 4pt; margin-bottom: 10pt; }
         header .firma { font-weight: 600; font-size: 11pt; } header h1 { font-size: 15pt; margin: 2pt 0 0; } header .alt, header .tarih { color: #444; font-size: 9pt; } header .tarih { text-align: right; }
         h2 { font-size: 11.5pt; margin: 12pt 0 4pt; border-bottom: 0.6pt solid #999; padding-bottom: 2pt; page-break-after: avoid; }
-        p { margin: 4pt 0; } p.sol { text-align: left; } p.orta { text-align: center; } p.sag { text-align: right; } p.iki { text-align: justify; }
+        p { margin: 4pt 0; } p.sol { text-align: left; } p.orta { text-align: center; } p.iki { text-align: justify; }
         p.kucuk, p.not { font-size: 8.5pt; } p.not { color: #444; }
         .kutular, .iki-sutun { display: flex; gap: 8pt; margin: 6pt 0; page-break-inside: avoid; } .kutular > .kutu, .iki-sutun > div { flex: 1; min-width: 0; }
         .kutu { border: 0.8pt solid #555; border-radius: 3pt; padding: 5pt 7pt; margin: 6pt 0; page-break-inside: avoid; } .kutular > .kutu { margin: 0; }
@@ -129,6 +129,8 @@ public sealed class BelgeYazici(string baslik, string? altBaslik, string? firma,
         .sayfa-sonu { page-break-after: always; break-after: page; }
         .svg svg { height: 100%; width: auto; max-width: 100%; display: block; margin: 0 auto; }
         """;
+
+    public bool Yatay => yatay;
 
     /// <summary>Tam HTML sayfası: başlıkta firma, belge adı, alt başlık ve tarih.</summary>
     public string Html() =>

@@ -20,7 +20,7 @@ public static class BelgeServisi
 
     /// <summary>Varlığın bu kayıt için basılabilir belgeleri (kayıt formundaki belge düğmeleri).</summary>
     public static IEnumerable<BelgeTanimi> Belgeler(Uygulama app, string varlik, Kayit k) =>
-        app.Sema.Belgeler.Where(b => string.Equals(b.Varlik, varlik, StringComparison.OrdinalIgnoreCase) && Uygun(app, b.Kod, k));
+        app.Sema.Belgeler.Where(b => b.Varlik == varlik && Uygun(app, b.Kod, k));
 
     /// <summary>Kaydın belgesini HTML olarak yazar; kayıt yoksa, yazıcı yoksa ya da koşul reddederse null.</summary>
     public static string? Html(Uygulama app, string varlik, long id, string belgeKodu)

@@ -1,4 +1,3 @@
-global using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;

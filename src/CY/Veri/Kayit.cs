@@ -69,7 +69,6 @@ public sealed class ListeIstegi
     public int Adet { get; set; }
     public string? Arama { get; set; }
     public Kosul? Kosul { get; set; }
-    public string? Siralama { get; set; }
 }
 
 public sealed class ListeSonucu

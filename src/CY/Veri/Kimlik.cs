@@ -82,7 +82,7 @@ public sealed class Motor
             p.AddRange(alanlar.Select(_ => (object?)("%" + istek.Arama.Trim() + "%")));
         }
         var sql = $"SELECT * FROM {Db.Ad(v.Ad)}" + Uygulama.Nerede(sart);
-        sql += " ORDER BY " + Uygulama.Siralama(v, istek.Siralama ?? v.Siralama ?? "id ASC");
+        sql += " ORDER BY " + Uygulama.Siralama(v, v.Siralama ?? "id ASC");
         if (istek.Adet > 0) { sql += " LIMIT ?"; p.Add(istek.Adet); }
         _app.Davranis.SatirRenkleri.TryGetValue(varlik, out var renk);
         foreach (var k in _app.Db.Satirlar(sql, p.ToArray()))

@@ -37,6 +37,6 @@ public sealed class SayfaBaglami
 
     public Dictionary<string, string> Parametreler { get; }
     public string? Al(string ad) => Parametreler.TryGetValue(ad, out var d) ? d : null;
-    public long? Id => Cevir.SayisalMi(Al("id")) ? Cevir.Tam(Al("id")) : null;
+    public long? Id => Cevir.TamVeyaNull(Al("id"));
     public void Yenile() => _yenile?.Invoke();
 }

@@ -21,12 +21,11 @@ public static class Tr
     private static string Bicimle(object? x, string kalip) =>
         Cevir.Tarih(x) is { } t ? t.ToString(kalip, Inv) : Cevir.Metin(x);
 
-    /// <summary>'yyyy-MM-dd' tarihine gün (ya da "month", "year") ekler.</summary>
+    /// <summary>'yyyy-MM-dd' tarihine gün (ya da "year") ekler.</summary>
     public static string TarihEkle(string tarih, int miktar, string birim = "day")
     {
         var t = Cevir.Tarih(tarih) ?? throw new FormatException("Tarih çözülemedi: " + tarih);
-        t = birim switch { "month" => t.AddMonths(miktar), "year" => t.AddYears(miktar), _ => t.AddDays(miktar) };
-        return t.ToString("yyyy-MM-dd", Inv);
+        return (birim == "year" ? t.AddYears(miktar) : t.AddDays(miktar)).ToString("yyyy-MM-dd", Inv);
     }
 
     /// <summary>"1.234,50 ₺": iki ondalık; simge boşsa işaretsiz.</summary>
@@ -85,14 +84,15 @@ public static class Tr
     public static string KisaAdYap(string metin, string ayirici)
     {
         var sb = new StringBuilder();
+        var ayir = false;
         foreach (var h in metin)
         {
             var i = Turkce.IndexOf(h);
             var c = char.ToLowerInvariant(i >= 0 ? Ascii[i] : h);
-            if (char.IsAsciiLetterOrDigit(c)) sb.Append(c);
-            else if (sb.Length > 0 && !sb.ToString().EndsWith(ayirici, StringComparison.Ordinal)) sb.Append(ayirici);
+            if (!char.IsAsciiLetterOrDigit(c)) { ayir = sb.Length > 0; continue; }
+            if (ayir) { sb.Append(ayirici); ayir = false; }
+            sb.Append(c);
         }
-        var s = sb.ToString();
-        return s.EndsWith(ayirici, StringComparison.Ordinal) && ayirici.Length > 0 ? s[..^ayirici.Length] : s;
+        return sb.ToString();
     }
 }

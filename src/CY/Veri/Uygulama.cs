@@ -19,12 +19,12 @@ public sealed partial class Uygulama : IDisposable
     public Uygulama(Sektor sektor, string dosyaYolu)
     {
         Sektor = sektor;
-        VeriDosyasi = Path.GetFullPath(dosyaYolu);
-        var klasor = Path.GetDirectoryName(VeriDosyasi)!;
+        var dosya = Path.GetFullPath(dosyaYolu);
+        var klasor = Path.GetDirectoryName(dosya)!;
         Directory.CreateDirectory(klasor);
         Yollar = new Yollar { VeriKlasoru = klasor, AktarimKlasoru = Path.Combine(klasor, "Aktarim") };
         Sema = Sema.Yukle(sektor);
-        _baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = VeriDosyasi, Pooling = false }.ToString());
+        _baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dosya, Pooling = false }.ToString());
         _baglanti.Open();
         Db = new Db(_baglanti);
         Kimlik = new Kimlik(this);
@@ -44,7 +44,6 @@ public sealed partial class Uygulama : IDisposable
     public Kimlik Kimlik { get; }
     public Motor Motor { get; }
     public Yollar Yollar { get; }
-    public string VeriDosyasi { get; }
 
     /// <summary>app.Bildir(tur, mesaj): pencere dinler (tur: basari, bilgi, uyari, hata).</summary>
     public event Action<string, string>? Bildirim;
@@ -99,7 +98,7 @@ public sealed partial class Uygulama : IDisposable
                     }
                 }
                 foreach (var fn in Kancalar(Davranis.KaydetSonralar, varlik)) fn(k, eski, this, liste);
-                if (!_sessiz) DenetimYaz(eski == null ? "ekle" : "guncelle", varlik, sonuc, GorunumAdi(varlik, sonuc));
+                if (!_sessiz) DenetimYaz(eski == null ? "ekle" : "guncelle", varlik, sonuc, Ad(v, k));
             });
         }
         finally
@@ -121,12 +120,11 @@ public sealed partial class Uygulama : IDisposable
             Db.Islem(() =>
             {
                 if (Satir(v, id) is not { } eski) return;
-                var ad = GorunumAdi(varlik, id);
                 foreach (var fn in Kancalar(Davranis.SilOnceler, varlik)) fn(eski, this);
                 if (v.Kalem is { } kt) Db.Sorgu($"DELETE FROM {Db.Ad(kt.Varlik)} WHERE {Db.Ad(kt.Anahtar)} = ?", id);
                 Db.Sorgu($"DELETE FROM {Db.Ad(v.Ad)} WHERE `id` = ?", id);
                 foreach (var fn in Kancalar(Davranis.SilSonralar, varlik)) fn(eski, this);
-                if (!_sessiz) DenetimYaz("sil", varlik, id, ad);
+                if (!_sessiz) DenetimYaz("sil", varlik, id, Ad(v, eski));
             });
         }
         finally { _derinlik--; }
@@ -161,13 +159,10 @@ public sealed partial class Uygulama : IDisposable
         ? Listele(kt.Varlik, new Kosul { [kt.Anahtar] = id }) : [];
 
     /// <summary>Sema "gorunum" şablonuyla kayıt adı; kayıt yoksa "".</summary>
-    public string GorunumAdi(string varlik, long id)
-    {
-        var v = Varlik(varlik);
-        if (Satir(v, id) is not { } k) return "";
-        var sablon = v.Gorunum ?? (v.Alanlar.ContainsKey("ad") ? "{ad}" : "#{id}");
-        return SablonAlani().Replace(sablon, m => k.Metin(m.Groups[1].Value)).Trim();
-    }
+    public string GorunumAdi(string varlik, long id) => Varlik(varlik) is var v && Satir(v, id) is { } k ? Ad(v, k) : "";
+
+    private static string Ad(Varlik v, Kayit k) => SablonAlani()
+        .Replace(v.Gorunum ?? (v.Alanlar.ContainsKey("ad") ? "{ad}" : "#{id}"), m => k.Metin(m.Groups[1].Value)).Trim();
 
     /// <summary>Seçim kodunun etiketi; bilinmeyen kod kendisi, null "".</summary>
     public string Goster(string varlik, string alan, object? deger)
@@ -307,7 +302,7 @@ public sealed partial class Uygulama : IDisposable
     private Kayit? Satir(Varlik v, long id) => id > 0 ? Db.Satir($"SELECT * FROM {Db.Ad(v.Ad)} WHERE `id` = ?", id) : null;
 
     /// <summary>Yeni kaydın başlangıcı: sema varsayılanları, onay alanları 0, Davranis.Varsayilan.</summary>
-    private Kayit Varsayilanlar(Varlik v)
+    public Kayit Varsayilanlar(Varlik v)
     {
         var k = new Kayit();
         foreach (var a in v.Alanlar.Values.Where(a => !a.Sanal))
