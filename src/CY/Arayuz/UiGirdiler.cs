@@ -319,7 +319,6 @@ public sealed class TarihGirdisi : GirdiAlani
 /// <summary>Sayı girdisi: "1.234,5" ya da "1234.5" yazılabilir; değer basamağa yuvarlanır ve sınırlara çekilir.</summary>
 public sealed class SayiGirdisi : GirdiAlani
 {
-    private static readonly NumberFormatInfo TrSayi = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
     private readonly int _basamak;
     private readonly decimal? _min, _max;
 
@@ -339,7 +338,7 @@ public sealed class SayiGirdisi : GirdiAlani
             var m = Kutu.Text.Replace(" ", "").Trim();
             var nokta = m.IndexOf('.');
             if (!m.Contains(',') && nokta >= 0 && nokta == m.LastIndexOf('.') && m.Length - nokta - 1 != 3) m = m.Replace('.', ',');
-            if (!decimal.TryParse(m, NumberStyles.Number, TrSayi, out var d)) return null;
+            if (!decimal.TryParse(m, NumberStyles.Number, Tr.Sayi, out var d)) return null;
             if (_min is { } en && d < en) d = en;
             if (_max is { } ust && d > ust) d = ust;
             return Math.Round(d, _basamak, MidpointRounding.AwayFromZero);

@@ -8,7 +8,7 @@ public static class Tr
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>Kültür verisinden bağımsız Türkçe sayı biçimi: "." binlik, "," ondalık.</summary>
-    private static readonly NumberFormatInfo Sayi = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+    internal static readonly NumberFormatInfo Sayi = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
 
     public static string Bugun() => Saat.Bugun.ToString("yyyy-MM-dd", Inv);
 
