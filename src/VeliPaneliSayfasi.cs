@@ -15,6 +15,7 @@ public static class VeliPaneliSayfasi
 {
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
+        Yp.GecikenleriTazele(app);
         var panelOgr = Yp.PanelOgrencileri(app);      // veli/öğrenci: kendi öğrencisi
         string rol = Yp.Rol(app);
         List<long> ogrenciler;

@@ -339,6 +339,7 @@ namespace YurtPusula
         /// <summary>Vadesi geçmiş taksitler — dilim halkası.</summary>
         public static object PanoYaslandirma(Uygulama app)
         {
+            Yp.GecikenleriTazele(app);
             var d = YpRaporlar.YaslandirmaDilimleri(app);
             // A total of zero or less shows the empty state, so the ring never gets an all-zero
             // set of slices.

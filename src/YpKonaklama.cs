@@ -350,6 +350,7 @@ public static partial class Yp
                 throw new Hata(yb.Metin("yatak_kodu") + " yatağında bu tarihlerle çakışan başka bir sözleşme var.");
         }
         if (fiyatla) Fiyatla(k, eski, app, donem, yb, kendi);
+        if (k.Bool("indirim_onayi") && eski?.Bool("indirim_onayi") != true && !OnayVerebilir(app)) k["indirim_onayi"] = 0;
         if (!otomatik && durum != "taslak" && OnayGerekli(k) && !k.Bool("indirim_onayi"))
         {
             if (!OnayVerebilir(app))
@@ -517,7 +518,7 @@ public static partial class Yp
         if (k.Ondalik("odenen") > 0) throw new Hata("Ödemesi dağıtılmış borç satırı silinemez; iptal edilebilir.");
     }
 
-    /// <summary>Geçerli tahsilatları (tarih sırasıyla) önce depozitoya, sonra en eski vadeye dağıtır.</summary>
+    /// <summary>Geçerli tahsilatları (tarih sırasıyla) sözleşme başlangıcı sırasıyla, her sözleşmede önce depozitoya, sonra en eski vadeye dağıtır.</summary>
     public static void Dagit(Uygulama app, long ogrenciId)
     {
         if (ogrenciId <= 0) return;
@@ -525,7 +526,8 @@ public static partial class Yp
             .Select(t => (t.Id, Kalan: t.Ondalik("tutar"))).ToList();
         app.Db.Sorgu("DELETE FROM `tahsilat_dagitim` WHERE `ogrenci_id` = ? OR `taksit_id` IN (SELECT `id` FROM `taksit` WHERE `ogrenci_id` = ?)", ogrenciId, ogrenciId);
         int i = 0;
-        foreach (var t in app.Db.Satirlar("SELECT * FROM `taksit` WHERE `ogrenci_id` = ? ORDER BY CASE WHEN `tur` = 'depozito' THEN 0 ELSE 1 END, `vade_tarihi`, `id`", ogrenciId))
+        foreach (var t in app.Db.Satirlar("SELECT * FROM `taksit` WHERE `ogrenci_id` = ? ORDER BY COALESCE((SELECT s.`baslangic` FROM `sozlesme` s WHERE s.`id` = `taksit`.`sozlesme_id`), `vade_tarihi`), "
+            + "CASE WHEN `tur` = 'depozito' THEN 0 ELSE 1 END, `vade_tarihi`, `id`", ogrenciId))
         {
             bool iptal = t.Metin("durum") == "iptal";
             decimal tutar = t.Ondalik("tutar"), odenen = 0m;
@@ -592,7 +594,7 @@ public static partial class Yp
             : KayitOku(app, "donem", s.Tam("donem_id"))?.Ondalik("fesih_ihbar_ay") ?? 0m;
         var ihbar = Yuvarla(aylik * ihbarAy, 2);
         var hak = Math.Min(net, aylik * ay + ihbar);
-        var odenen = app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
+        var odenen = s.Metin("durum") == "feshedildi" && !Cevir.Bos(s["iade_veya_borc"]) ? s.Ondalik("hak_edilen_ucret") + s.Ondalik("iade_veya_borc") : app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
             + "AND COALESCE(`durum`,'') <> 'iptal' AND `tur` IN ('pesinat','taksit','fesih')", s.Id);
         return new(gun, ay, aylik, ihbarAy, ihbar, hak, odenen, odenen - hak);
     }

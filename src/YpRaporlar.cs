@@ -279,6 +279,7 @@ public static class YpRaporlar
 
     public static object Yaslandirma(Uygulama app, SayfaBaglami b)
     {
+        Yp.GecikenleriTazele(app);
         var g = YaslandirmaDilimleri(app);
         var ogrenciler = new Dictionary<long, Dictionary<string, decimal>>();
         var enEski = new Dictionary<long, string>();

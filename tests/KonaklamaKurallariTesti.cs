@@ -88,6 +88,51 @@ public sealed class KonaklamaKurallariTesti : IDisposable
     }
 
     [Fact]
+    public void VadesiGecenTaksitTazelemedeGecikir()
+    {
+        long sid = Sozlesme(Ogrenci(), Yataklar()[0]);
+        var son = _app.Listele("taksit", new Kosul { ["sozlesme_id"] = sid }, "vade_tarihi DESC", 1).Single();
+        _app.Db.Guncelle("taksit", new Kayit { ["vade_tarihi"] = Tr.TarihEkle(Tr.Bugun(), -1) }, son.Id);
+        Yp.GecikenleriTazele(_app);
+        Assert.Equal("gecikti", _app.Bul("taksit", son.Id)!.Metin("durum"));
+    }
+
+    [Fact]
+    public void TahsilatOnceEskiSozlesmeyeSonraGelecekDepozitoyaGider()
+    {
+        long ogr = Ogrenci(), yatak = Yataklar()[0];
+        long s1 = Sozlesme(ogr, yatak);
+        long gelecek = _app.Kaydet("donem", new Kayit { ["ad"] = "2027-2028", ["baslangic"] = "2027-09-01", ["bitis"] = "2028-06-30" }, null,
+            [new Kayit { ["bina_id"] = _bina, ["oda_tipi"] = "uc", ["yemek_paketi"] = "kahvalti_aksam", ["aylik_ucret"] = 9900m, ["depozito"] = 4000m }]);
+        long s2 = _app.Kaydet("sozlesme", new Kayit { ["ogrenci_id"] = ogr, ["donem_id"] = gelecek, ["yatak_id"] = yatak, ["durum"] = "imzalandi" });
+        _app.Kaydet("tahsilat", new Kayit { ["ogrenci_id"] = ogr, ["tutar"] = 9000m, ["odeme_yontemi"] = "nakit" });
+        Assert.Equal(9000m, _app.Listele("taksit", new Kosul { ["sozlesme_id"] = s1 }, "vade_tarihi ASC", 1).Single().Ondalik("odenen"));
+        Assert.Equal(0m, _app.Listele("taksit", new Kosul { ["sozlesme_id"] = s2, ["tur"] = "depozito" }).Single().Ondalik("odenen"));
+    }
+
+    [Fact]
+    public void MuhasebeIndirimOnayiniKendisiVeremez()
+    {
+        long sid = _app.Kaydet("sozlesme", new Kayit
+            { ["ogrenci_id"] = Ogrenci(), ["donem_id"] = _donem, ["yatak_id"] = Yataklar()[0], ["durum"] = "taslak", ["ek_indirim_tutari"] = 500m });
+        _app.Kimlik.OturumAc(_app.KullaniciOlustur("Muhasebe", "m@test.local", "Test12345", "muhasebe"));
+        Assert.Throws<Hata>(() => _app.Kaydet("sozlesme", new Kayit { ["durum"] = "imzalandi", ["indirim_onayi"] = 1 }, sid));
+        _app.Kaydet("sozlesme", new Kayit { ["indirim_onayi"] = 1 }, sid);
+        Assert.Throws<Hata>(() => _app.Kaydet("sozlesme", new Kayit { ["durum"] = "imzalandi" }, sid));
+    }
+
+    [Fact]
+    public void FesihSonrasiOdenenUcretIadeyiIcerir()
+    {
+        long ogr = Ogrenci(), sid = Sozlesme(ogr, Yataklar()[0]);
+        _app.Kaydet("tahsilat", new Kayit { ["ogrenci_id"] = ogr, ["tutar"] = 27000m, ["odeme_yontemi"] = "nakit", ["tarih"] = "2026-09-02" });
+        _app.Kaydet("sozlesme", new Kayit { ["durum"] = "feshedildi", ["fesih_tarihi"] = "2026-10-10", ["fesih_nedeni"] = "ekonomik" }, sid);
+        var s = _app.Bul("sozlesme", sid)!;
+        Assert.Equal((18000m, 9000m), (s.Ondalik("hak_edilen_ucret"), s.Ondalik("iade_veya_borc")));
+        Assert.Equal(27000m, Yp.FesihHesap(_app, s, null).OdenenUcret);
+    }
+
+    [Fact]
     public void DonemKalemleriKayittaDegisir()
     {
         Assert.Equal(2, _app.Kalemler("donem", _donem).Count);
