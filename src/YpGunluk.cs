@@ -317,7 +317,10 @@ public static partial class Yp
                 };
         foreach (var r in app.Listele("kapi_defteri", new Kosul
             { ["kayit_turu"] = "ziyaretci", ["yatili"] = 1, ["kbs_durumu"] = durumlar, ["giris_zamani >="] = bas, ["giris_zamani <="] = bit }))
-            yield return Satir("kapi_defteri", "misafir", r, r.Metin("giris_zamani"));
+            yield return Satir("kapi_defteri", "misafir", r, r.Metin("giris_zamani")) with
+            {
+                Bildirim = M(r["kbs_bildirim_zamani"]) is { Length: > 0 } z ? z : null, Bildiren = r.TamVeyaNull("kbs_bildiren"),
+            };
     }
 
     /// <summary>Bildirimi bekleyenler, en acili (kalan süresi en az) önce.</summary>
@@ -345,10 +348,11 @@ public static partial class Yp
         ];
     }
 
-    /// <summary>Satırı bildirildi işaretler; yerleşimde zaman damgası ve personel yazılır.</summary>
+    /// <summary>Satırı bildirildi işaretler; zaman damgası ve personel yazılır.</summary>
     public static void KbsBildirildi(Uygulama app, KbsSatiri satir)
     {
-        if (satir.Varlik == "kapi_defteri") app.Kaydet("kapi_defteri", new Kayit { ["kbs_durumu"] = "bildirildi" }, satir.Kayit.Id);
+        if (satir.Varlik == "kapi_defteri") app.Kaydet("kapi_defteri", new Kayit
+            { ["kbs_durumu"] = "bildirildi", ["kbs_bildirim_zamani"] = Simdi(), ["kbs_bildiren"] = KullaniciId(app) }, satir.Kayit.Id);
         else app.Kaydet("yerlesim", new Kayit
         {
             ["kbs_" + satir.Tur + "_durumu"] = "bildirildi", ["kbs_" + satir.Tur + "_bildirim_zamani"] = Simdi(), ["kbs_" + satir.Tur + "_bildiren"] = KullaniciId(app),
@@ -485,6 +489,8 @@ public static partial class Yp
             app.Db.Guncelle("ogrenci", bos, ogrenciId);
             app.Db.Sorgu("UPDATE `veli` SET `ad_soyad` = 'Anonim veli', `telefon` = NULL, `tckn` = NULL, `eposta` = NULL, `adres` = NULL, `meslek` = NULL WHERE `ogrenci_id` = ?", ogrenciId);
             app.Db.Sorgu("DELETE FROM `saglik` WHERE `ogrenci_id` = ?", ogrenciId);
+            app.Db.Sorgu("UPDATE `kullanici` SET `ad_soyad` = ?, `eposta` = NULL, `telefon` = NULL, `aktif` = 0 WHERE `id` = ?", AnonimAd, o.Tam("kullanici_id"));
+            app.Db.Sorgu("UPDATE `izin` SET `gidilecek_adres` = NULL, `gidilecek_kisi_tel` = NULL WHERE `ogrenci_id` = ?", ogrenciId);
             app.DenetimYaz("kvkk_anonim", "ogrenci", ogrenciId, o.Metin("ogrenci_no"));
         });
         if (o.Metin("resim").Length > 0 && app.DosyaYolu(o.Metin("resim")) is var yol && File.Exists(yol)) File.Delete(yol);

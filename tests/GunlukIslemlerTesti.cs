@@ -3,7 +3,7 @@ using Xunit;
 
 namespace YurtPusula.Testler;
 
-/// <summary>Demonun kullanıcıya ilk görünüşü ve teknisyenin yalnız kendi arızalarını görmesi.</summary>
+/// <summary>Demonun kullanıcıya ilk görünüşü, teknisyenin yalnız kendi arızalarını görmesi, misafir KBS bildirimi ve KVKK anonimleştirme.</summary>
 public sealed class GunlukIslemlerTesti : IDisposable
 {
     private readonly string _yol = Path.Combine(Path.GetTempPath(), "gi-" + Guid.NewGuid().ToString("N") + ".db");
@@ -65,5 +65,38 @@ public sealed class GunlukIslemlerTesti : IDisposable
         Ariza(null);
         app.Kimlik.OturumAc(t1);
         Assert.Equal([benim], app.Motor.ListeSorgula("talep_ariza", new ListeIstegi()).Kayitlar.Select(k => k.Id));
+    }
+
+    [Fact]
+    public void GecBildirilenMisafirGecSayilir()
+    {
+        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
+        long yonetici = app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici");
+        app.Kimlik.OturumAc(yonetici);
+        string gun = Tr.TarihEkle(Tr.Bugun(), -4);
+        app.Kaydet("kapi_defteri", new Kayit { ["ziyaretci_ad_soyad"] = "Misafir Kişi", ["yatili"] = 1, ["giris_zamani"] = gun + " 10:00:00" });
+        Yp.KbsBildirildi(app, Yp.KbsBekleyenler(app).Single());
+        var satir = Yp.KbsUyum(app, gun, Tr.Bugun()).Satirlar.Single();
+        Assert.Equal(("gec", yonetici), (satir.Sonuc, satir.Bildiren));
+    }
+
+    [Fact]
+    public void AnonimlestirmeGirisHesabiniVeIzinAdresiniSiler()
+    {
+        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
+        app.Kimlik.OturumAc(app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici"));
+        long kul = app.KullaniciOlustur("Can Ayrılan", "can@test.local", "Test12345", "ogrenci");
+        long veliKul = app.KullaniciOlustur("Veli Ayrılan", "veli@test.local", "Test12345", "veli");
+        long ogr = app.Kaydet("ogrenci", new Kayit
+            { ["ad"] = "Can", ["soyad"] = "Ayrılan", ["cinsiyet"] = "erkek", ["ogrenim_duzeyi"] = "universite", ["kullanici_id"] = kul, ["durum"] = "ayrildi" });
+        app.Kaydet("veli", new Kayit { ["ogrenci_id"] = ogr, ["ad_soyad"] = "Veli Ayrılan", ["telefon"] = "05321112233", ["kullanici_id"] = veliKul });
+        long izin = app.Kaydet("izin", new Kayit { ["ogrenci_id"] = ogr, ["cikis_planlanan"] = "2026-01-02 10:00:00", ["donus_planlanan"] = "2026-01-03 10:00:00",
+            ["gidilecek_adres"] = "Ankara", ["gidilecek_kisi_tel"] = "05320000000" });
+        Yp.Anonimlestir(app, ogr);
+        var hesap = app.Db.Satir("SELECT * FROM `kullanici` WHERE `id` = ?", kul)!;
+        Assert.Equal(("Anonim", "", "", 0L), (hesap.Metin("ad_soyad"), hesap.Metin("eposta"), hesap.Metin("telefon"), hesap.Tam("aktif")));
+        Assert.Equal("Veli Ayrılan", app.KullaniciAdi(veliKul));
+        var iz = app.Bul("izin", izin)!;
+        Assert.Equal("", iz.Metin("gidilecek_adres") + iz.Metin("gidilecek_kisi_tel"));
     }
 }
