@@ -300,27 +300,27 @@ public static partial class Yp
     /// <summary>KBS bildirim süresi (saat), sektör ayarı kbs_sure_saat.</summary>
     public static int KbsSure(Uygulama app) => (int)app.SektorAyarTam("kbs_sure_saat", 24);
 
+    /// <summary>KBS alanlarının öneki: yerleşimde kbs_giris_ / kbs_cikis_, yatılı misafirde kbs_.</summary>
+    private static string KbsOnek(string varlik, string tur) => varlik == "kapi_defteri" ? "kbs_" : "kbs_" + tur + "_";
+
     /// <summary>Verilen KBS durumlarındaki, zamanı [bas, bit] içindeki yerleşim giriş/çıkışları ve yatılı misafirler.</summary>
     private static IEnumerable<KbsSatiri> KbsSatirlari(Uygulama app, string[] durumlar, string bas, string bit)
     {
         int sure = KbsSure(app);
         KbsSatiri Satir(string varlik, string tur, Kayit r, string zaman)
         {
-            string son = SaatEkle(zaman, sure);
-            return new KbsSatiri(varlik, tur, r, zaman, son, (Zt(son) - Saat.Simdi).TotalHours);
+            string son = SaatEkle(zaman, sure), onek = KbsOnek(varlik, tur);
+            return new KbsSatiri(varlik, tur, r, zaman, son, (Zt(son) - Saat.Simdi).TotalHours)
+            {
+                Bildirim = M(r[onek + "bildirim_zamani"]) is { Length: > 0 } z ? z : null, Bildiren = r.TamVeyaNull(onek + "bildiren"),
+            };
         }
         foreach (var tur in new[] { "giris", "cikis" })
             foreach (var r in app.Listele("yerlesim", new Kosul { ["kbs_" + tur + "_durumu"] = durumlar, [tur + "_zamani >="] = bas, [tur + "_zamani <="] = bit }))
-                yield return Satir("yerlesim", tur, r, r.Metin(tur + "_zamani")) with
-                {
-                    Bildirim = M(r["kbs_" + tur + "_bildirim_zamani"]) is { Length: > 0 } z ? z : null, Bildiren = r.TamVeyaNull("kbs_" + tur + "_bildiren"),
-                };
+                yield return Satir("yerlesim", tur, r, r.Metin(tur + "_zamani"));
         foreach (var r in app.Listele("kapi_defteri", new Kosul
             { ["kayit_turu"] = "ziyaretci", ["yatili"] = 1, ["kbs_durumu"] = durumlar, ["giris_zamani >="] = bas, ["giris_zamani <="] = bit }))
-            yield return Satir("kapi_defteri", "misafir", r, r.Metin("giris_zamani")) with
-            {
-                Bildirim = M(r["kbs_bildirim_zamani"]) is { Length: > 0 } z ? z : null, Bildiren = r.TamVeyaNull("kbs_bildiren"),
-            };
+            yield return Satir("kapi_defteri", "misafir", r, r.Metin("giris_zamani"));
     }
 
     /// <summary>Bildirimi bekleyenler, en acili (kalan süresi en az) önce.</summary>
@@ -351,11 +351,10 @@ public static partial class Yp
     /// <summary>Satırı bildirildi işaretler; zaman damgası ve personel yazılır.</summary>
     public static void KbsBildirildi(Uygulama app, KbsSatiri satir)
     {
-        if (satir.Varlik == "kapi_defteri") app.Kaydet("kapi_defteri", new Kayit
-            { ["kbs_durumu"] = "bildirildi", ["kbs_bildirim_zamani"] = Simdi(), ["kbs_bildiren"] = KullaniciId(app) }, satir.Kayit.Id);
-        else app.Kaydet("yerlesim", new Kayit
+        string onek = KbsOnek(satir.Varlik, satir.Tur);
+        app.Kaydet(satir.Varlik, new Kayit
         {
-            ["kbs_" + satir.Tur + "_durumu"] = "bildirildi", ["kbs_" + satir.Tur + "_bildirim_zamani"] = Simdi(), ["kbs_" + satir.Tur + "_bildiren"] = KullaniciId(app),
+            [onek + "durumu"] = "bildirildi", [onek + "bildirim_zamani"] = Simdi(), [onek + "bildiren"] = KullaniciId(app),
         }, satir.Kayit.Id);
     }
 
@@ -370,7 +369,7 @@ public static partial class Yp
             })
             .OrderBy(s => s.Zaman, StringComparer.Ordinal).ToList();
         int zamaninda = satirlar.Count(s => s.Sonuc == "zamaninda");
-        static bool Bildirildi(KbsSatiri s) => s.Kayit.Metin(s.Varlik == "kapi_defteri" ? "kbs_durumu" : "kbs_" + s.Tur + "_durumu") == "bildirildi";
+        static bool Bildirildi(KbsSatiri s) => s.Kayit.Metin(KbsOnek(s.Varlik, s.Tur) + "durumu") == "bildirildi";
         return new KbsUyumu(satirlar.Count, zamaninda, satirlar.Count(s => s.Sonuc == "gec"), satirlar.Count(s => s.Sonuc == "eksik"),
             satirlar.Count == 0 ? 100m : Yuvarla(zamaninda * 100m / satirlar.Count, 1), satirlar);
     }

@@ -10,6 +10,13 @@ public sealed class GunlukIslemlerTesti : IDisposable
 
     public void Dispose() => File.Delete(_yol);
 
+    private Uygulama YoneticiyleAc()
+    {
+        var app = new Uygulama(new YurtPusulaSektoru(), _yol);
+        app.Kimlik.OturumAc(app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici"));
+        return app;
+    }
+
     [Fact]
     public void DemoIlkGorunus()
     {
@@ -54,8 +61,7 @@ public sealed class GunlukIslemlerTesti : IDisposable
     [Fact]
     public void TeknisyenYalnizKendisineAtananArizalariGorur()
     {
-        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
-        app.Kimlik.OturumAc(app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici"));
+        using var app = YoneticiyleAc();
         long t1 = app.KullaniciOlustur("Teknik Bir", "t1@test.local", "Test12345", "teknik");
         long t2 = app.KullaniciOlustur("Teknik İki", "t2@test.local", "Test12345", "teknik");
         long Ariza(long? atanan) => app.Kaydet("talep_ariza", new Kayit
@@ -70,21 +76,18 @@ public sealed class GunlukIslemlerTesti : IDisposable
     [Fact]
     public void GecBildirilenMisafirGecSayilir()
     {
-        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
-        long yonetici = app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici");
-        app.Kimlik.OturumAc(yonetici);
+        using var app = YoneticiyleAc();
         string gun = Tr.TarihEkle(Tr.Bugun(), -4);
         app.Kaydet("kapi_defteri", new Kayit { ["ziyaretci_ad_soyad"] = "Misafir Kişi", ["yatili"] = 1, ["giris_zamani"] = gun + " 10:00:00" });
         Yp.KbsBildirildi(app, Yp.KbsBekleyenler(app).Single());
         var satir = Yp.KbsUyum(app, gun, Tr.Bugun()).Satirlar.Single();
-        Assert.Equal(("gec", yonetici), (satir.Sonuc, satir.Bildiren));
+        Assert.Equal(("gec", app.Kimlik.KullaniciId), (satir.Sonuc, satir.Bildiren));
     }
 
     [Fact]
     public void AnonimlestirmeGirisHesabiniVeIzinAdresiniSiler()
     {
-        using var app = new Uygulama(new YurtPusulaSektoru(), _yol);
-        app.Kimlik.OturumAc(app.KullaniciOlustur("Yönetici", "y@test.local", "Test12345", "yonetici"));
+        using var app = YoneticiyleAc();
         long kul = app.KullaniciOlustur("Can Ayrılan", "can@test.local", "Test12345", "ogrenci");
         long veliKul = app.KullaniciOlustur("Veli Ayrılan", "veli@test.local", "Test12345", "veli");
         long ogr = app.Kaydet("ogrenci", new Kayit
