@@ -594,8 +594,11 @@ public static partial class Yp
             : KayitOku(app, "donem", s.Tam("donem_id"))?.Ondalik("fesih_ihbar_ay") ?? 0m;
         var ihbar = Yuvarla(aylik * ihbarAy, 2);
         var hak = Math.Min(net, aylik * ay + ihbar);
-        var odenen = s.Metin("durum") == "feshedildi" && !Cevir.Bos(s["iade_veya_borc"]) ? s.Ondalik("hak_edilen_ucret") + s.Ondalik("iade_veya_borc") : app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
-            + "AND COALESCE(`durum`,'') <> 'iptal' AND `tur` IN ('pesinat','taksit','fesih')", s.Id);
+        // Feshedilmiş sözleşmenin taksitleri iptal olduğundan ödenen, saklı hak edilen ücret ile farktan gelir.
+        var odenen = s.Metin("durum") == "feshedildi" && !Cevir.Bos(s["iade_veya_borc"])
+            ? s.Ondalik("hak_edilen_ucret") + s.Ondalik("iade_veya_borc")
+            : app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? "
+                + "AND COALESCE(`durum`,'') <> 'iptal' AND `tur` IN ('pesinat','taksit','fesih')", s.Id);
         return new(gun, ay, aylik, ihbarAy, ihbar, hak, odenen, odenen - hak);
     }
 

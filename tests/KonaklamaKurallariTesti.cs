@@ -4,7 +4,7 @@ using Xunit;
 namespace YurtPusula.Testler;
 
 /// <summary>Yalnız Yp kancalarının ulaştığı motor kuralları: geri alınan kayıt, oda yatakları, numaralar,
-/// dönem kalemleri ve sanal alanlar.</summary>
+/// dönem kalemleri ve sanal alanlar; geciken taksit, tahsilat dağıtımı, indirim onayı ve fesih sonrası ödenen.</summary>
 public sealed class KonaklamaKurallariTesti : IDisposable
 {
     private readonly string _yol = Path.Combine(Path.GetTempPath(), "kk-" + Guid.NewGuid().ToString("N") + ".db");
