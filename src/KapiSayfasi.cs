@@ -52,6 +52,7 @@ namespace YurtPusula
                     KayitIslemleri.Duyur("giris_cikis");
                     b.Parametreler.Remove("hata");
                     b.Parametreler["son"] = id.ToString(Yp.Inv);
+                    b.Parametreler["ses"] = "1";
                 }
                 catch (Hata h)
                 {
@@ -80,7 +81,7 @@ namespace YurtPusula
             // successful one.
             if (hata.Length > 0) sonucIcerik = Ui.Kart(Ui.Uyari(hata, "hata", "Okutma reddedildi"), "Son okutma");
             else if (son > 0 && app.Bul("giris_cikis", son) is { } h)
-                sonucIcerik = Ui.Kart(SonucPaneli(app, h), "Son okutma");
+                sonucIcerik = Ui.Kart(SonucPaneli(app, h, b.Parametreler.Remove("ses")), "Son okutma");
             else sonucIcerik = Ui.Kart(Ui.Bos("Okutma bekleniyor. Barkod okuyucu kod kutusuna yazar ve Enter gönderir.", "giris"), "Son okutma");
 
             // --- Elle giriş-çıkış
@@ -114,6 +115,7 @@ namespace YurtPusula
                     KayitIslemleri.Duyur("giris_cikis");
                     b.Parametreler.Remove("hata");
                     b.Parametreler["son"] = id.ToString(Yp.Inv);
+                    b.Parametreler["ses"] = "1";
                     b.Yenile();
                 }
             }
@@ -279,7 +281,7 @@ namespace YurtPusula
         /// Result card for one movement. If the student record is missing, an empty record is used,
         /// so the name and fields show blank instead of failing.
         /// </summary>
-        static UIElement SonucPaneli(Uygulama app, Kayit h)
+        static UIElement SonucPaneli(Uygulama app, Kayit h, bool ses)
         {
             var o = app.Bul("ogrenci", h.Tam("ogrenci_id")) ?? new Kayit();
             var uyari = h.Metin("uyari");
@@ -309,9 +311,10 @@ namespace YurtPusula
                 _ => Ui.Uyari(yonGiris ? "Yurda giriş kaydedildi." : "Yurttan çıkış kaydedildi.", "basari")
             };
             // Blacklist and unauthorised night exit play the harsher sound. Every other alert
-            // except "yok" plays the milder one.
-            if (uyari is "izinsiz_gece_cikisi" or "kara_liste") SystemSounds.Hand.Play();
-            else if (uyari != "yok") SystemSounds.Exclamation.Play();
+            // except "yok" plays the milder one. Only the first drawing after the movement plays
+            // it; "ses" is set with "son" and removed when read.
+            if (ses && uyari is "izinsiz_gece_cikisi" or "kara_liste") SystemSounds.Hand.Play();
+            else if (ses && uyari != "yok") SystemSounds.Exclamation.Play();
             return Ui.Dikey(12, uyariSatiri, govde);
         }
 

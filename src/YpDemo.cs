@@ -100,8 +100,8 @@ public static class YpDemo
         // these offsets, not on fixed dates.
         DateTime Gun(int n) => bugun.AddDays(n);
 
-        // Akademik yıl: Ağustos ayındaysak "bu yıl"dan başlar.
-        int aySenesi = bugun.Month >= 8 ? bugun.Year : bugun.Year - 1;
+        // Akademik yıl: Eylül ayındaysak "bu yıl"dan başlar.
+        int aySenesi = bugun.Month >= 9 ? bugun.Year : bugun.Year - 1;
 
         // === 1) KULLANICILAR (çok roller) =========================================
         long hesap(string ad, string mail, string rol) =>
@@ -583,8 +583,20 @@ public static class YpDemo
         // gives fewer late returners.
         var gecKalanlar = ogrenciler.Where(o => !o.Lise).Skip(5).Take(3).Select(o => o.Id).ToHashSet();
         long liseGec = ogrenciler.Where(o => o.Lise).Skip(2).First().Id;
-        // Son günlerde yerleşenlerin geçmiş hareketi olmaz.
+        // Son günlerde yerleşenlerin geçmiş hareketi olmaz; ayrılan öğrencinin de.
         var yeniIdler = ek.Select(o => o.Id).ToHashSet();
+        var ayrilan = ogrenciler.Where(o => !o.Lise && o.Bina == "B").Skip(2).First();
+        // A student leaves 9 days ago, but only if that date is more than three days into the
+        // term. Otherwise no departure is written. It is written before the movements and roll
+        // calls below, so the student gets neither after leaving.
+        var eskireil = bugun.AddDays(-9);
+        if (eskireil > donemBasi.AddDays(3))
+        {
+            Yp.Ayrilis(app, ayrilan.Id, T(eskireil), "ekonomik",
+                "Karyola ve yatak: tam\nElbise dolabı: kapak menteşesi gevşek\nÇalışma masası ve sandalye: tam",
+                450m);
+            yeniIdler.Add(ayrilan.Id);
+        }
 
         // All movement writes are done in bulk mode.
         Yp.TopluKipte(() =>
@@ -621,11 +633,12 @@ public static class YpDemo
                 DateTime sabah = bugun.AddHours(o.Lise ? 7 : 8).AddMinutes(Demo.Sayi(5, 55));
                 // 80% of students leave in the morning. Times after five minutes ago are not
                 // written.
-                if (sabah < simdi.AddMinutes(-5) && Demo.Olasilik(80)) Hareket(app, o.Id, sabah, "cikis", "usb_okuyucu");
+                bool cikti = sabah < simdi.AddMinutes(-5) && Demo.Olasilik(80);
+                if (cikti) Hareket(app, o.Id, sabah, "cikis", "usb_okuyucu");
                 DateTime gidis = bugun.AddHours(12).AddMinutes(Demo.Sayi(0, 90));
                 // Returning at midday needs a morning exit already written in time. 10% of returns
                 // are keyed in by hand.
-                if (sabah < simdi.AddMinutes(-5) && gidis < simdi.AddMinutes(-5) && Demo.Olasilik(45))
+                if (cikti && gidis < simdi.AddMinutes(-5) && Demo.Olasilik(45))
                     Hareket(app, o.Id, gidis, "giris", Demo.Olasilik(10) ? "elle" : "usb_okuyucu");
             }
         });
@@ -663,7 +676,7 @@ public static class YpDemo
         foreach (var (o, gunOnce) in new[]
         {
             (ogrenciler[1], 9), (ogrenciler[12], 8),
-            (ogrenciler.Where(x => x.Lise).Skip(1).First(), 9), (ogrenciler[20], 2)
+            (ogrenciler.Where(x => x.Lise).Skip(1).First(), 9), (ogrenciler[19], 2)
         })
         {
             // Past leaves start at 17:00. A weekend leave returns two days later, the "gec_donus"
@@ -754,15 +767,6 @@ public static class YpDemo
             Yp.YoklamaIsaretle(app, etutKalem.Id, "var", null, null);
 
         // === 8) AYRILIŞ, ESKİ DÖNEM, YENİ KAYITLAR ================================
-        var ayrilan = ogrenciler.Where(o => !o.Lise && o.Bina == "B").Skip(2).First();
-        // A student leaves 9 days ago, but only if that date is more than three days into the
-        // term. Otherwise no departure is written.
-        var eskireil = bugun.AddDays(-9);
-        if (eskireil > donemBasi.AddDays(3))
-            Yp.Ayrilis(app, ayrilan.Id, T(eskireil), "ekonomik",
-                "Karyola ve yatak: tam\nElbise dolabı: kapak menteşesi gevşek\nÇalışma masası ve sandalye: tam",
-                450m);
-
         // Geçen dönemi tamamlayıp çıkmış öğrenciler (depozito iadesiyle)
         foreach (var (ad, sad, cins, oda, dlm) in new[] {
             ("Büşra","Tekin","kiz","A-203-1",      "iade_edildi"),

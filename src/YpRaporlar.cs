@@ -441,7 +441,7 @@ public static class YpRaporlar
             N(DurumSayisi(x.Value, "gec_geldi")), N(DurumSayisi(x.Value, "izinli")), N(DurumSayisi(x.Value, "raporlu"))]).ToList();
         // Roll calls from before today that are still open within the range. Today's open roll
         // calls are not counted yet.
-        var acik = app.Listele("yoklama", new Kosul { ["durum"] = "acik", ["tarih <"] = Tr.Bugun(), ["tarih >="] = bas }, "tarih ASC");
+        var acik = app.Listele("yoklama", new Kosul { ["durum"] = "acik", ["tarih <"] = Tr.Bugun(), ["tarih >="] = bas, ["tarih <="] = bit }, "tarih ASC");
         var acikSat = acik.Select((y) => (object[])[y.Metin("yoklama_no"), Tr.TarihBicim(y["tarih"]), app.GorunumAdi("bina", y.Tam("bina_id")), app.Goster("yoklama", "tur", y["tur"])]).ToList();
         // Akşam yoklaması eksikliği: fiilen dolu binalarda bir gün akşam yoklaması alınmamışsa listelenir.
         var yapilmamis = new List<object[]>();
