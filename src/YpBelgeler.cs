@@ -169,10 +169,11 @@ public static class YpBelgeler
     public static void IlisikKesme(BelgeYazici b, Kayit s, Uygulama app)
     {
         var o = app.Bul("ogrenci", s.Tam("ogrenci_id")) ?? new Kayit();
-        // Only the most recent placement that has an exit time is used. If the student never left,
-        // y is null and the handover fields below show "—".
+        // The most recent placement of this contract that has an exit time is used, else the
+        // student's most recent one. If the student never left, y is null and the handover fields
+        // below show "—".
         var y = app.Db.Satir(
-            "SELECT * FROM `yerlesim` WHERE `ogrenci_id` = ? AND `cikis_zamani` IS NOT NULL ORDER BY `cikis_zamani` DESC LIMIT 1", o.Id);
+            "SELECT * FROM `yerlesim` WHERE `ogrenci_id` = ? AND `cikis_zamani` IS NOT NULL ORDER BY COALESCE(`sozlesme_id` = ?, 0) DESC, `cikis_zamani` DESC LIMIT 1", o.Id, s.Id);
         var fesih = FesihHesap(app, s, null);
         var ilisik = Ilisik(app, s);
 

@@ -53,6 +53,14 @@ public sealed class BelgelerTesti(BelgelerTesti.Demo d) : IClassFixture<Belgeler
 
         var bitti = Ilk("SELECT * FROM `sozlesme` WHERE `durum` = 'tamamlandi'");
         Assert.Contains("Öğrenciye toplam iade</td><td class=\"sag\">" + P(Ilisik(App, bitti).ToplamIade), Belge("sozlesme", bitti.Id, "ilisik-kesme"));
+        // Sonraki bir konaklamanın çıkışı eski sözleşmenin tutanağına geçmez.
+        var kendi = Ilk("SELECT * FROM `yerlesim` WHERE `sozlesme_id` = " + bitti.Id);
+        var sonra = Cevir.Tarih(kendi.Metin("cikis_zamani"))!.Value.Date;
+        App.Kaydet("yerlesim", new Kayit { ["ogrenci_id"] = bitti["ogrenci_id"], ["yatak_id"] = kendi["yatak_id"], ["giris_zamani"] = TarihMetni(sonra.AddDays(3)) + " 12:00:00",
+            ["cikis_zamani"] = TarihMetni(sonra.AddDays(10)) + " 12:00:00", ["cikis_kontrol"] = "Yaz konaklaması teslimi" });
+        var tutanak = Belge("sozlesme", bitti.Id, "ilisik-kesme");
+        Assert.Contains(kendi.Metin("cikis_kontrol"), tutanak);
+        Assert.DoesNotContain("Yaz konaklaması teslimi", tutanak);
 
         var ekstre = Belge("ogrenci", t2.Tam("ogrenci_id"), "hesap-ekstresi");
         Assert.Contains(t2.Metin("makbuz_no"), ekstre);
