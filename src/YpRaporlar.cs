@@ -29,11 +29,11 @@ public static class YpRaporlar
     public static (string Bas, string Bit) TarihAraligi(SayfaBaglami b, int gunGeri = 30)
     {
         // When no valid "bas" parameter is given, the range starts gunGeri days before today.
-        var a = Alan.TarihCoz(Yp.M(b.Al("bas"))) ?? Tr.TarihEkle(Tr.Bugun(), -gunGeri, "day");
-        var c = Alan.TarihCoz(Yp.M(b.Al("bit"))) ?? Tr.Bugun();
+        var bas = Alan.TarihCoz(Yp.M(b.Al("bas"))) ?? Tr.TarihEkle(Tr.Bugun(), -gunGeri, "day");
+        var bit = Alan.TarihCoz(Yp.M(b.Al("bit"))) ?? Tr.Bugun();
         // Puts the earlier date first whatever order the user picked, using an ordinal comparison
         // of the date strings. Callers can therefore rely on Bas <= Bit.
-        return string.CompareOrdinal(c, a) >= 0 ? (a, c) : (c, a);
+        return string.CompareOrdinal(bit, bas) >= 0 ? (bas, bit) : (bit, bas);
     }
 
     static DateTime? T(string s) => Cevir.Tarih(s);
@@ -122,14 +122,14 @@ public static class YpRaporlar
         // The occupancy snapshot is taken for the "tarih" parameter, or today when it is missing
         // or unreadable.
         var tarih = Alan.TarihCoz(Yp.M(b.Al("tarih"))) ?? Tr.Bugun();
-        var yata = Yp.YatakHaritasi(app, tarih);
+        var harita = Yp.YatakHaritasi(app, tarih);
         var gruplar = new Dictionary<string, Dictionary<string, long>>(StringComparer.Ordinal);
         var grupBaslik = new Dictionary<string, (string Bina, string Ot)>(StringComparer.Ordinal);
-        var bakimda = new List<object[]>();
+        var ayrilacaklar = new List<object[]>();
         foreach (var r in app.Db.Satirlar("SELECT y.`id`, y.`yatak_kodu`, o.`oda_tipi`, b.`ad` AS bina FROM `yatak` y JOIN `oda` o ON o.`id` = y.`oda_id` JOIN `bina` b ON b.`id` = o.`bina_id` ORDER BY b.`ad`, o.`oda_tipi`"))
         {
             // A bed missing from the map for this date counts as empty.
-            var hal = yata.TryGetValue(r.Id, out var h) ? h : new Yp.YatakHali("bos", null, null, null);
+            var hal = harita.TryGetValue(r.Id, out var h) ? h : new Yp.YatakHali("bos", null, null, null);
             // Rows are grouped by building and room type. The "|" joins the two parts into a
             // single dictionary key.
             var ad = r.Metin("bina") + "|" + r.Metin("oda_tipi");
@@ -145,7 +145,7 @@ public static class YpRaporlar
             // Beds marked "ayrilacak" still count as occupied in the totals. They are also listed
             // separately in the table of beds leaving soon.
             g[hal.Durum == "ayrilacak" ? "dolu" : hal.Durum]++;
-            if (hal.Durum == "ayrilacak") bakimda.Add([r.Metin("yatak_kodu"), hal.OgrenciId is { } o ? app.GorunumAdi("ogrenci", o) : "—", Tr.TarihBicim(hal.Bitis)]);
+            if (hal.Durum == "ayrilacak") ayrilacaklar.Add([r.Metin("yatak_kodu"), hal.OgrenciId is { } o ? app.GorunumAdi("ogrenci", o) : "—", Tr.TarihBicim(hal.Bitis)]);
         }
         var gen = new Dictionary<string, long> { ["toplam"] = 0, ["bakimda"] = 0, ["dolu"] = 0, ["rezerve"] = 0, ["bos"] = 0 };
         var sat = new List<object[]>();
@@ -164,12 +164,12 @@ public static class YpRaporlar
         var toplamAktif = gen["toplam"] - gen["bakimda"];
         var tarihGirdi = Ui.Tarih(null, T(tarih));
         tarihGirdi.Width = 150;
-        var satirlarUst = Satir(
+        var filtreSatiri = Satir(
             Ui.Yazi("Tarih"),
             tarihGirdi,
             Ui.Buton("Göster", "ikincil", "filtre", () => { b.Parametreler["tarih"] = tarihGirdi.Deger is { } secilen ? Yp.TarihMetni(secilen) : tarih; b.Yenile(); }));
         return Ui.Dikey(16, [
-            Ui.Kart(satirlarUst, null),
+            Ui.Kart(filtreSatiri, null),
             Ui.DengeliIzgara(new[]
             {
                 Ui.Istatistik("Aktif yatak", N(toplamAktif), "yatak", "mavi", "Bakımda " + N(gen["bakimda"])),
@@ -180,7 +180,7 @@ public static class YpRaporlar
             Ui.Kart(Ui.Tablo(["Bina", "Oda tipi", new TabloSutunu("Toplam", true), new TabloSutunu("Bakımda", true), new TabloSutunu("Dolu", true), new TabloSutunu("Rezerve", true), new TabloSutunu("Boş", true), new TabloSutunu("Doluluk", true)],
                 sat, ["Toplam", "", N(gen["toplam"]), N(gen["bakimda"]), N(gen["dolu"]), N(gen["rezerve"]), N(gen["bos"]), Yuzde(gen["dolu"], toplamAktif)], bos: "Kayıt bulunamadı.", satirSec: true),
                 "Bina ve oda tipine göre (" + Tr.TarihBicim(tarih) + ")"),
-            Ui.Kart(Ui.Tablo(["Yatak", "Öğrenci", "Sözleşme bitişi"], bakimda, bos: "30 gün içinde boşalacak yatak yok."), "30 gün içinde boşalacak yataklar"),
+            Ui.Kart(Ui.Tablo(["Yatak", "Öğrenci", "Sözleşme bitişi"], ayrilacaklar, bos: "30 gün içinde boşalacak yatak yok."), "30 gün içinde boşalacak yataklar"),
         ]);
     }
 
@@ -201,8 +201,7 @@ public static class YpRaporlar
         var kirilim = new Dictionary<string, (long Sayi, decimal Net, decimal Ay)>(StringComparer.Ordinal);
         foreach (var s in sozlesmeler)
         {
-            var b0 = s.Ondalik("liste_ucreti");
-            liste += b0;
+            liste += s.Ondalik("liste_ucreti");
             var ham = Yp.HamIndirim(s);
             // Excludes the separately approved extra discount, leaving only the percentage-based
             // discount amount to split.
@@ -216,8 +215,8 @@ public static class YpRaporlar
             ek += s.Ondalik("ek_indirim_tutari");
             // A terminated contract contributes only the fee earned up to termination, not its
             // full net fee.
-            var t2 = s.Metin("durum") == "feshedildi" ? s.Ondalik("hak_edilen_ucret") : s.Ondalik("net_ucret");
-            net += t2;
+            var netTutar = s.Metin("durum") == "feshedildi" ? s.Ondalik("hak_edilen_ucret") : s.Ondalik("net_ucret");
+            net += netTutar;
             // Collections count only down payment, instalment and termination payments that are
             // not cancelled. Deposits are left out of revenue.
             tahsil += app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `taksit` WHERE `sozlesme_id` = ? AND `tur` IN ('pesinat','taksit','fesih') AND `durum` <> 'iptal'", s.Id);
@@ -228,7 +227,7 @@ public static class YpRaporlar
                 + " · " + (Yp.Yemek.TryGetValue(s.Metin("yemek_paketi"), out var ye) ? ye : s.Metin("yemek_paketi"));
             // Keeps the contract count, the net amount and the month count per key. Together they
             // give a per-bed monthly figure in the breakdown.
-            kirilim[anahtar] = kirilim.TryGetValue(anahtar, out var ka) ? (ka.Sayi + 1, ka.Net + t2, ka.Ay + s.Ondalik("ay_sayisi")) : (1, t2, s.Ondalik("ay_sayisi"));
+            kirilim[anahtar] = kirilim.TryGetValue(anahtar, out var ka) ? (ka.Sayi + 1, ka.Net + netTutar, ka.Ay + s.Ondalik("ay_sayisi")) : (1, netTutar, s.Ondalik("ay_sayisi"));
         }
 
         var sat = new[]
@@ -237,7 +236,7 @@ public static class YpRaporlar
             ["Peşin ödeme indirimi", P(pesin)], ["Ek indirim (onaylı)", P(ek)], ["Net tahakkuk (fesihte hak edilen)", Ui.Kalin(P(net))],
             ["Tahsil edilen", P(tahsil)], ["Kalan", P(net - tahsil)],
         };
-        var tablo2 = Ui.Kart(Ui.Tablo(["Kalem", new TabloSutunu("Tutar", true)], sat, bos: "Kayıt bulunamadı."), "Gelir özeti (" + N(sozlesmeler.Count) + " sözleşme)");
+        var ozetKart = Ui.Kart(Ui.Tablo(["Kalem", new TabloSutunu("Tutar", true)], sat, bos: "Kayıt bulunamadı."), "Gelir özeti (" + N(sozlesmeler.Count) + " sözleşme)");
         var kirilimSat = kirilim.OrderBy((k) => k.Key, StringComparer.Ordinal)
             .Select((k) => (object[])[k.Key, N(k.Value.Sayi), P(k.Value.Net), P(k.Value.Ay > 0 ? Yp.Yuvarla(k.Value.Net / k.Value.Ay, 2) : 0m)]).ToList();
         return Ui.Dikey(16, [
@@ -249,7 +248,7 @@ public static class YpRaporlar
                 Ui.Istatistik("Toplam indirim", P(erken + kardes + burs + pesin + ek), "yuzde", "mor", Yuzde(erken + kardes + burs + pesin + ek, liste)),
                 Ui.Istatistik("Yatak başı aylık", P(ay > 0 ? Yp.Yuvarla(net / ay, 2) : 0m), "yatak", "turkuaz"),
             }),
-            Ui.Kolonlar((tablo2, 1), (Ui.Kart(Ui.Tablo(["Oda tipi · yemek", new TabloSutunu("Sözleşme", true), new TabloSutunu("Net", true), new TabloSutunu("Aylık / yatak", true)],
+            Ui.Kolonlar((ozetKart, 1), (Ui.Kart(Ui.Tablo(["Oda tipi · yemek", new TabloSutunu("Sözleşme", true), new TabloSutunu("Net", true), new TabloSutunu("Aylık / yatak", true)],
                 kirilimSat, bos: "Bu dönemde imzalı sözleşme yok."), "Oda tipi ve yemek paketi kırılımı"), 1.4)),
         ]);
     }
@@ -268,10 +267,10 @@ public static class YpRaporlar
         // yet overdue.
         foreach (var r in app.Db.Satirlar("SELECT `ogrenci_id`, `vade_tarihi`, `kalan` FROM `taksit` WHERE `durum` <> 'iptal' AND `kalan` > 0 AND `vade_tarihi` < ? ORDER BY `vade_tarihi` ASC", bugun))
         {
-            var g2 = Yp.GunFark(r["vade_tarihi"], bugun);
+            var gecikmeGun = Yp.GunFark(r["vade_tarihi"], bugun);
             // Days overdue map to buckets with inclusive upper bounds. For example, 30 days falls
             // in d1, 31 in d2, 90 in d3 and 91 in d4.
-            var d = g2 <= 30 ? "d1" : g2 <= 60 ? "d2" : g2 <= 90 ? "d3" : "d4";
+            var d = gecikmeGun <= 30 ? "d1" : gecikmeGun <= 60 ? "d2" : gecikmeGun <= 90 ? "d3" : "d4";
             g[d].Add(new Gecikmis(r.Tam("ogrenci_id"), r.Ondalik("kalan"), r.Metin("vade_tarihi")));
         }
         return g;
@@ -357,7 +356,7 @@ public static class YpRaporlar
         var toplam = gecerli.Sum((t) => t.Ondalik("tutar"));
         var disaDugme = Ui.Buton("Excel", "hayalet", "excel", () => DisaAktar.Tablo(app, "tahsilat-" + bas + "-" + bit, "Tahsilatlar",
             ["Makbuz", "Tarih", "Öğrenci", "Yöntem", "Tutar", "Tahsil eden", "İptal"],
-            liste.Select(t => (IReadOnlyList<object>)new object[] { t.Metin("makbuz_no"), Tr.TarihBicim(t["tarih"]), app.GorunumAdi("ogrenci", t.Tam("ogrenci_id")), app.Goster("tahsilat", "odeme_yontemi", t["odeme_yontemi"]), t.Ondalik("tutar"), t.Tam("alan_personel") > 0 ? app.KullaniciAdi(t.Tam("alan_personel")) : string.Empty, t.Bool("iptal") ? "İptal: " + t.Metin("iptal_nedeni") : string.Empty })));
+            liste.Select(t => new object[] { t.Metin("makbuz_no"), Tr.TarihBicim(t["tarih"]), app.GorunumAdi("ogrenci", t.Tam("ogrenci_id")), app.Goster("tahsilat", "odeme_yontemi", t["odeme_yontemi"]), t.Ondalik("tutar"), t.Tam("alan_personel") > 0 ? app.KullaniciAdi(t.Tam("alan_personel")) : string.Empty, t.Bool("iptal") ? "İptal: " + t.Metin("iptal_nedeni") : string.Empty })));
         // Column names ending in ":sag" are right-aligned, like the numeric TabloSutunu columns
         // elsewhere.
         var sutunlar = new[] { "Kalem", "Makbuz:sag", "Tutar:sag" };
@@ -437,7 +436,7 @@ public static class YpRaporlar
         // Students with the most absences plus late arrivals are listed first.
         var sirali = ogrenci.OrderByDescending((x) => DurumSayisi(x.Value, "yok") + DurumSayisi(x.Value, "gec_geldi")).ToList();
         var sat = sirali.Select((x) => (object[])[app.GorunumAdi("ogrenci", x.Key), N(x.Value.Values.Sum()),
-            N(DurumSayisi(x.Value, "var")), DurumSayisi(x.Value, "yok") > 0 ? (object)Ui.Rozet(N(DurumSayisi(x.Value, "yok")), "kirmizi") : "0",
+            N(DurumSayisi(x.Value, "var")), DurumSayisi(x.Value, "yok") > 0 ? Ui.Rozet(N(DurumSayisi(x.Value, "yok")), "kirmizi") : "0",
             N(DurumSayisi(x.Value, "gec_geldi")), N(DurumSayisi(x.Value, "izinli")), N(DurumSayisi(x.Value, "raporlu"))]).ToList();
         // Roll calls from before today that are still open within the range. Today's open roll
         // calls are not counted yet.
@@ -493,7 +492,7 @@ public static class YpRaporlar
         var kapi = app.Db.Satirlar("SELECT `ogrenci_id`, SUM(CASE WHEN `uyari` = 'kapanis_sonrasi' THEN 1 ELSE 0 END) AS ks, SUM(CASE WHEN `uyari` = 'izinsiz_gece_cikisi' THEN 1 ELSE 0 END) AS ig, MAX(`gec_kalma_dk`) AS mx FROM `giris_cikis` WHERE `zaman` >= ? AND `zaman` <= ? AND `uyari` IN ('kapanis_sonrasi','izinsiz_gece_cikisi') GROUP BY `ogrenci_id` ORDER BY ks + ig DESC",
                 bas + " 00:00:00", bit + " 23:59:59")
             .Select((r) => (object[])[app.GorunumAdi("ogrenci", r.Tam("ogrenci_id")), N(r.Tam("ks")),
-                r.Tam("ig") > 0 ? (object)Ui.Rozet(N(r.Tam("ig")), "kirmizi") : "0", N(r.Tam("mx")) + " dk"]).ToList();
+                r.Tam("ig") > 0 ? Ui.Rozet(N(r.Tam("ig")), "kirmizi") : "0", N(r.Tam("mx")) + " dk"]).ToList();
         var red = izinler.Where((i) => i.Metin("durum") == "reddedildi").Select((i) => (object[])[i.Metin("izin_no"), app.GorunumAdi("ogrenci", i.Tam("ogrenci_id")),
             app.Goster("izin", "tur", i["tur"]), Tr.TarihSaatBicim(i["cikis_planlanan"]), i.Metin("veli_onay_durumu") == "reddedildi" ? "Veli" : "Yurt"]).ToList();
         return Ui.Dikey(16, [
@@ -531,7 +530,7 @@ public static class YpRaporlar
         }).ToList();
         var disaDugme = Ui.Buton("Excel", "hayalet", "excel", () => DisaAktar.Tablo(app, "kbs-uyum-" + bas + "-" + bit, "KBS uyum",
             ["Kişi", "Bildirim", "Hareket zamanı", "Son süre", "Bildirildi", "Bildiren", "Sonuç"],
-            u.Satirlar.Select(s => (IReadOnlyList<object>)new object[] { s.Varlik == "kapi_defteri" ? Yp.M(s.Kayit["ziyaretci_ad_soyad"]) : app.GorunumAdi("ogrenci", s.Kayit.Tam("ogrenci_id")), s.Tur, Tr.TarihSaatBicim(s.Zaman), Tr.TarihSaatBicim(s.Son),
+            u.Satirlar.Select(s => new object[] { s.Varlik == "kapi_defteri" ? Yp.M(s.Kayit["ziyaretci_ad_soyad"]) : app.GorunumAdi("ogrenci", s.Kayit.Tam("ogrenci_id")), s.Tur, Tr.TarihSaatBicim(s.Zaman), Tr.TarihSaatBicim(s.Son),
                 s.Bildirim == null ? string.Empty : Tr.TarihSaatBicim(s.Bildirim), s.Bildiren is { } bb && bb > 0 ? app.KullaniciAdi(bb) : string.Empty, etiket[s.Sonuc].Ad })));
         return Ui.Dikey(16, [
             Ui.Kart(TarihFiltresi(b, bas, bit, disaDugme)),
@@ -554,7 +553,7 @@ public static class YpRaporlar
         var (bas, bit) = TarihAraligi(b, 90);
         var liste = app.Listele("talep_ariza", new Kosul { ["acilis_zamani >="] = bas + " 00:00:00", ["acilis_zamani <="] = bit + " 23:59:59" }, "acilis_zamani ASC");
         var kategoriler = app.Varlik("talep_ariza").Alanlar["kategori"].Secenekler;
-        object[] Satir(string ad, List<Kayit> l)
+        object[] GrupSatiri(string ad, List<Kayit> l)
         {
             var kapanan = l.Where((t) => t.Metin("durum") == "tamamlandi").ToList();
             // A request breaches the SLA when its duration in hours exceeds the limit for its
@@ -564,12 +563,12 @@ public static class YpRaporlar
             return [ad, N(l.Count), N(kapanan.Count), kapanan.Count > 0 ? Tr.SayiKisa(kapanan.Average((t) => Yp.SureSaat(t)), 1) + " sa" : "—",
                 asim > 0 ? Ui.Rozet(N(asim), "kirmizi") : "0", P(l.Sum((t) => t.Ondalik("malzeme_maliyeti"))), P(l.Where((t) => t.Bool("ogrenci_kusurlu")).Sum((t) => t.Ondalik("yansitilan_tutar")))];
         }
-        var kategori = liste.GroupBy((t) => t.Metin("kategori")).Select((g) => Satir(kategoriler.TryGetValue(g.Key, out var a) ? a : g.Key, g.ToList())).ToList();
-        var personel = liste.GroupBy((t) => t.Tam("atanan")).Select((g) => Satir(g.Key > 0 ? app.KullaniciAdi(g.Key) : "Atanmamış", g.ToList())).ToList();
+        var kategori = liste.GroupBy((t) => t.Metin("kategori")).Select((g) => GrupSatiri(kategoriler.TryGetValue(g.Key, out var a) ? a : g.Key, g.ToList())).ToList();
+        var personel = liste.GroupBy((t) => t.Tam("atanan")).Select((g) => GrupSatiri(g.Key > 0 ? app.KullaniciAdi(g.Key) : "Atanmamış", g.ToList())).ToList();
         // The ten rooms with the most requests. Requests without a room are skipped.
         var odalar = liste.Where((t) => t.Tam("oda_id") > 0).GroupBy((t) => t.Tam("oda_id")).OrderByDescending((g) => g.Count()).Take(10)
             .Select((g) => (object[])[app.GorunumAdi("oda", g.Key), N(g.Count())]).ToList();
-        var lblBasliklar = new[] { "Grup", "Talep:sag", "Tamamlanan:sag", "Ort. kapanış:sag", "SLA aşımı", "Malzeme:sag", "Yansıtılan:sag" };
+        var sutunBasliklari = new[] { "Grup", "Talep:sag", "Tamamlanan:sag", "Ort. kapanış:sag", "SLA aşımı", "Malzeme:sag", "Yansıtılan:sag" };
         var asimSayisi = liste.Count((t) => t.Metin("durum") != "iptal" && Yp.SureSaat(t) > Yp.SlaSaat(app, t.Metin("oncelik")));
         return Ui.Dikey(16, [
             Ui.Kart(TarihFiltresi(b, bas, bit)),
@@ -580,8 +579,8 @@ public static class YpRaporlar
                 Ui.Istatistik("Malzeme maliyeti", P(liste.Sum((t) => t.Ondalik("malzeme_maliyeti"))), "para", "turuncu"),
                 Ui.Istatistik("Öğrenciye yansıtılan", P(liste.Where((t) => t.Bool("ogrenci_kusurlu")).Sum((t) => t.Ondalik("yansitilan_tutar"))), "cuzdan", "mor"),
             }),
-            Ui.Kart(Ui.Tablo(lblBasliklar.Select((s, i) => i == 0 ? (TabloSutunu)"Kategori" : s).ToList(), kategori, bos: "Bu aralıkta talep yok.", satirSec: true), "Kategori bazında"),
-            Ui.Kolonlar((Ui.Kart(Ui.Tablo(lblBasliklar.Select((s, i) => i == 0 ? (TabloSutunu)"Personel" : s).ToList(), personel, bos: "—", satirSec: true), "Atanan personel bazında"), 2),
+            Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Kategori" : s).ToList(), kategori, bos: "Bu aralıkta talep yok.", satirSec: true), "Kategori bazında"),
+            Ui.Kolonlar((Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Personel" : s).ToList(), personel, bos: "—", satirSec: true), "Atanan personel bazında"), 2),
                          (Ui.Kart(Ui.Tablo(["Oda", "Talep:sag"], odalar, bos: "—"), "En çok talep gelen odalar"), 1)),
         ]);
     }
@@ -622,7 +621,7 @@ public static class YpRaporlar
         var hedef = DonemParam(app, b, "hedef", () => Yp.GelecekDonem(app));
         var filtre = Ui.Kart(Satir(DonemSecimi(app, b, "kaynak", kaynak, "Kaynak dönem"), DonemSecimi(app, b, "hedef", hedef, "Hedef dönem")));
         // With no source term the rate is not computed and all three values are 0.
-        var (tekrar, kaynakli, oran) = kaynak > 0 ? Yp.YenidenKayitOrani(app, kaynak, hedef) : (0, 0, 0m);
+        var (aday, yapan, oran) = kaynak > 0 ? Yp.YenidenKayitOrani(app, kaynak, hedef) : (0, 0, 0m);
         // Terminations are counted across all terms, not only the selected ones.
         var fesihler = app.Listele("sozlesme", new Kosul { ["durum"] = "feshedildi" }, "fesih_tarihi DESC");
         var nedenSecenek = app.Varlik("sozlesme").Alanlar["fesih_nedeni"].Secenekler;
@@ -630,17 +629,17 @@ public static class YpRaporlar
             .Where((r) => Yp.M(r["c"]).Length > 0).Select((r) => Yp.GunFark(r["g"], r["c"])).ToList();
         var kaynakSat = app.Varlik("ogrenci").Alanlar["kaynak"].Secenekler.Select((k) =>
         {
-            var say = app.Db.DegerTam("SELECT COUNT(*) FROM `ogrenci` WHERE `kaynak` = ?", k.Key);
+            var basvuru = app.Db.DegerTam("SELECT COUNT(*) FROM `ogrenci` WHERE `kaynak` = ?", k.Key);
             // Counts distinct students from each source who have at least one signed contract.
             // This feeds the conversion percentage.
-            var kay = app.Db.DegerTam("SELECT COUNT(DISTINCT o.`id`) FROM `ogrenci` o JOIN `sozlesme` s ON s.`ogrenci_id` = o.`id` WHERE o.`kaynak` = ? AND s.`durum` IN ('imzalandi','aktif','feshedildi','tamamlandi')", k.Key);
-            return (object[])[k.Value, N(say), N(kay), Yuzde(kay, say)];
+            var sozlesmeli = app.Db.DegerTam("SELECT COUNT(DISTINCT o.`id`) FROM `ogrenci` o JOIN `sozlesme` s ON s.`ogrenci_id` = o.`id` WHERE o.`kaynak` = ? AND s.`durum` IN ('imzalandi','aktif','feshedildi','tamamlandi')", k.Key);
+            return (object[])[k.Value, N(basvuru), N(sozlesmeli), Yuzde(sozlesmeli, basvuru)];
         }).Where((r) => (string)r[1] != "0").ToList();
         return Ui.Dikey(16, [
             filtre,
             Ui.DengeliIzgara(new[]
             {
-                Ui.Istatistik("Yeniden kayıt oranı", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor", N(kaynakli) + " / " + N(tekrar) + " öğrenci"),
+                Ui.Istatistik("Yeniden kayıt oranı", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor", N(yapan) + " / " + N(aday) + " öğrenci"),
                 Ui.Istatistik("Erken ayrılış (fesih)", N(fesihler.Count), "cikis", "turuncu"),
                 Ui.Istatistik("Ortalama kalış", kalis.Count > 0 ? N((long)Math.Round(kalis.Average())) + " gün" : "—", "takvim", "mavi", N(kalis.Count) + " ayrılan öğrenci"),
                 Ui.Istatistik("Ön kayıtta bekleyen", N(app.Say("ogrenci", new() { ["durum"] = "on_kayit" })), "kullanici_ekle", "sari"),
