@@ -45,10 +45,10 @@ namespace YurtPusula
 
             var belgeSatirlari = Yp.BinaBelgeleri
                 .Select(x => {
-                    object dt = b[x.Item1];
-                    if (Yp.M(dt).Length == 0) return new object[] { x.Item2, "—", Ui.Rozet("Girilmedi", "gri") };
+                    object dt = b[x.Alan];
+                    if (Yp.M(dt).Length == 0) return new object[] { x.Ad, "—", Ui.Rozet("Girilmedi", "gri") };
                     int kalan = Yp.GunFark(Tr.Bugun(), dt);
-                    return new object[] { x.Item2, Tr.TarihBicim(dt), kalan < 0 ? Ui.Rozet(N(-kalan) + " gün geçti", "kirmizi") : kalan <= 30 ? Ui.Rozet(N(kalan) + " gün", "turuncu") : Ui.Rozet("Geçerli", "yesil") };
+                    return new object[] { x.Ad, Tr.TarihBicim(dt), kalan < 0 ? Ui.Rozet(N(-kalan) + " gün geçti", "kirmizi") : kalan <= 30 ? Ui.Rozet(N(kalan) + " gün", "turuncu") : Ui.Rozet("Geçerli", "yesil") };
                 })
                 .ToList();
             // A plain string converts to a default column.
@@ -76,10 +76,10 @@ namespace YurtPusula
             istat.Add(Ui.Istatistik("Yatak", Yp.OgrenciYatagi(app, id) ?? "—", "yatak", "mavi"));
             if (app.Kimlik.Izin("taksit", "oku"))
             {
-                decimal vade = Yp.Borc(app, id, true);
+                decimal vadesiGelen = Yp.Borc(app, id, true);
                 // Only the due-date debt is clamped at zero for display. The colour still tests
                 // the raw value, and the total-open line shows the unclamped figure.
-                istat.Add(Ui.Istatistik("Vadesi gelen borç", P(Math.Max(0, vade)), "para", vade > 0 ? "kirmizi" : "yesil", "Toplam açık: " + P(Yp.Borc(app, id, false))));
+                istat.Add(Ui.Istatistik("Vadesi gelen borç", P(Math.Max(0, vadesiGelen)), "para", vadesiGelen > 0 ? "kirmizi" : "yesil", "Toplam açık: " + P(Yp.Borc(app, id, false))));
                 decimal av = Yp.Avans(app, id);
                 // The advance card is shown only when there is a positive advance.
                 if (av > 0) istat.Add(Ui.Istatistik("Avans", P(av), "cuzdan", "turkuaz"));
@@ -170,15 +170,15 @@ namespace YurtPusula
             // The clearance and refund block is shown only for contracts that have ended.
             if (s.Metin("durum") == "feshedildi" || s.Metin("durum") == "tamamlandi")
             {
-                var i = Yp.Ilisik(app, s);
+                var ilisik = Yp.Ilisik(app, s);
                 cocuklar.Children.Add(Ui.UstBaslik("İlişik kesme ve depozito iadesi"));
                 cocuklar.Children.Add(Ui.TanimListesi(
-                    ("Tahsil edilen depozito", P(i.DepozitoTahsil)),
-                    ("Açık borç (hasar, fesih, ek hizmet)", P(i.AcikBorc)),
-                    ("Depozitodan iade", P(i.DepozitoIade)),
-                    ("Fazla ödeme (avans) iadesi", P(i.Avans)),
-                    ("Öğrenciye toplam iade", Ui.Kalin(P(i.ToplamIade))),
-                    ("Kalan borç", P(i.KalanBorc))
+                    ("Tahsil edilen depozito", P(ilisik.DepozitoTahsil)),
+                    ("Açık borç (hasar, fesih, ek hizmet)", P(ilisik.AcikBorc)),
+                    ("Depozitodan iade", P(ilisik.DepozitoIade)),
+                    ("Fazla ödeme (avans) iadesi", P(ilisik.Avans)),
+                    ("Öğrenciye toplam iade", Ui.Kalin(P(ilisik.ToplamIade))),
+                    ("Kalan borç", P(ilisik.KalanBorc))
                 ));
                 cocuklar.Children.Add(Ui.Buton("İlişik kesme formu", "hayalet", "pdf", () => Gezgin.Yazdir("sozlesme", id, "ilisik-kesme")));
             }
@@ -309,7 +309,7 @@ namespace YurtPusula
                 cocuklar.Children.Add(Ui.ListeOgesi(app.GorunumAdi("ogrenci", g.Tam("ogrenci_id")), Tr.TarihSaatBicim(g["zaman"]) + " · " + g.Metin("kapi"),
                     "kirmizi", Ui.Rozet(Yp.Uyari.TryGetValue(g.Metin("uyari"), out var a) ? a : g.Metin("uyari"), "kirmizi"), () => Gezgin.Ac("giris_cikis", gid)));
             }
-            return cocuklar.Children.Count == 0 ? Ui.Bos("Geciken dönüş ve son 24 saatte izinsiz gece çıkışı yok.", "onay") : (object)cocuklar;
+            return cocuklar.Children.Count == 0 ? Ui.Bos("Geciken dönüş ve son 24 saatte izinsiz gece çıkışı yok.", "onay") : cocuklar;
         }
 
         /// <summary>KBS bildirimi bekleyen kayıtlar.</summary>
@@ -366,12 +366,12 @@ namespace YurtPusula
             long imzali = app.Db.DegerTam("SELECT COUNT(*) FROM `sozlesme` WHERE `donem_id` = ? AND `durum` IN ('imzalandi','aktif')", gelecek.Id);
             // Without an active term the rate shows 0 instead of comparing against a term that
             // does not exist.
-            var (yeniden, bu, oran) = donem == null ? (0, 0, 0m) : Yp.YenidenKayitOrani(app, donem.Id, gelecek.Id);
+            var (aday, yapan, oran) = donem == null ? (0, 0, 0m) : Yp.YenidenKayitOrani(app, donem.Id, gelecek.Id);
             return Ui.Dikey(8,
                 Ui.Izgara(new UIElement[] {
                     Ui.Istatistik("Taslak / rezerve", N(taslak), "takvim", "sari", gelecek.Metin("ad")),
                     Ui.Istatistik("İmzalı", N(imzali), "onay", "yesil"),
-                    Ui.Istatistik("Yeniden kayıt", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor", N(bu) + " / " + N(yeniden) + " öğrenci")
+                    Ui.Istatistik("Yeniden kayıt", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor", N(yapan) + " / " + N(aday) + " öğrenci")
                 }, 3, 10, 140),
                 Ui.Buton("Toplu yeniden kayıt", "hayalet", "yenile", () => Gezgin.Sayfa("doluluk", new { sekme = "yeniden" })));
         }
@@ -424,7 +424,7 @@ namespace YurtPusula
                 long oid = o.Id;
                 cocuklar.Children.Add(Ui.ListeOgesi("İkamet izni — " + o.Metin("ad") + " " + o.Metin("soyad"), Tr.TarihBicim(o["ikamet_izni_bitis"]), kalan < 0 ? "kirmizi" : "turuncu", Ui.Rozet(kalan < 0 ? N(-kalan) + " gün geçti" : N(kalan) + " gün", kalan < 0 ? "kirmizi" : "turuncu"), () => Gezgin.Ac("ogrenci", oid)));
             }
-            return cocuklar.Children.Count == 0 ? Ui.Bos("30 gün içinde dolan belge ya da ikamet izni yok.", "onay") : (object)cocuklar;
+            return cocuklar.Children.Count == 0 ? Ui.Bos("30 gün içinde dolan belge ya da ikamet izni yok.", "onay") : cocuklar;
         }
 
         /// <summary>Ayrılışta bekleyen depozito iadeleri.</summary>

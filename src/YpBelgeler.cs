@@ -40,7 +40,7 @@ public static class YpBelgeler
         // An explicit paying guardian id takes precedence. Otherwise the student's paying guardian
         // is looked up. Either path can return null, and the guardian box then shows "—".
         var v = s.Tam("odeyen_veli_id") > 0 ? app.Bul("veli", s.Tam("odeyen_veli_id")) : OdeyenVeli(app, o.Id);
-        var boy = app.Bul("donem", s.Tam("donem_id")) ?? new Kayit();
+        var donem = app.Bul("donem", s.Tam("donem_id")) ?? new Kayit();
         var yatak = YatakBilgi(app, s.Tam("yatak_id"));
 
         // Foreign students show tckn if it is filled and passport_no otherwise. Turkish students
@@ -51,7 +51,7 @@ public static class YpBelgeler
 
         b.TanimTablosu(new[]
         {
-            ("Sözleşme no", s.Metin("sozlesme_no")), ("Dönem", K(boy.Metin("ad"))),
+            ("Sözleşme no", s.Metin("sozlesme_no")), ("Dönem", K(donem.Metin("ad"))),
             ("Süre", Tr.TarihBicim(s["baslangic"]) + " – " + Tr.TarihBicim(s["bitis"]) + " (" + Tr.SayiKisa(s["ay_sayisi"], 2) + " ay)"),
             ("Bina / oda / yatak", yatak == null ? "—" : K(yatak.Metin("bina_ad") + " · " + yatak.Metin("oda_no") + " · " + yatak.Metin("yatak_kodu"))),
             ("Oda tipi", yatak == null ? "—" : (OdaTipleri.TryGetValue(yatak.Metin("oda_tipi"), out var tp) ? tp : yatak.Metin("oda_tipi")) + (yatak.Tam("banyolu") == 1 ? ", banyolu" : "")),
@@ -98,7 +98,7 @@ public static class YpBelgeler
 
         // ---- Koşullar -----------------------------------------------------
         b.Bolum("Fesih, ihbar ve iade şartları");
-        var ihbarAy = boy.Ondalik("fesih_ihbar_ay");
+        var ihbarAy = donem.Ondalik("fesih_ihbar_ay");
         // Only the wording is built here; the figures are computed elsewhere. The notice-fee
         // clause is left out whenever the term's fesih_ihbar_ay value is zero or negative.
         b.Paragraf("1. Öğrenci sözleşme süresi dolmadan yurttan ayrılırsa kullanılan süre 30 günlük dilimler hâlinde ay olarak yuvarlanır; hak edilen ücret = aylık net ücret × kullanılan ay" + (ihbarAy > 0 ? " + " + Tr.SayiKisa(ihbarAy, 4) + " aylık ihbar bedeli" : "") + " olup sözleşmenin net ücretini aşamaz.");
@@ -117,7 +117,7 @@ public static class YpBelgeler
         b.Imzalar(
             new Imza("Öğrenci", o.Metin("ad") + " " + o.Metin("soyad")),
             new Imza("Veli / ödeme sorumlusu", v?.Metin("ad_soyad")),
-            new Imza("Yurt yönetimi", app.Ayar("firma_adi", "")?.ToString()));
+            new Imza("Yurt yönetimi", app.Ayar("firma_adi", "")));
     }
 
     /// <summary>Taksit / ödeme planı belgesi.</summary>
@@ -179,7 +179,7 @@ public static class YpBelgeler
 
         b.Kutular(
             new KutuIcerigi("Öğrenci", new[] { "**" + K(o.Metin("ad") + " " + o.Metin("soyad")) + "**", "TCKN: " + K(Dolu(o.Metin("tckn"))), "Sözleşme: " + s.Metin("sozlesme_no") }),
-            new KutuIcerigi("Ayrılış", new[] { "Tarih: **" + Tr.TarihBicim(s.Metin("fesih_tarihi").Length > 0 ? s["fesih_tarihi"] : ((object)y?["cikis_zamani"] ?? s["bitis"])) + "**", "Neden: " + (s.Metin("durum") == "tamamlandi" ? "Dönem sonu" : app.Goster("sozlesme", "fesih_nedeni", s["fesih_nedeni"])), "Yatak: " + K(app.GorunumAdi("yatak", s.Tam("yatak_id"))) }));
+            new KutuIcerigi("Ayrılış", new[] { "Tarih: **" + Tr.TarihBicim(s.Metin("fesih_tarihi").Length > 0 ? s["fesih_tarihi"] : (y?["cikis_zamani"] ?? s["bitis"])) + "**", "Neden: " + (s.Metin("durum") == "tamamlandi" ? "Dönem sonu" : app.Goster("sozlesme", "fesih_nedeni", s["fesih_nedeni"])), "Yatak: " + K(app.GorunumAdi("yatak", s.Tam("yatak_id"))) }));
 
         // The termination breakdown is printed only for contracts in the "feshedildi" state. The
         // deposit settlement below is printed in every state.
@@ -302,9 +302,9 @@ public static class YpBelgeler
     /// <summary>KVKK aydınlatma metni + açık rıza beyanı (öğrenci ve veliler imzalar). KVKK m.10.</summary>
     public static void KvkkFormu(BelgeYazici b, Kayit o, Uygulama app)
     {
-        var firma = app.Ayar("firma_adi", "")?.ToString() ?? "";
+        var firma = app.Ayar("firma_adi", "") ?? "";
         // Guardians are ordered primary first, then by id. Only the first two get signature lines.
-        var velis = app.Listele("veli", new Kosul { ["ogrenci_id"] = o.Id }, "birincil DESC, id ASC");
+        var veliler = app.Listele("veli", new Kosul { ["ogrenci_id"] = o.Id }, "birincil DESC, id ASC");
 
         b.Paragraf("**" + K(firma) + "** (veri sorumlusu) olarak, 6698 sayılı Kişisel Verilerin Korunması Kanunu kapsamında öğrencimiz **" + K(o.Metin("ad") + " " + o.Metin("soyad")) + "** ve velilerine ait kişisel verileri aşağıdaki amaçlarla işlemekteyiz.");
         b.Bolum("İşlenen veriler ve amaçlar");
@@ -331,7 +331,7 @@ public static class YpBelgeler
         }, 1);
 
         var imzalar = new List<Imza> { new Imza("Öğrenci", o.Metin("ad") + " " + o.Metin("soyad")) };
-        imzalar.AddRange(velis.Take(2).Select(v => new Imza("Veli", v.Metin("ad_soyad"))));
+        imzalar.AddRange(veliler.Take(2).Select(v => new Imza("Veli", v.Metin("ad_soyad"))));
         b.Imzalar(imzalar.ToArray());
     }
 
@@ -343,7 +343,7 @@ public static class YpBelgeler
         // re-entries after earlier stays.
         var giris = app.Db.DegerMetin("SELECT MIN(`giris_zamani`) FROM `yerlesim` WHERE `ogrenci_id` = ?", o.Id);
         var bina = OgrenciBinasi(app, o.Id);
-        var firma = app.Ayar("firma_adi", "")?.ToString() ?? "";
+        var firma = app.Ayar("firma_adi", "") ?? "";
 
         b.Paragraf("İLGİLİ MAKAMA", Hiza.Orta, false, 14);
         b.Bosluk(10);
@@ -389,7 +389,7 @@ public static class YpBelgeler
                 "SELECT DISTINCT ye.`ogrenci_id` FROM `yerlesim` ye JOIN `yatak` y ON y.`id` = ye.`yatak_id` JOIN `oda` o ON o.`id` = y.`oda_id` " +
                 "WHERE o.`bina_id` = ? AND ye.`giris_zamani` <= ? AND (ye.`cikis_zamani` IS NULL OR ye.`cikis_zamani` > ?) ORDER BY y.`yatak_kodu`",
                 bina.Id, simdi, simdi)
-            .Select(id => app.Bul("ogrenci", id)).Where(o => o != null && o.Metin("kart_kodu").Length > 0).Select(o => o!).ToList();
+            .Select(id => app.Bul("ogrenci", id)).Where(o => o != null && o.Metin("kart_kodu").Length > 0).ToList();
 
         b.Not(K(firma) + " · " + K(bina.Metin("ad")) + " · kutu çerçeveleri kesim çizgisidir; kartı lamine edin.");
         if (ogr.Count == 0)
@@ -516,9 +516,9 @@ public static class YpBelgeler
             kalemler.Select(k => new[]
             {
                 N(sira++), K(app.GorunumAdi("ogrenci", k.Tam("ogrenci_id"))),
-                odalar.TryGetValue(k.Tam("oda_id"), out var o2) ? K(o2.Metin("oda_no")) : "—",
-                YoklamaDurum.TryGetValue(k.Metin("sistem_onerisi"), out var s2) ? s2 : "—",
-                YoklamaDurum.TryGetValue(k.Metin("durum"), out var d2) ? d2 : k.Metin("durum"),
+                odalar.TryGetValue(k.Tam("oda_id"), out var oda) ? K(oda.Metin("oda_no")) : "—",
+                YoklamaDurum.TryGetValue(k.Metin("sistem_onerisi"), out var oneri) ? oneri : "—",
+                YoklamaDurum.TryGetValue(k.Metin("durum"), out var durumAdi) ? durumAdi : k.Metin("durum"),
                 M(k["gelis_zamani"]), K(k.Metin("aciklama")), "",
             }).ToList(),
             Array.Empty<int>(), null, null, 20);
