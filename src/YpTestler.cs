@@ -178,11 +178,11 @@ public static class YpTestler
             app.Dogrula(Engellendi(() => Yerlestir(app, a, o.Yataklar[1], "2026-09-15 10:00:00")), "Açık yerleşimi olan öğrenciye ikinci ilk yerleşim engellenmeliydi.");
             // The room change is what closes the bed-0 placement. That frees bed 0 for the second
             // student at the end of the test.
-            long eski = Yerlestir(app, a, o.Yataklar[1], "2026-10-01 10:00:00", "oda_degisimi");
+            long degisim = Yerlestir(app, a, o.Yataklar[1], "2026-10-01 10:00:00", "oda_degisimi");
             var kapali = app.Listele("yerlesim", new Kosul { ["ogrenci_id"] = a, ["yatak_id"] = o.Yataklar[0] }, "id ASC", 1)[0];
             app.Dogrula(kapali.Metin("cikis_zamani") == "2026-10-01 10:00:00" && kapali.Metin("cikis_nedeni") == "oda_degisimi"
                         && kapali.Metin("kbs_cikis_durumu") == "gerekmez", "Oda değişiminde eski yerleşim kapanmalı (oda değişimi, KBS gerekmez).");
-            app.Dogrula(app.Bul("yerlesim", eski).Metin("kbs_giris_durumu") == "gerekmez", "Oda değişimi yerleşiminde KBS giriş bildirimi varsayılan olarak gerekmez.");
+            app.Dogrula(app.Bul("yerlesim", degisim).Metin("kbs_giris_durumu") == "gerekmez", "Oda değişimi yerleşiminde KBS giriş bildirimi varsayılan olarak gerekmez.");
             // This succeeds only because the room change closed Ayla's bed-0 placement on 1 Oct,
             // before this 2 Oct entry.
             Yerlestir(app, b, o.Yataklar[0], "2026-10-02 10:00:00", "ilk_yerlesim");
@@ -219,7 +219,7 @@ public static class YpTestler
             app.Dogrula(Yp.AySayisi("2026-09-15", "2027-06-30") == 9.53m, "Kıst ay: 15 Eylül – 30 Haziran 9,53 ay olmalı, bulunan: " + Yp.AySayisi("2026-09-15", "2027-06-30").ToString(Yp.Inv));
             app.Dogrula(Yp.AySayisi("2026-09-01", "2027-06-30") == 10m, "Tam dönem 10 ay olmalı.");
             var o = Kur(app);
-            long ogr = Ogrenci(app, "Kıstı", "kiz", false, null, true);
+            long ogr = Ogrenci(app, "Kıstı");
             // Erken kayıt %10 + burs %15 = %25 → azami %20'ye sınırlanır.
             long sid = Sozlesme(app, o, ogr, o.Yataklar[0], new Kayit
             {
@@ -326,12 +326,12 @@ public static class YpTestler
             app.Dogrula(s.Ondalik("hak_edilen_ucret") == 30000m, "Hak edilen 2 ay × 10.000 + 1 ay ihbar = 30.000 olmalı, bulunan: " + D(s["hak_edilen_ucret"]));
             app.Dogrula(s.Ondalik("iade_veya_borc") == -10000m, "Ödenen 20.000 − 30.000 = −10.000 (borç) olmalı, bulunan: " + D(s["iade_veya_borc"]));
             app.Dogrula(app.Say("taksit", new Kosul { ["sozlesme_id"] = sid, ["tur"] = "taksit", ["durum !="] = "iptal" }) == 0, "Plan taksitleri iptal edilmeli.");
-            var fark = app.Listele("taksit", new Kosul { ["sozlesme_id"] = sid, ["tur"] = "fesih" }).Single();
+            var fesihSatiri = app.Listele("taksit", new Kosul { ["sozlesme_id"] = sid, ["tur"] = "fesih" }).Single();
             // The termination line carries the full 30,000 earned. Only 20,000 of installments
             // were paid, so 10,000 is still open on it.
-            app.Dogrula(fark.Ondalik("tutar") == 30000m && fark.Ondalik("kalan") == 10000m, "Fesih satırı 30.000, kalan 10.000 olmalı.");
-            var ac = app.Listele("yerlesim", new Kosul { ["ogrenci_id"] = ogr }, "id DESC", 1)[0];
-            app.Dogrula(ac.Metin("cikis_zamani").StartsWith("2026-10-10", StringComparison.Ordinal) && ac.Metin("kbs_cikis_durumu") == "bekliyor",
+            app.Dogrula(fesihSatiri.Ondalik("tutar") == 30000m && fesihSatiri.Ondalik("kalan") == 10000m, "Fesih satırı 30.000, kalan 10.000 olmalı.");
+            var sonYerlesim = app.Listele("yerlesim", new Kosul { ["ogrenci_id"] = ogr }, "id DESC", 1)[0];
+            app.Dogrula(sonYerlesim.Metin("cikis_zamani").StartsWith("2026-10-10", StringComparison.Ordinal) && sonYerlesim.Metin("kbs_cikis_durumu") == "bekliyor",
                         "Açık yerleşim kapanmalı ve KBS çıkış bildirimi beklemeli.");
             // Computed on a modified copy and not saved. A graduation reason drops the notice,
             // leaving 2 × 10,000.
@@ -406,8 +406,8 @@ public static class YpTestler
             app.Dogrula(gec.Metin("uyari") == "kapanis_sonrasi" && gec.Tam("gec_kalma_dk") == 40,
                         "23.00 kapanıştan sonra giriş 40 dk geç olmalı; bulunan: " + gec.Metin("uyari") + " " + D(gec["gec_kalma_dk"]));
             // 01:10 counts as a night exit, and no leave covers it.
-            var yas = app.Bul("giris_cikis", Hareket(app, ogr, "2026-10-02 01:10:00", "cikis"));
-            app.Dogrula(yas.Metin("uyari") == "izinsiz_gece_cikisi", "İzinsiz gece çıkışı işaretlenmeli.");
+            var geceCikisi = app.Bul("giris_cikis", Hareket(app, ogr, "2026-10-02 01:10:00", "cikis"));
+            app.Dogrula(geceCikisi.Metin("uyari") == "izinsiz_gece_cikisi", "İzinsiz gece çıkışı işaretlenmeli.");
             Hareket(app, ogr, "2026-10-02 02:00:00", "giris");
             // Yetişkin öğrenci gece için dışarıya çıkış izni alırsa veli onayı gerekmez
             long iid = app.Kaydet("izin", new Kayit { ["ogrenci_id"] = ogr, ["tur"] = "gece_disarida",
@@ -431,14 +431,14 @@ public static class YpTestler
         d.Test("Yoklama kapı hareketi ve izinden ön doldurulur; belirsiz satır varken kapanmaz", app =>
         {
             var o = Kur(app);
-            long gelmis = Ogrenci(app, "Varol"), geckalan = Ogrenci(app, "Yokuş"), belirsiz = Ogrenci(app, "Belirsiz"), izinli = Ogrenci(app, "İzinli");
-            foreach (var (x, i) in new[] { (gelmis, 0), (geckalan, 1), (belirsiz, 2), (izinli, 3) })
+            long gelmis = Ogrenci(app, "Varol"), cikmis = Ogrenci(app, "Yokuş"), belirsiz = Ogrenci(app, "Belirsiz"), izinli = Ogrenci(app, "İzinli");
+            foreach (var (x, i) in new[] { (gelmis, 0), (cikmis, 1), (belirsiz, 2), (izinli, 3) })
                 Yerlestir(app, x, o.Yataklar[i], "2026-09-01 14:00:00");
             // Entry at 19:00 with no later exit before the 22:00 roll call, so the student is
             // suggested present.
             Hareket(app, gelmis, "2026-10-05 19:00:00", "giris");           // erken giriş → var
             // The last movement before 22:00 is an exit, so the student is suggested absent.
-            Hareket(app, geckalan, "2026-10-05 20:30:00", "cikis");          // yoklamadan önce çıkış → yok
+            Hareket(app, cikmis, "2026-10-05 20:30:00", "cikis");          // yoklamadan önce çıkış → yok
             app.Kaydet("izin", new Kayit { ["ogrenci_id"] = izinli, ["tur"] = "gece_disarida",
                 ["cikis_planlanan"] = "2026-10-05 18:00:00", ["donus_planlanan"] = "2026-10-06 10:00:00", ["yurt_onay_durumu"] = "onaylandi" });
             // The planned time is not given. It is taken from the building's evening roll-call
@@ -446,7 +446,7 @@ public static class YpTestler
             long yid = app.Kaydet("yoklama", new Kayit { ["tarih"] = "2026-10-05", ["tur"] = "aksam", ["bina_id"] = o.Bina });
             var kalemler = app.Kalemler("yoklama", yid).ToDictionary(x => x.Tam("ogrenci_id"));
             app.Dogrula(kalemler.Count == 4, "Kapsamdaki 4 öğrenci için satır oluşmalı, bulunan: " + kalemler.Count.ToString(Yp.Inv));
-            app.Dogrula(kalemler[gelmis].Metin("sistem_onerisi") == "var" && kalemler[geckalan].Metin("sistem_onerisi") == "yok"
+            app.Dogrula(kalemler[gelmis].Metin("sistem_onerisi") == "var" && kalemler[cikmis].Metin("sistem_onerisi") == "yok"
                         && kalemler[belirsiz].Metin("sistem_onerisi") == "belirsiz" && kalemler[izinli].Metin("sistem_onerisi") == "izinli",
                         "Öneriler var / yok / belirsiz / izinli olmalı.");
             app.Dogrula(app.Bul("yoklama", yid).Metin("planlanan_saat") == "22:00", "Akşam yoklama saati binadan gelmeli.");
@@ -456,11 +456,11 @@ public static class YpTestler
             // The undecided row must be resolved before the roll call can close.
             Yp.YoklamaIsaretle(app, kalemler[belirsiz].Id, "var");
             app.Kaydet("yoklama", new Kayit { ["durum"] = "kapandi" }, yid);
-            var ava = app.Bul("yoklama", yid);
+            var kapanan = app.Bul("yoklama", yid);
             // After marking, present is Varol and Belirsiz, absent is Yokuş, and on leave is
             // İzinli.
-            app.Dogrula(ava.Tam("var_sayisi") == 2 && ava.Tam("yok_sayisi") == 1 && ava.Tam("izinli_sayisi") == 1, "Sayım 2 var, 1 yok, 1 izinli olmalı.");
-            app.Dogrula(app.Kalemler("yoklama", yid).Single(x => x.Tam("ogrenci_id") == geckalan).Metin("veli_bildirim_durumu") == "kuyrukta",
+            app.Dogrula(kapanan.Tam("var_sayisi") == 2 && kapanan.Tam("yok_sayisi") == 1 && kapanan.Tam("izinli_sayisi") == 1, "Sayım 2 var, 1 yok, 1 izinli olmalı.");
+            app.Dogrula(app.Kalemler("yoklama", yid).Single(x => x.Tam("ogrenci_id") == cikmis).Metin("veli_bildirim_durumu") == "kuyrukta",
                         "Yok olanın veli bildirimi kuyruğa girmeli.");
             // After closing, the only change allowed is "late arrival"; marking absent is
             // rejected.
@@ -527,8 +527,7 @@ public static class YpTestler
             long sid = Sozlesme(app, o, ogr, o.Yataklar[0], new Kayit { ["taksit_sayisi"] = 1 });
             Yerlestir(app, ogr, o.Yataklar[0], "2026-09-01 14:00:00");
             var plan = app.Listele("taksit", new Kosul { ["sozlesme_id"] = sid });
-            decimal ay = plan.Sum(t => t.Ondalik("tutar"));
-            Tahsilat(app, ogr, ay, "2026-09-02");
+            Tahsilat(app, ogr, plan.Sum(t => t.Ondalik("tutar")), "2026-09-02");
             // Kusurlu arıza
             long did = app.Kaydet("talep_ariza", new Kayit
             {
@@ -582,8 +581,8 @@ public static class YpTestler
             {
                 ["durum"] = "kapandi", ["ceza_turu"] = "yazili_uyari", ["ceza_puani"] = 5, ["veli_bildirildi"] = 1,
             }, did);
-            var d2 = app.Bul("disiplin", did);
-            app.Dogrula(d2.Metin("durum") == "kapandi" && d2.Metin("veli_bildirim_zamani").Length > 0 && !Cevir.Bos(d2["karar_veren"]),
+            var tutanak = app.Bul("disiplin", did);
+            app.Dogrula(tutanak.Metin("durum") == "kapandi" && tutanak.Metin("veli_bildirim_zamani").Length > 0 && !Cevir.Bos(tutanak["karar_veren"]),
                         "Kapanışta karar veren ve veli bildirim zamanı yazılmalı.");
             // Sözlü uyarıda veli bildirimi şart değil
             long sozlu = app.Kaydet("disiplin", new Kayit
@@ -692,8 +691,8 @@ public static class YpTestler
             app.Dogrula(ureten2 == 0 && atlanan2.Count == 1, "Hedefte sözleşmesi olan öğrenciye ikinci taslak üretilmemeli.");
             // Yeniden kayıt oranı: c imzaladı, c2 imzalamadı
             app.Kaydet("sozlesme", new Kayit { ["durum"] = "imzalandi", ["imza_tarihi"] = "2027-05-01" }, ytaslak.Id);
-            // Item3 is the rate as a percentage. One of two candidates signed, which gives 50%.
-            app.Dogrula(Yp.YenidenKayitOrani(app, o.Donem, yeni).Item3 == 50m, "Yeniden kayıt oranı %50 olmalı.");
+            // Oran is the rate as a percentage. One of two candidates signed, which gives 50%.
+            app.Dogrula(Yp.YenidenKayitOrani(app, o.Donem, yeni).Oran == 50m, "Yeniden kayıt oranı %50 olmalı.");
         });
 
         // --- Giriş kartı ---
@@ -710,8 +709,7 @@ public static class YpTestler
             // blocked and not saved.
             app.Dogrula(Engellendi(() => Hareket(app, ogr, "2026-10-08 08:00:30", "giris")), "60 saniye içinde ikinci okutma engellenmeli.");
             // Göreli okutma: yön son harekete göre girişe döner
-            long kapiId = Yp.KartOkut(app, kod, null, "Test kapısı", "usb_okuyucu");
-            var okut = app.Bul("giris_cikis", kapiId);
+            var okut = app.Bul("giris_cikis", Yp.KartOkut(app, kod, null, "Test kapısı", "usb_okuyucu"));
             app.Dogrula(okut.Metin("yon") == "giris" && okut.Metin("kaynak") == "usb_okuyucu", "Yön son harekete göre giriş olmalı.");
             app.Dogrula(Engellendi(() => Yp.KartOkut(app, "YANLISKOD123", null, "Test kapısı", "usb_okuyucu")), "Tanınmayan kart reddedilmeli.");
             // Kart yenileme eskisini geçersiz kılar
