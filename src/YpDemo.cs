@@ -184,7 +184,7 @@ public static class YpDemo
 
         // This maps building ids back to the codes "A"/"B"/"C". The student loop uses it to branch
         // by building without another query.
-        var m = new Dictionary<long, string> { [binaA] = "A", [binaB] = "B", [binaC] = "C" };
+        var binaKodlari = new Dictionary<long, string> { [binaA] = "A", [binaB] = "B", [binaC] = "C" };
 
         // Oda desenleri: A = 11 oda, B = 8, C = 4.
         var odaTanim = new (long Bina, string No, long Kat, string Tip, long Kap, bool Banyo, string Cins, string Durum)[]
@@ -233,21 +233,21 @@ public static class YpDemo
         }
 
         // Bir yatak bakımda: öğrenci yerleştirilmez.
-        long rVidaYatak = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = 'B-103-4'");
+        long vidaKirikYatak = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = 'B-103-4'");
         // The bed codes read back here ("B-103-4") are not written in this method. The > 0 check
         // skips the update if no such bed comes back, so the seed still runs.
-        if (rVidaYatak > 0)
-            app.Kaydet("yatak", new Kayit { ["bakimda"] = 1, ["not"] = "Ranza vidası kırık, değişim bekliyor." }, rVidaYatak, s: s);
+        if (vidaKirikYatak > 0)
+            app.Kaydet("yatak", new Kayit { ["bakimda"] = 1, ["not"] = "Ranza vidası kırık, değişim bekliyor." }, vidaKirikYatak, s: s);
 
         // === 3) AKADEMİK YIL + YAZ DÖNEMİ =========================================
-        long donemB = Donem(
+        long oncekiDonem = Donem(
             ad: $"{aySenesi - 1}-{aySenesi} Akademik Yıl", tur: "akademik_yil",
             bas: $"{aySenesi - 1}-09-01", bit: $"{aySenesi}-06-30",
             erken: $"{aySenesi - 1}-07-31", artis: 0.78m, acik: false);
 
         // Current year: prices at 1.00 of base, registration open. The previous year is at 0.78
         // and closed, so old contracts show lower prices.
-        long donemE = Donem(
+        long buDonem = Donem(
             ad: $"{aySenesi}-{aySenesi + 1} Akademik Yıl", tur: "akademik_yil",
             bas: $"{aySenesi}-09-01", bit: $"{aySenesi + 1}-06-30",
             erken: $"{aySenesi}-07-31", artis: 1.00m, acik: true);
@@ -259,7 +259,7 @@ public static class YpDemo
 
         // Next year's term must exist before the re-registration step in section 8, which moves
         // students into it.
-        long donemY = Donem(
+        long gelecekDonem = Donem(
             ad: $"{aySenesi + 1}-{aySenesi + 2} Akademik Yıl", tur: "akademik_yil",
             bas: $"{aySenesi + 1}-09-01", bit: $"{aySenesi + 2}-06-30",
             erken: $"{aySenesi + 1}-07-31", artis: 1.30m, acik: true);
@@ -270,15 +270,13 @@ public static class YpDemo
         {
             // Oda tipi/banyo/bina bazında taban fiyat; dönemler çarpar.
             // Artış 50 liraya yuvarlanır.
-            var fiyatlar = new System.Collections.Generic.List<Kayit>();
-            long[] binalar = { binaA, binaB, binaC };
-            foreach (var b in binalar)
+            var fiyatlar = new List<Kayit>();
+            foreach (var b in new[] { binaA, binaB, binaC })
             {
                 // Each distinct (type, bathroom) pair in a building gets one price row per meal
                 // package. A pair that does not occur gets no row.
                 var tipler = odaTanim.Where(o => o.Bina == b)
-                    .Select(o => (o.Tip, o.Banyo)).Distinct()
-                    .Select(x => new { Tip = x.Tip, Banyo = x.Banyo }).ToList();
+                    .Select(o => (o.Tip, o.Banyo)).Distinct().ToList();
                 foreach (var x in tipler)
                 {
                     // Any type not listed (here "dort") falls to the lowest base of 8500.
@@ -287,12 +285,12 @@ public static class YpDemo
                     // before the multiplier.
                     decimal tam = baz + (x.Banyo ? 1500m : 0) + (b == binaC ? 1000m : 0);
                     // The full-board package adds 2000 on top of the breakfast-dinner price.
-                    foreach (var (paket, cart) in new[] { ("kahvalti_aksam", 0m), ("tam_pansiyon", 2000m) })
+                    foreach (var (paket, paketFarki) in new[] { ("kahvalti_aksam", 0m), ("tam_pansiyon", 2000m) })
                         fiyatlar.Add(new Kayit
                         {
                             ["bina_id"] = b, ["oda_tipi"] = x.Tip, ["banyolu"] = x.Banyo ? 1 : 0,
                             ["yemek_paketi"] = paket,
-                            ["aylik_ucret"] = Math.Round((tam + cart) * artis / 50m, MidpointRounding.AwayFromZero) * 50m,
+                            ["aylik_ucret"] = Math.Round((tam + paketFarki) * artis / 50m, MidpointRounding.AwayFromZero) * 50m,
                             ["depozito"] = x.Tip == "tek" ? 12000m : 10000m
                         });
                 }
@@ -314,7 +312,7 @@ public static class YpDemo
         DateTime donemBasi = new DateTime(aySenesi, 9, 1);
 
         // === 4) ÖĞRENCİ, VELİ, SÖZLEŞME, YERLEŞİM =================================
-        var idler = app.Db.Satirlar(@"
+        var yataklar = app.Db.Satirlar(@"
             SELECT y.`id`, y.`yatak_kodu`, o.`bina_id`, o.`cinsiyet` AS oda_cins, o.`durum` AS oda_durum, y.`bakimda`
             FROM `yatak` y JOIN `oda` o ON o.`id` = y.`oda_id`
             ORDER BY y.`yatak_kodu`");
@@ -323,78 +321,78 @@ public static class YpDemo
         // (ogrenciler[2], [8], ...) always point to the same beds.
         var ogrenciler = new List<Ogr>();
         // These are separate counters for girl names, boy names and surnames, plus a running
-        // student number. az drives almost every modulo choice below, so changing the loop order
+        // student number. ogrNo drives almost every modulo choice below, so changing the loop order
         // changes which student gets which attribute.
-        int ki = 0, erc = 0, soy = 0, az = 0;
+        int kizSira = 0, erkekSira = 0, soyadSira = 0, ogrNo = 0;
         // Bilerek boş bırakılan yataklar.
         var bosYataklar = new HashSet<string>
         {
             "A-102-2", "A-203-1", "A-204-4", "A-302-1", "B-104-1", "B-202-2", "B-204-3", "C-101-4", "C-103-4"
         };
-        // This is keyed by the running number az. Later students use it to copy an earlier
+        // This is keyed by the running number ogrNo. Later students use it to copy an earlier
         // guardian's phone number.
-        var okulVelileri = new Dictionary<int, string>();
+        var veliTelefonlari = new Dictionary<int, string>();
 
-        foreach (var kv in idler)
+        foreach (var satir in yataklar)
         {
             // Beds in a room under maintenance, beds flagged as under maintenance, and beds held
             // empty on purpose get no student.
-            if (kv.Metin("oda_durum") != "aktif" || kv.Tam("bakimda") == 1 || bosYataklar.Contains(kv.Metin("yatak_kodu"))) continue;
+            if (satir.Metin("oda_durum") != "aktif" || satir.Tam("bakimda") == 1 || bosYataklar.Contains(satir.Metin("yatak_kodu"))) continue;
 
-            string bina = m[kv.Tam("bina_id")];
+            string bina = binaKodlari[satir.Tam("bina_id")];
             // A and B take their gender from the building. C has mixed rooms, so the gender comes
             // from the room.
-            string cins = bina == "A" ? "kiz" : bina == "B" ? "erkek" : kv.Metin("oda_cins");
-            var yatak = kv.Metin("yatak_kodu");
+            string cins = bina == "A" ? "kiz" : bina == "B" ? "erkek" : satir.Metin("oda_cins");
+            var yatak = satir.Metin("yatak_kodu");
             // Everyone in C is a high-school student, and so is the first bed of each B-20x room.
             bool lise = bina == "C" || (bina == "B" && yatak.StartsWith("B-20", StringComparison.Ordinal) && yatak.EndsWith("-1", StringComparison.Ordinal));
 
-            string ad = cins == "kiz" ? KizAdlari[ki++ % KizAdlari.Length] : ErkekAdlari[erc++ % ErkekAdlari.Length];
-            string sad = Soyadlar[soy++ % Soyadlar.Length];
-            az++;
+            string ad = cins == "kiz" ? KizAdlari[kizSira++ % KizAdlari.Length] : ErkekAdlari[erkekSira++ % ErkekAdlari.Length];
+            string sad = Soyadlar[soyadSira++ % Soyadlar.Length];
+            ogrNo++;
             // İki üniversite öğrencisi yabancı: pasaport, ülke ve ikamet izni bitişi dolu gelsin.
-            bool yabanci = (az == 7 || az == 23);
-            // The university and department are taken by az even for high-school students; the
+            bool yabanci = (ogrNo == 7 || ogrNo == 23);
+            // The university and department are taken by ogrNo even for high-school students; the
             // school name is then replaced below.
-            var (okul, bolum) = Universiteler[az % Universiteler.Length];
+            var (okul, bolum) = Universiteler[ogrNo % Universiteler.Length];
             DateTime dogum = lise
                 ? new DateTime(bugun.Year - (int)Demo.Sayi(15, 17), (int)Demo.Sayi(1, 12), (int)Demo.Sayi(1, 28))
                 : new DateTime(bugun.Year - (int)Demo.Sayi(18, 23), (int)Demo.Sayi(1, 12), (int)Demo.Sayi(1, 28));
-            // The home town follows the same az index, so students eight or fourteen places apart
+            // The home town follows the same ogrNo index, so students eight or fourteen places apart
             // share a university or town.
-            string memleket = Memleketler[az % Memleketler.Length];
+            string memleket = Memleketler[ogrNo % Memleketler.Length];
 
             // Every student starts as "on_kayit". Signing a contract and settling the student
             // below are left to move them on.
             long ogrId = app.Kaydet("ogrenci", new Kayit
             {
                 ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins, ["durum"] = "on_kayit",
-                ["ogrenim_duzeyi"] = lise ? "ortaogretim" : (az % 9 == 0 ? "lisansustu" : (az % 7 == 0 ? "hazirlik" : "lisans")),
-                ["dogum_tarihi"] = T(dogum), ["okul"] = lise ? Liseler[az % Liseler.Length] : okul,
+                ["ogrenim_duzeyi"] = lise ? "ortaogretim" : (ogrNo % 9 == 0 ? "lisansustu" : (ogrNo % 7 == 0 ? "hazirlik" : "lisans")),
+                ["dogum_tarihi"] = T(dogum), ["okul"] = lise ? Liseler[ogrNo % Liseler.Length] : okul,
                 ["bolum_sinif"] = lise ? $"{Demo.Sayi(9, 12)}. sınıf" : $"{bolum} {Demo.Sayi(1, 4)}. sınıf",
                 ["telefon"] = Demo.Telefon(), ["eposta"] = Tr.KisaAdYap(ad + "." + sad, ".") + "@ogrenci.demo",
                 ["kaynak"] = Demo.Sec(new[] { "tavsiye", "internet", "sosyal_medya", "okul", "eski_ogrenci" }),
                 ["uyruk"] = yabanci ? "yabanci" : "tc",
-                ["tckn"] = yabanci ? Ykn(az * 7919 + 1234567) : Demo.Tckn(),
-                ["pasaport_no"] = yabanci ? (az == 7 ? "C0" + Demo.Sayi(1000000, 9999999) : "AZ" + Demo.Sayi(1000000, 9999999)) : null,
-                ["ulke"] = yabanci ? (az == 7 ? "Azerbaycan" : "Kazakistan") : null,
-                ["ikamet_izni_bitis"] = yabanci ? T(az == 7 ? Gun(42) : Gun(260)) : null,
-                ["dogum_yeri"] = yabanci ? (az == 7 ? "Bakü" : "Almatı") : memleket,
+                ["tckn"] = yabanci ? Ykn(ogrNo * 7919 + 1234567) : Demo.Tckn(),
+                ["pasaport_no"] = yabanci ? (ogrNo == 7 ? "C0" + Demo.Sayi(1000000, 9999999) : "AZ" + Demo.Sayi(1000000, 9999999)) : null,
+                ["ulke"] = yabanci ? (ogrNo == 7 ? "Azerbaycan" : "Kazakistan") : null,
+                ["ikamet_izni_bitis"] = yabanci ? T(ogrNo == 7 ? Gun(42) : Gun(260)) : null,
+                ["dogum_yeri"] = yabanci ? (ogrNo == 7 ? "Bakü" : "Almatı") : memleket,
                 ["baba_adi"] = Demo.Sec(new[] { "Mehmet", "Ahmet", "Hasan", "Hüseyin", "İbrahim", "Osman", "Kemal" }),
                 ["anne_adi"] = Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Hatice", "Zehra", "Sevgi", "Nurcan" }),
                 ["memleket_adresi"] = memleket + " merkez",
                 ["acil_kisi_ad"] = Demo.AdSoyad(), ["acil_kisi_tel"] = Demo.Telefon(),
-                ["kvkk_aydinlatma_tarihi"] = az % 11 == 0 ? null : T(donemBasi.AddDays(-30)),
-                ["kvkk_acik_riza"] = az % 6 == 0 ? 1 : 0
+                ["kvkk_aydinlatma_tarihi"] = ogrNo % 11 == 0 ? null : T(donemBasi.AddDays(-30)),
+                ["kvkk_acik_riza"] = ogrNo % 6 == 0 ? 1 : 0
             }, s: s);
 
             // Kardeş örneği: bazı velilerin telefonu daha önceki bir veliyle aynı.
-            string vTel = az == 30 && okulVelileri.TryGetValue(5, out var quLise) ? quLise
-                        : az == 26 && okulVelileri.TryGetValue(12, out var quUni) ? quUni
+            string vTel = ogrNo == 30 && veliTelefonlari.TryGetValue(5, out var veliTel5) ? veliTel5
+                        : ogrNo == 26 && veliTelefonlari.TryGetValue(12, out var veliTel12) ? veliTel12
                         : Demo.Telefon();
             // This must be stored after vTel is chosen, so that later indexes (5 and 12) can be
-            // read back by az 30 and 26.
-            okulVelileri[az] = vTel;
+            // read back by ogrNo 30 and 26.
+            veliTelefonlari[ogrNo] = vTel;
 
             // For high-school students the mother does not pay and does have portal access. For
             // university students it is the other way round.
@@ -403,7 +401,7 @@ public static class YpDemo
                 ["ogrenci_id"] = ogrId, ["ad_soyad"] = Demo.Sec(new[] { "Fatma", "Ayşe", "Emine", "Sevgi", "Nurcan", "Gülay" }) + " " + sad,
                 ["yakinlik"] = "anne", ["telefon"] = vTel,
                 ["tckn"] = Demo.Tckn(),
-                ["eposta"] = $"veli{az}@posta.demo", ["birincil"] = 1, ["izin_onay_yetkisi"] = 1,
+                ["eposta"] = $"veli{ogrNo}@posta.demo", ["birincil"] = 1, ["izin_onay_yetkisi"] = 1,
                 ["odeme_sorumlusu"] = lise ? 0 : 1,
                 ["portal_aktif"] = lise ? 1 : 0,
                 ["bildirim_kanallari"] = "whatsapp,eposta",
@@ -424,17 +422,17 @@ public static class YpDemo
                     ["meslek"] = Demo.Sec(new[] { "Mühendis", "Çiftçi", "Şoför", "Esnaf", "Polis" })
                 }, s: s);
 
-            ogrenciler.Add(new Ogr { Id = ogrId, Yatak = kv.Id, Cinsiyet = cins, Lise = lise, Bina = bina, Ad = $"{ad} {sad}" });
+            ogrenciler.Add(new Ogr { Id = ogrId, Yatak = satir.Id, Cinsiyet = cins, Lise = lise, Bina = bina, Ad = $"{ad} {sad}" });
         }
         // Throws if there is no high-school student in C. The bed plan above guarantees at least
         // one.
         Ogr liseOgr = ogrenciler.First(o => o.Lise && o.Bina == "C");
 
         // Portal ekranını göstereceğimiz lise öğrencisinin birincil velisi demo veli hesabına bağlanır.
-        long lisVeliva = app.Db.DegerTam("SELECT `id` FROM `veli` WHERE `ogrenci_id` = ? AND `birincil` = 1", liseOgr.Id);
+        long liseVeliId = app.Db.DegerTam("SELECT `id` FROM `veli` WHERE `ogrenci_id` = ? AND `birincil` = 1", liseOgr.Id);
         // This writes straight to the database rather than through Kaydet, so it skips whatever
         // Kaydet does for a guardian record.
-        app.Db.Guncelle("veli", new Kayit { ["kullanici_id"] = veliKul, ["portal_aktif"] = 1 }, lisVeliva);
+        app.Db.Guncelle("veli", new Kayit { ["kullanici_id"] = veliKul, ["portal_aktif"] = 1 }, liseVeliId);
         // Demo öğrenci hesabı bir üniversite öğrencisine bağlanır.
         var anaOgr = ogrenciler.First(o => !o.Lise && o.Bina == "A");
         // The demo student account goes to the first university student in A.
@@ -445,7 +443,7 @@ public static class YpDemo
         // If the late-placement day falls on the 1st of a month, it is moved two days on.
         if (gecYerlesim.Day == 1) gecYerlesim = gecYerlesim.AddDays(2);
 
-        var ek = new List<Ogr>();   // son günlerde yerleşenler
+        var yeniYerlesenler = new List<Ogr>();   // son günlerde yerleşenler
         for (int i = 0; i < ogrenciler.Count; i++)
         {
             var o = ogrenciler[i];
@@ -466,7 +464,7 @@ public static class YpDemo
 
             o.Sozlesme = app.Kaydet("sozlesme", new Kayit
             {
-                ["ogrenci_id"] = o.Id, ["donem_id"] = donemE, ["yatak_id"] = o.Yatak,
+                ["ogrenci_id"] = o.Id, ["donem_id"] = buDonem, ["yatak_id"] = o.Yatak,
                 ["yemek_paketi"] = i % 5 == 0 ? "tam_pansiyon" : "kahvalti_aksam",
                 ["baslangic"] = T(baslangic), ["durum"] = "imzalandi", ["imza_tarihi"] = T(imza),
                 ["taksit_sayisi"] = taksitSayisi,
@@ -494,40 +492,40 @@ public static class YpDemo
                 ["teslim_eden_personel"] = mdrKul
             }, s: s);
             // Newcomers are collected so that section 5 gives them no past movements.
-            if (yeni) ek.Add(o);
+            if (yeni) yeniYerlesenler.Add(o);
         }
 
         // --- Tahsilatlar: vadesi gelmiş taksitler ödenir; birkaç öğrenci bilerek gecikmede ---
-        string[] odem = { "havale_eft", "havale_eft", "kredi_karti", "nakit", "pos" };
+        string[] odemeYontemleri = { "havale_eft", "havale_eft", "kredi_karti", "nakit", "pos" };
         // Installments come from the contracts saved above, listing only those due by today.
         for (int i = 0; i < ogrenciler.Count; i++)
         {
             var o = ogrenciler[i];
             var taks = app.Listele("taksit", new Kosul { ["ogrenci_id"] = o.Id, ["vade_tarihi <="] = T(bugun) }, "vade_tarihi ASC");
-            var odendiSet = new HashSet<long>();
+            var odenmeyecekler = new HashSet<long>();
             var taksitler = taks.Where(t => t.Metin("tur") == "taksit").ToList();
             // Students 4, 15 and 27 leave their latest installment unpaid.
             if ((i == 4 || i == 15 || i == 27) && taksitler.Count > 0)
-                odendiSet.Add(taksitler[^1].Id);
+                odenmeyecekler.Add(taksitler[^1].Id);
             // Students 11 and 33 pay no installment at all. Rows that are not of type "taksit" are
             // still paid.
             if (i == 11 || i == 33)
-                foreach (var t in taksitler) odendiSet.Add(t.Id);
+                foreach (var t in taksitler) odenmeyecekler.Add(t.Id);
             foreach (var t in taks)
             {
                 // Skipping a row here is what leaves a debt open.
-                if (odendiSet.Contains(t.Id)) continue;
+                if (odenmeyecekler.Contains(t.Id)) continue;
                 decimal tutar = t.Ondalik("tutar");
                 // Kısmi ödeme örneği: son taksitin yarısı alınır.
                 if (i == 19 && t.Id == taksitler.LastOrDefault()?.Id)
                     tutar = Math.Round(tutar / 2, 0);
                 // Payment falls 0–3 days before the due date and is never after today.
-                DateTime dT = Cevir.Tarih(t.Metin("vade_tarihi"))!.Value.AddDays(-Demo.Sayi(0, 3));
-                if (dT > bugun) dT = bugun;
+                DateTime odemeTarihi = Cevir.Tarih(t.Metin("vade_tarihi"))!.Value.AddDays(-Demo.Sayi(0, 3));
+                if (odemeTarihi > bugun) odemeTarihi = bugun;
                 app.Kaydet("tahsilat", new Kayit
                 {
-                    ["tarih"] = T(dT), ["ogrenci_id"] = o.Id, ["sozlesme_id"] = o.Sozlesme,
-                    ["tutar"] = tutar, ["odeme_yontemi"] = Demo.Sec(odem),
+                    ["tarih"] = T(odemeTarihi), ["ogrenci_id"] = o.Id, ["sozlesme_id"] = o.Sozlesme,
+                    ["tutar"] = tutar, ["odeme_yontemi"] = Demo.Sec(odemeYontemleri),
                     ["alan_personel"] = muhKul,
                     ["aciklama"] = t.Metin("aciklama"), ["banka_hesap"] = "Ziraat Bankası Tepebaşı"
                 }, s: s);
@@ -584,15 +582,15 @@ public static class YpDemo
         var gecKalanlar = ogrenciler.Where(o => !o.Lise).Skip(5).Take(3).Select(o => o.Id).ToHashSet();
         long liseGec = ogrenciler.Where(o => o.Lise).Skip(2).First().Id;
         // Son günlerde yerleşenlerin geçmiş hareketi olmaz; ayrılan öğrencinin de.
-        var yeniIdler = ek.Select(o => o.Id).ToHashSet();
+        var yeniIdler = yeniYerlesenler.Select(o => o.Id).ToHashSet();
         var ayrilan = ogrenciler.Where(o => !o.Lise && o.Bina == "B").Skip(2).First();
         // A student leaves 9 days ago, but only if that date is more than three days into the
         // term. Otherwise no departure is written. It is written before the movements and roll
         // calls below, so the student gets neither after leaving.
-        var eskireil = bugun.AddDays(-9);
-        if (eskireil > donemBasi.AddDays(3))
+        var ayrilisTarihi = bugun.AddDays(-9);
+        if (ayrilisTarihi > donemBasi.AddDays(3))
         {
-            Yp.Ayrilis(app, ayrilan.Id, T(eskireil), "ekonomik",
+            Yp.Ayrilis(app, ayrilan.Id, T(ayrilisTarihi), "ekonomik",
                 "Karyola ve yatak: tam\nElbise dolabı: kapak menteşesi gevşek\nÇalışma masası ve sandalye: tam",
                 450m);
             yeniIdler.Add(ayrilan.Id);
@@ -622,11 +620,9 @@ public static class YpDemo
                     Hareket(app, o.Id, giris, "giris", "usb_okuyucu");
                 }
             }
-            // g0 is 00:40 yesterday, so the return is at 02:25, matching the times in the
-            // disciplinary note.
-            DateTime g0 = bugun.AddDays(-1).AddHours(0).AddMinutes(40);
+            // The return is at 02:25 yesterday, matching the times in the disciplinary note.
             Hareket(app, gece.Id, bugun.AddDays(-2).AddHours(23).AddMinutes(55), "cikis", "usb_okuyucu");
-            Hareket(app, gece.Id, g0.AddHours(1).AddMinutes(45), "giris", "usb_okuyucu");
+            Hareket(app, gece.Id, bugun.AddDays(-1).AddHours(2).AddMinutes(25), "giris", "usb_okuyucu");
             // Bugün: sabah çıkışı ve öğle dönüşü; henüz olmamış saatler yazılmaz.
             foreach (var o in ogrenciler.Where(x => !izinOgrenci.Contains(x.Id) && !yeniIdler.Contains(x.Id)))
             {
@@ -635,11 +631,11 @@ public static class YpDemo
                 // written.
                 bool cikti = sabah < simdi.AddMinutes(-5) && Demo.Olasilik(80);
                 if (cikti) Hareket(app, o.Id, sabah, "cikis", "usb_okuyucu");
-                DateTime gidis = bugun.AddHours(12).AddMinutes(Demo.Sayi(0, 90));
+                DateTime ogleDonus = bugun.AddHours(12).AddMinutes(Demo.Sayi(0, 90));
                 // Returning at midday needs a morning exit already written in time. 10% of returns
                 // are keyed in by hand.
-                if (cikti && gidis < simdi.AddMinutes(-5) && Demo.Olasilik(45))
-                    Hareket(app, o.Id, gidis, "giris", Demo.Olasilik(10) ? "elle" : "usb_okuyucu");
+                if (cikti && ogleDonus < simdi.AddMinutes(-5) && Demo.Olasilik(45))
+                    Hareket(app, o.Id, ogleDonus, "giris", Demo.Olasilik(10) ? "elle" : "usb_okuyucu");
             }
         });
 
@@ -768,13 +764,13 @@ public static class YpDemo
 
         // === 8) AYRILIŞ, ESKİ DÖNEM, YENİ KAYITLAR ================================
         // Geçen dönemi tamamlayıp çıkmış öğrenciler (depozito iadesiyle)
-        foreach (var (ad, sad, cins, oda, dlm) in new[] {
+        foreach (var (ad, sad, cins, yatakKodu, depozitoDurum) in new[] {
             ("Büşra","Tekin","kiz","A-203-1",      "iade_edildi"),
             ("Oğuzhan","Bulut","erkek","B-202-2",  "bekliyor"),
             ("Kübra","Avcı","kiz","A-102-2",       "iade_edildi")
         })
         {
-            long yatId = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = ?", oda);
+            long yatId = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = ?", yatakKodu);
             long oId = app.Kaydet("ogrenci", new Kayit
             {
                 ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins, ["ogrenim_duzeyi"] = "lisans",
@@ -792,7 +788,7 @@ public static class YpDemo
             // they must be generated when the contract is saved.
             long sId = app.Kaydet("sozlesme", new Kayit
             {
-                ["ogrenci_id"] = oId, ["donem_id"] = donemB, ["yatak_id"] = yatId, ["durum"] = "imzalandi",
+                ["ogrenci_id"] = oId, ["donem_id"] = oncekiDonem, ["yatak_id"] = yatId, ["durum"] = "imzalandi",
                 ["imza_tarihi"] = $"{aySenesi - 1}-08-10", ["taksit_sayisi"] = 10
             }, s: s);
             long yerId = app.Kaydet("yerlesim", new Kayit
@@ -820,45 +816,45 @@ public static class YpDemo
             // The move-out is written before the contract is marked complete. The deposit refund
             // is written as a separate update for refunded cases only.
             app.Kaydet("sozlesme", new Kayit { ["durum"] = "tamamlandi" }, sId, s: s);
-            if (dlm == "iade_edildi")
+            if (depozitoDurum == "iade_edildi")
                 app.Kaydet("sozlesme", new Kayit { ["depozito_iade_durumu"] = "iade_edildi", ["depozito_iade_tarihi"] = $"{aySenesi}-07-03" }, sId, s: s);
         }
-        var ayrilanZ = app.Kaydet("ogrenci", new Kayit()
+        var eskiOgrId = app.Kaydet("ogrenci", new Kayit()
         {
             ["ad"] = "Gökhan", ["soyad"] = "Ersoy", ["cinsiyet"] = "erkek", ["ogrenim_duzeyi"] = "lisans",
             ["dogum_tarihi"] = T(new DateTime(bugun.Year - 27, 5, 2)), ["okul"] = "Eskişehir Teknik Üniversitesi",
             ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(), ["kaynak"] = "tavsiye", ["durum"] = "ayrildi",
             ["ayrilis_tarihi"] = $"{aySenesi-3}-06-27"
         }, s: s);
-        app.Kaydet("veli", new Kayit { ["ogrenci_id"] = ayrilanZ, ["ad_soyad"] = "Selim Ersoy", ["yakinlik"] = "baba",
+        app.Kaydet("veli", new Kayit { ["ogrenci_id"] = eskiOgrId, ["ad_soyad"] = "Selim Ersoy", ["yakinlik"] = "baba",
             ["telefon"] = Demo.Telefon(), ["birincil"] = 1 }, s: s);
 
         // Ön kayıt aşamasındaki yeni öğrenciler
-        var ySoz = new System.Collections.Generic.List<long>();
+        var onKayitlar = new List<long>();
         // The fourth value marks high-school level; it does not reserve a bed.
-        foreach (var (ad, sad, cins, blokYatak) in new[] { ("Nisa","Karakaya","kiz",false),("Emre","Uçar","erkek",false),("Asya","Durmaz","kiz",true),("Doruk","Sezer","erkek",false) })
+        foreach (var (ad, sad, cins, lise) in new[] { ("Nisa","Karakaya","kiz",false),("Emre","Uçar","erkek",false),("Asya","Durmaz","kiz",true),("Doruk","Sezer","erkek",false) })
         {
-            var öId = app.Kaydet("ogrenci", new Kayit { ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins,
-                ["ogrenim_duzeyi"] = blokYatak ? "ortaogretim" : "lisans",
-                ["dogum_tarihi"] = T(new DateTime(bugun.Year - (blokYatak ? 16 : 19), 6, 11)),
-                ["okul"] = blokYatak ? Liseler[0] : "Anadolu Üniversitesi",
+            var onKayitId = app.Kaydet("ogrenci", new Kayit { ["ad"] = ad, ["soyad"] = sad, ["cinsiyet"] = cins,
+                ["ogrenim_duzeyi"] = lise ? "ortaogretim" : "lisans",
+                ["dogum_tarihi"] = T(new DateTime(bugun.Year - (lise ? 16 : 19), 6, 11)),
+                ["okul"] = lise ? Liseler[0] : "Anadolu Üniversitesi",
                 ["telefon"] = Demo.Telefon(), ["tckn"] = Demo.Tckn(),
                 ["kaynak"] = Demo.Sec(new[]{"internet","sosyal_medya","tavsiye"}), ["durum"] = "on_kayit" }, s: s);
-            app.Kaydet("veli", new Kayit { ["ogrenci_id"] = öId, ["ad_soyad"] = Demo.Sec(new[]{"Hülya","Derya","Canan"}) + " " + sad,
+            app.Kaydet("veli", new Kayit { ["ogrenci_id"] = onKayitId, ["ad_soyad"] = Demo.Sec(new[]{"Hülya","Derya","Canan"}) + " " + sad,
                 ["yakinlik"] = "anne", ["telefon"] = Demo.Telefon(), ["birincil"] = 1, ["izin_onay_yetkisi"] = 1, ["odeme_sorumlusu"] = 1 }, s: s);
-            ySoz.Add(öId);
+            onKayitlar.Add(onKayitId);
         }
-        long rA302 = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = 'A-302-1'");
+        long a302Yatak = app.Db.DegerTam("SELECT `id` FROM `yatak` WHERE `yatak_kodu` = 'A-302-1'");
         // Only the first pre-registration gets a draft contract, on a bed kept empty this term,
         // starting in 12 days.
-        app.Kaydet("sozlesme", new Kayit { ["ogrenci_id"] = ySoz[0], ["donem_id"] = donemE, ["yatak_id"] = rA302,
+        app.Kaydet("sozlesme", new Kayit { ["ogrenci_id"] = onKayitlar[0], ["donem_id"] = buDonem, ["yatak_id"] = a302Yatak,
             ["baslangic"] = T(bugun.AddDays(12)), ["durum"] = "taslak", ["not"] = "Ekim sonu yerleşecek; veli imzaya gelecek." }, s: s);
         // Gelecek akademik yıl için yeniden kayıt
-        var idsYk = ogrenciler.Where(o => !o.Lise && o.Id != ayrilan.Id).Take(6).Select(o => o.Id).ToList();
-        Yp.TopluYenidenKayit(app, donemE, donemY, idsYk);
+        var yenidenKayitIdler = ogrenciler.Where(o => !o.Lise && o.Id != ayrilan.Id).Take(6).Select(o => o.Id).ToList();
+        Yp.TopluYenidenKayit(app, buDonem, gelecekDonem, yenidenKayitIdler);
         // Only the first two renewed contracts (by id) are signed yesterday; the rest stay as
-        // YopluYenidenKayit creates them.
-        foreach (var t in app.Listele("sozlesme", new Kosul { ["donem_id"] = donemY }, "id ASC", 2))
+        // TopluYenidenKayit creates them.
+        foreach (var t in app.Listele("sozlesme", new Kosul { ["donem_id"] = gelecekDonem }, "id ASC", 2))
             app.Kaydet("sozlesme", new Kayit { ["durum"] = "imzalandi", ["imza_tarihi"] = T(bugun.AddDays(-1)) }, t.Id, s: s);
 
         // === 9) SAĞLIK KAYITLARI (birkaç acil uyarı: alerji, kan grubu, ilaç) ======
