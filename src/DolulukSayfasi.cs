@@ -18,10 +18,10 @@ public static class DolulukSayfasi
     public static void Git(SayfaBaglami b, params (string Ad, object? Deger)[] degerler)
     {
         // A null value removes the parameter, which lets callers clear filters in the same call.
-        foreach (var (Ad, Deger) in degerler)
+        foreach (var (ad, deger) in degerler)
         {
-            if (Deger == null) b.Parametreler.Remove(Ad);
-            else b.Parametreler[Ad] = Convert.ToString(Deger, Yp.Inv)!;
+            if (deger == null) b.Parametreler.Remove(ad);
+            else b.Parametreler[ad] = Convert.ToString(deger, Yp.Inv)!;
         }
 
         b.Yenile();
@@ -49,12 +49,12 @@ public static class DolulukSayfasi
             b.Parametreler["bina"] = binaSeciliId.ToString(Yp.Inv);
 
         // Any value other than "yeniden" shows the plan tab.
-        var planSekme = Yp.M(b.Al("sekme")) == "yeniden" ? "yeniden" : "plan";
+        var sekme = Yp.M(b.Al("sekme")) == "yeniden" ? "yeniden" : "plan";
         var sekmeCubugu = Ui.Segment(
-            ("Doluluk planı", planSekme == "plan", () => Git(b, ("sekme", null))),
-            ("Toplu yeniden kayıt", planSekme == "yeniden", () => Git(b, ("sekme", "yeniden"), ("yatak", null))));
+            ("Doluluk planı", sekme == "plan", () => Git(b, ("sekme", null))),
+            ("Toplu yeniden kayıt", sekme == "yeniden", () => Git(b, ("sekme", "yeniden"), ("yatak", null))));
         sekmeCubugu.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        if (planSekme == "yeniden")
+        if (sekme == "yeniden")
             return new SayfaIcerigi(Ui.Dikey(16, sekmeCubugu, TopluYenidenKayitSayfasi.Ciz(app, b)), "Toplu yeniden kayıt");
 
         var binalar = app.Listele("bina", new Kosul { ["aktif"] = 1 }, "ad ASC");
@@ -94,10 +94,10 @@ public static class DolulukSayfasi
         var tarihGirdi = Ui.Tarih(null, Cevir.Tarih(tarih));
         tarihGirdi.Width = 150;
         // An empty date box removes "tarih", which shows today.
-        var katTarihUygula = Ui.Buton("Tarihe göre göster", "hayalet", "takvim", () => Git(b, ("tarih", tarihGirdi.Deger is { } secilen ? Yp.TarihMetni(secilen) : null)));
-        var bugun = Ui.Buton("Bugün", "hayalet", null, () => Git(b, ("tarih", null)));
+        var tarihUygula = Ui.Buton("Tarihe göre göster", "hayalet", "takvim", () => Git(b, ("tarih", tarihGirdi.Deger is { } secilen ? Yp.TarihMetni(secilen) : null)));
+        var bugunDugme = Ui.Buton("Bugün", "hayalet", null, () => Git(b, ("tarih", null)));
         var gelecek = Yp.GelecekDonem(app);
-        var altSatir = YpRaporlar.Satir(sekmeler, katSecim, tarihGirdi, katTarihUygula, bugun);
+        var altSatir = YpRaporlar.Satir(sekmeler, katSecim, tarihGirdi, tarihUygula, bugunDugme);
         if (gelecek is not null)
             altSatir.Children.Add(Ui.Buton("Gelecek dönem: " + gelecek.Metin("ad"), "hayalet", "ileri",
                 () => Git(b, ("tarih", gelecek.Metin("baslangic")), ("yatak", null))));
@@ -120,41 +120,40 @@ public static class DolulukSayfasi
         var sol = new List<UIElement>();
         foreach (var o in odalar)
         {
-            var ogr = new WrapPanel();
+            var yatakKutulari = new WrapPanel();
             foreach (var y in yataklar.Where(y => y.Tam("oda_id") == o.Id))
             {
                 // Uses the same "bos" default as the counts above, so the cards and the summary
                 // badges agree.
                 var hali = harita.TryGetValue(y.Id, out var h) ? h : new Yp.YatakHali("bos", null, null, null);
-                ogr.Children.Add(YatakKutusu(y, hali, hali.OgrenciId is { } oid ? OgrenciAd(oid) : null, y.Id == hedefYatakId, () => Git(b, ("yatak", y.Id))));
+                yatakKutulari.Children.Add(YatakKutusu(y, hali, hali.OgrenciId is { } oid ? OgrenciAd(oid) : null, y.Id == hedefYatakId, () => Git(b, ("yatak", y.Id))));
             }
 
             // Keeps rooms without beds visible instead of showing an empty card.
-            if (ogr.Children.Count == 0) ogr.Children.Add(Ui.Ipucu("Yatak tanımlı değil."));
-            var baslikDeger = Yp.OdaTipleri.TryGetValue(o.Metin("oda_tipi"), out var tipAd) ? tipAd : o.Metin("oda_tipi");
-            var baslik = o.Metin("oda_no") + " · " + baslikDeger + (o.Bool("banyolu") ? " · banyolu" : "") +
+            if (yatakKutulari.Children.Count == 0) yatakKutulari.Children.Add(Ui.Ipucu("Yatak tanımlı değil."));
+            var odaTipiAdi = Yp.OdaTipleri.TryGetValue(o.Metin("oda_tipi"), out var tipAd) ? tipAd : o.Metin("oda_tipi");
+            var baslik = o.Metin("oda_no") + " · " + odaTipiAdi + (o.Bool("banyolu") ? " · banyolu" : "") +
                 (o.Metin("cinsiyet") is "kiz" or "erkek" ? " · " + (o.Metin("cinsiyet") == "kiz" ? "kız" : "erkek") : "");
             // A status badge is shown only for rooms that are not active.
-            sol.Add(Ui.Kart(ogr, baslik, o.Metin("durum") != "aktif" ? Ui.SecimRozeti(app, "oda", "durum", o["durum"]) : null));
+            sol.Add(Ui.Kart(yatakKutulari, baslik, o.Metin("durum") != "aktif" ? Ui.SecimRozeti(app, "oda", "durum", o["durum"]) : null));
         }
 
         // The empty-room card appears only when the filtered floor list has no rooms.
-        UIElement sag = sol.Count == 0 ? Ui.Kart(Ui.Bos("Bu binada oda tanımlı değil.", "yatak",
+        var odaIzgarasi = sol.Count == 0 ? Ui.Kart(Ui.Bos("Bu binada oda tanımlı değil.", "yatak",
             Ui.Buton("Oda ekle", "ana", "ekle", () => { if (Gezgin.YeniKayit("oda", new { bina_id = bina.Id }) != null) b.Yenile(); }))) : Ui.Izgara(sol, 2, 14, 300);
 
-        // Despite the names, "soldaki" holds the room grid (or the empty-building card) and goes
-        // in column 0. "sagda" is the side panel in the fixed 390-pixel column 2. Column 1 is only
-        // a 16-pixel gap.
-        UIElement soldaki = sag, sagda = YanPanel(app, b, hedefYatakId, harita, tarih);
+        // The room grid (or the empty-building card) goes in column 0 and the side panel in the
+        // fixed 390-pixel column 2. Column 1 is only a 16-pixel gap.
+        var yanPanel = YanPanel(app, b, hedefYatakId, harita, tarih);
         var govde = new Grid();
         govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 320 });
         govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
         govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(390) });
-        ((FrameworkElement)soldaki).VerticalAlignment = VerticalAlignment.Top;
-        ((FrameworkElement)sagda).VerticalAlignment = VerticalAlignment.Top;
-        govde.Children.Add(soldaki);
-        Grid.SetColumn(sagda, 2);
-        govde.Children.Add(sagda);
+        odaIzgarasi.VerticalAlignment = VerticalAlignment.Top;
+        ((FrameworkElement)yanPanel).VerticalAlignment = VerticalAlignment.Top;
+        govde.Children.Add(odaIzgarasi);
+        Grid.SetColumn(yanPanel, 2);
+        govde.Children.Add(yanPanel);
 
         var doluluk = Yp.BinaDoluluk(app, bina.Id);
         var icerik = Ui.Dikey(14, sekmeCubugu, Ui.Kart(Ui.Dikey(10, altSatir, ozet)));
@@ -162,10 +161,10 @@ public static class DolulukSayfasi
         // contracts starting on that date.
         if (tarih != Tr.Bugun())
             icerik.Children.Add(Ui.Uyari(Tr.TarihBicim(tarih) + " tarihindeki durum gösteriliyor (rezerve = o tarihte başlayacak taslak / imzalı sözleşme).", "bilgi"));
-        var ogrIpAd = Tam(b, "ogrenci");
+        var bekleyenOgrenci = Tam(b, "ogrenci");
         // The enrolment hint shows only while a student is pending and no bed is chosen yet.
-        if (ogrIpAd > 0 && hedefYatakId == 0)
-            icerik.Children.Add(Ui.Uyari(app.GorunumAdi("ogrenci", ogrIpAd) + " için kayıt: boş (yeşil) bir yatağa tıklayın.", "bilgi"));
+        if (bekleyenOgrenci > 0 && hedefYatakId == 0)
+            icerik.Children.Add(Ui.Uyari(app.GorunumAdi("ogrenci", bekleyenOgrenci) + " için kayıt: boş (yeşil) bir yatağa tıklayın.", "bilgi"));
         icerik.Children.Add(govde);
         return new SayfaIcerigi(icerik, "Doluluk planı — " + bina.Metin("ad"))
         {
@@ -256,10 +255,8 @@ public static class DolulukSayfasi
         if (sozlesmeler.Count == 0) kutu.Children.Add(Ui.Bos("Bu tarihte yatağa ait sözleşme yok.", "belge"));
         foreach (var s in sozlesmeler)
         {
-            // The id is copied into a local so each button's closure keeps its own contract.
-            var sid = s.Id;
             kutu.Children.Add(Ui.TanimListesi(
-                ("Sözleşme", Ui.Baglanti(s.Metin("sozlesme_no"), () => Gezgin.Ac("sozlesme", sid))),
+                ("Sözleşme", Ui.Baglanti(s.Metin("sozlesme_no"), () => Gezgin.Ac("sozlesme", s.Id))),
                 ("Öğrenci", app.GorunumAdi("ogrenci", s.Tam("ogrenci_id"))),
                 ("Dönem", app.GorunumAdi("donem", s.Tam("donem_id"))),
                 ("Tarih", Tr.TarihBicim(s["baslangic"]) + " – " + Tr.TarihBicim(s["bitis"])),
@@ -276,7 +273,7 @@ public static class DolulukSayfasi
                         {
                             ["ogrenci_id"] = s.Tam("ogrenci_id"),
                             ["yatak_id"] = yatakId,
-                            ["sozlesme_id"] = sid,
+                            ["sozlesme_id"] = s.Id,
                             ["hareket_turu"] = "ilk_yerlesim",
                             ["giris_zamani"] = Yp.Simdi(),
                             ["teslim_eden_personel"] = Yp.KullaniciId(app)
@@ -301,8 +298,8 @@ public static class DolulukSayfasi
         var ogrId = ye.Tam("ogrenci_id");
         var ogr = app.Bul("ogrenci", ogrId) ?? new Kayit();
         var soz = ye.Tam("sozlesme_id") > 0 ? app.Bul("sozlesme", ye.Tam("sozlesme_id")) : null;
-        var innerKutu = Ui.Dikey(12);
-        innerKutu.Children.Add(Ui.TanimListesi(
+        var kutu = Ui.Dikey(12);
+        kutu.Children.Add(Ui.TanimListesi(
             ("Öğrenci", Ui.Baglanti(ogr.Metin("ad") + " " + ogr.Metin("soyad"), () => Gezgin.Ac("ogrenci", ogrId))),
             ("Okul", ogr.Metin("okul").Length > 0 ? ogr.Metin("okul") : "—"),
             ("Yerleşim", Tr.TarihSaatBicim(ye["giris_zamani"])),
@@ -312,8 +309,8 @@ public static class DolulukSayfasi
         // Without write permission on placements, only the summary is shown.
         if (!app.Kimlik.Izin("yerlesim", "yaz"))
         {
-            innerKutu.Children.Add(Ui.Ipucu("Oda değişimi ve ayrılış için yerleşim yazma yetkisi gerekir."));
-            return innerKutu;
+            kutu.Children.Add(Ui.Ipucu("Oda değişimi ve ayrılış için yerleşim yazma yetkisi gerekir."));
+            return kutu;
         }
 
         // Candidate target beds are those not under maintenance, in active rooms of active
@@ -345,8 +342,8 @@ public static class DolulukSayfasi
                 Git(b, ("yatak", hid));
             }
         });
-        innerKutu.Children.Add(Ui.UstBaslik("Oda değişimi"));
-        innerKutu.Children.Add(Ui.Dikey(8, hedef, degistir));
+        kutu.Children.Add(Ui.UstBaslik("Oda değişimi"));
+        kutu.Children.Add(Ui.Dikey(8, hedef, degistir));
 
         // The departure fields round-trip through page parameters. "Hesapla" stores them and
         // refreshes, so the termination figures below are recomputed from them. The date defaults
@@ -364,8 +361,8 @@ public static class DolulukSayfasi
                 .Where(satir => satir.Trim().Length > 0)
                 .Aggregate("", (metin, satir) => metin + satir.Trim() + ": tam\n").TrimEnd());
         var hasar = Ui.Para("Hasar tutarı", Cevir.SayisalMi(b.Al("ayr_hasar")) ? Cevir.Ondalik(b.Al("ayr_hasar")) : 0m, false, null, null, "₺");
-        innerKutu.Children.Add(Ui.UstBaslik("Ayrılış ve fesih"));
-        innerKutu.Children.Add(Ui.Form(
+        kutu.Children.Add(Ui.UstBaslik("Ayrılış ve fesih"));
+        kutu.Children.Add(Ui.Form(
             (ayrTarih, AlanGenisligi.Yarim),
             (neden, AlanGenisligi.Yarim),
             (kontrol, AlanGenisligi.Tam),
@@ -382,9 +379,9 @@ public static class DolulukSayfasi
             // termination breakdown is shown then, because the deposit is settled at clearance.
             var donemSonu = string.CompareOrdinal(ayrTarihMetni, soz.Metin("bitis")) >= 0;
             if (donemSonu)
-                innerKutu.Children.Add(Ui.Uyari("Dönem sonu ayrılışı: sözleşme \"Tamamlandı\" olur; depozito iadesi ilişik kesmede hesaplanır.", "bilgi"));
+                kutu.Children.Add(Ui.Uyari("Dönem sonu ayrılışı: sözleşme \"Tamamlandı\" olur; depozito iadesi ilişik kesmede hesaplanır.", "bilgi"));
             else
-                innerKutu.Children.Add(Ui.TanimListesi(
+                kutu.Children.Add(Ui.TanimListesi(
                     ("Kullanılan süre", sonuc.GunSayisi.ToString(Yp.Inv) + " gün → " + sonuc.KullanilanAy.ToString(Yp.Inv) + " ay"),
                     ("İhbar bedeli", Tr.ParaBicim(sonuc.Ihbar, "₺")),
                     ("Hak edilen ücret", Ui.Kalin(Tr.ParaBicim(sonuc.HakEdilen, "₺"))),
@@ -417,8 +414,8 @@ public static class DolulukSayfasi
                 Git(b, ("ayr_tarih", null), ("ayr_neden", null), ("ayr_kontrol", null), ("ayr_hasar", null));
             }
         });
-        innerKutu.Children.Add(Ui.Yatay(8, hesapla, kaydet));
-        return innerKutu;
+        kutu.Children.Add(Ui.Yatay(8, hesapla, kaydet));
+        return kutu;
     }
 
 }

@@ -358,13 +358,13 @@ public sealed class YurtPusulaSektoru : ArayuzSektoru
         var bugun = Tr.Bugun();
         var harita = Yp.YatakHaritasi(app, bugun);
         // The default of the dictionary key is 0 when no bed matches, hence the "> 0" check.
-        var boşYatak = harita.FirstOrDefault(x => x.Value.Durum == "bos").Key;
-        var on = app.Listele("ogrenci", new Kosul { ["durum"] = "on_kayit" }, "id ASC", 1).FirstOrDefault();
-        if (boşYatak > 0)
+        var bosYatak = harita.FirstOrDefault(x => x.Value.Durum == "bos").Key;
+        var onKayitli = app.Listele("ogrenci", new Kosul { ["durum"] = "on_kayit" }, "id ASC", 1).FirstOrDefault();
+        if (bosYatak > 0)
         {
             // A pre-registered student is optional here; 0 means the wizard opens with no student
             // chosen.
-            yield return new EkranSenaryosu("sayfa-doluluk-sihirbaz", "s:doluluk", new { yatak = boşYatak, ogrenci = on?.Id ?? 0L });
+            yield return new EkranSenaryosu("sayfa-doluluk-sihirbaz", "s:doluluk", new { yatak = bosYatak, ogrenci = onKayitli?.Id ?? 0L });
         }
 
         var doluYatak = harita.FirstOrDefault(x => x.Value.Durum == "dolu").Key;
@@ -376,11 +376,11 @@ public sealed class YurtPusulaSektoru : ArayuzSektoru
         yield return new EkranSenaryosu("sayfa-doluluk-yeniden-kayit", "s:doluluk", new { sekme = "yeniden" });
 
         // Prefers today's roll call and falls back to the latest one on any date.
-        var aciklYoklama = app.Listele("yoklama", new Kosul { ["tarih"] = bugun }, "id DESC", 1).FirstOrDefault()
+        var sonYoklama = app.Listele("yoklama", new Kosul { ["tarih"] = bugun }, "id DESC", 1).FirstOrDefault()
             ?? app.Listele("yoklama", new Kosul(), "tarih DESC", 1).FirstOrDefault();
-        if (aciklYoklama is not null)
+        if (sonYoklama is not null)
         {
-            yield return new EkranSenaryosu("sayfa-yoklama-al-liste", "s:yoklama-al", new { id = aciklYoklama.Id });
+            yield return new EkranSenaryosu("sayfa-yoklama-al-liste", "s:yoklama-al", new { id = sonYoklama.Id });
         }
 
         var kapanmis = app.Listele("yoklama", new Kosul { ["durum"] = "kapandi", ["yok_sayisi >"] = 0 }, "tarih DESC", 1).FirstOrDefault();
@@ -397,19 +397,19 @@ public sealed class YurtPusulaSektoru : ArayuzSektoru
 
         yield return new EkranSenaryosu("sayfa-kapi-defter", "s:kapi", new { sekme = "defter" });
 
-        var kbsB = Yp.KbsBekleyenler(app).FirstOrDefault();
-        if (kbsB is not null)
+        var kbsBekleyen = Yp.KbsBekleyenler(app).FirstOrDefault();
+        if (kbsBekleyen is not null)
         {
             // The selection key has the form "entity:type:id", for example "yerlesim:giris:42".
-            yield return new EkranSenaryosu("sayfa-kbs-alanlar", "s:kbs", new { sec = kbsB.Varlik + ":" + kbsB.Tur + ":" + kbsB.Kayit.Id });
+            yield return new EkranSenaryosu("sayfa-kbs-alanlar", "s:kbs", new { sec = kbsBekleyen.Varlik + ":" + kbsBekleyen.Tur + ":" + kbsBekleyen.Kayit.Id });
         }
 
         // Only a guardian with a linked user account can open the parent panel, so the scenario
         // picks the student of such a guardian.
-        var velinin = app.Db.DegerTam("SELECT `ogrenci_id` FROM `veli` WHERE `kullanici_id` IS NOT NULL LIMIT 1");
-        if (velinin > 0)
+        var veliliOgrenci = app.Db.DegerTam("SELECT `ogrenci_id` FROM `veli` WHERE `kullanici_id` IS NOT NULL LIMIT 1");
+        if (veliliOgrenci > 0)
         {
-            yield return new EkranSenaryosu("sayfa-veli-paneli-ogrenci", "s:veli-paneli", new { ogrenci = velinin });
+            yield return new EkranSenaryosu("sayfa-veli-paneli-ogrenci", "s:veli-paneli", new { ogrenci = veliliOgrenci });
         }
 
         yield return new EkranSenaryosu("rapor-yaslandirma-tam", "r:yaslandirma");
