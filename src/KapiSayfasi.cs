@@ -30,13 +30,13 @@ namespace YurtPusula
             var yonK = Ui.Secim("Kapı yönü", new[] { new SecimOgesi(string.Empty, "Çift yönlü (otomatik)"), new("giris", "Yalnız giriş"), new("cikis", "Yalnız çıkış") },
                 yon);
             var kapi = Ui.Metin("Kapı", kapiAdi);
-            kod.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; ack(); } };
+            kod.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; Okut(); } };
             kod.Loaded += (_, _) => kod.Kutu.Focus();
             // Scan handler. Both Enter in the code box and the button land here. On success the
             // new movement id goes into "son" and any old error is removed. On a rejected scan the
             // message goes into "hata" and "son" is removed, so exactly one of the two drives the
             // result card after the refresh.
-            void ack()
+            void Okut()
             {
                 var kart = kod.Deger;
                 // An empty or blank code does nothing. A reader that sends only Enter must not
@@ -65,10 +65,10 @@ namespace YurtPusula
                 b.Parametreler["kapi"] = Yp.M(kapi.Deger);
                 b.Yenile();
             }
-            var okutBtn = Ui.Buton("Okut", "ana", "giris", ack);
+            var okutBtn = Ui.Buton("Okut", "ana", "giris", Okut);
             okutBtn.IsEnabled = yazar;
             var okutma = Ui.Kart(Ui.Dikey(10,
-                Ui.Form(((UIElement)kod, AlanGenisligi.Tam), ((UIElement)yonK, AlanGenisligi.Yari), ((UIElement)kapi, AlanGenisligi.Yari)),
+                Ui.Form((kod, AlanGenisligi.Tam), (yonK, AlanGenisligi.Yari), (kapi, AlanGenisligi.Yari)),
                 okutBtn), "Kart okutma");
 
             // --- Son okutma sonucu
@@ -91,8 +91,8 @@ namespace YurtPusula
                 null, "Aramak için yazın…");
             var elleNot = Ui.Metin("Not", null, "ör. kartını unuttu");
             UIElement elle = Ui.Kart(Ui.Dikey(10, elleOgr, elleNot, Ui.Yatay(8,
-                    Ui.Buton("Giriş", "basari", "giris", () => aco("giris")),
-                    Ui.Buton("Çıkış", "ikincil", "cikis", () => aco("cikis")))),
+                    Ui.Buton("Giriş", "basari", "giris", () => ElleKaydet("giris")),
+                    Ui.Buton("Çıkış", "ikincil", "cikis", () => ElleKaydet("cikis")))),
                 "Elle giriş-çıkış");
             // Without write permission the whole manual card is replaced by a hint, so the buttons
             // are never shown.
@@ -100,14 +100,14 @@ namespace YurtPusula
             // Manual entry or exit. It writes the movement directly, marked with source "elle". It
             // sets the recording user and the current time and stores the same "son" value as a
             // scan, so the result card shows it too.
-            void aco(string y)
+            void ElleKaydet(string hareketYonu)
             {
                 // Nothing is saved until a student with a numeric id is picked from the list.
                 if (!Cevir.SayisalMi(elleOgr.SeciliDeger)) { app.Bildir("uyari", "Öğrenciyi seçin."); return; }
                 var id = 0L;
                 if (KayitIslemleri.Dene(app, () => id = app.Kaydet("giris_cikis", new Kayit
                 {
-                    ["ogrenci_id"] = Cevir.Tam(elleOgr.SeciliDeger), ["yon"] = y, ["kaynak"] = "elle",
+                    ["ogrenci_id"] = Cevir.Tam(elleOgr.SeciliDeger), ["yon"] = hareketYonu, ["kaynak"] = "elle",
                     ["kapi"] = Yp.M(kapi.Deger).Length > 0 ? Yp.M(kapi.Deger) : kapiAdi,
                     ["kaydeden"] = Yp.KullaniciId(app), ["zaman"] = Yp.Simdi(), ["not"] = elleNot.Deger
                 })))
@@ -139,7 +139,7 @@ namespace YurtPusula
             UIElement Disaridakiler() => Ui.Tablo(new TabloSutunu[] { new("Öğrenci", false, "1.5*"), "Yatak", new("Durum", false, "Auto"), new("Son hareket", false, "Auto") },
                 Yp.DurumHaritasi(app).Where(x => x.Value.Durum is "disarida" or "izinli" or "gecikti")
                     .OrderBy(x => x.Value.Durum == "gecikti" ? 0 : x.Value.Durum == "disarida" ? 1 : 2)
-                    .Select(x => (IEnumerable<object>)new object[] { app.GorunumAdi("ogrenci", x.Key), Yp.OgrenciYatagi(app, x.Key) ?? "—",
+                    .Select(x => new object[] { app.GorunumAdi("ogrenci", x.Key), Yp.OgrenciYatagi(app, x.Key) ?? "—",
                         Ui.Rozet(Yp.YurtDurum[x.Value.Durum], Yp.YurtRenk[x.Value.Durum], true),
                         x.Value.Zaman is { } z ? Tr.TarihSaatBicim(z) : "—" }).ToList(),
                 bosMesaj: "Şu an dışarıda öğrenci yok.");
@@ -154,7 +154,7 @@ namespace YurtPusula
                     ["donus_planlanan >="] = Tr.Bugun() + " 00:00:00",
                     ["donus_planlanan <="] = Tr.Bugun() + " 23:59:59"
                 }, "donus_planlanan ASC");
-                var satirlar = liste.Select(i => (IEnumerable<object>)new object[]
+                var satirlar = liste.Select(i => new object[]
                 {
                     app.GorunumAdi("ogrenci", i.Tam("ogrenci_id")), app.Goster("izin", "tur", i["tur"]),
                     Tr.TarihSaatBicim(i["donus_planlanan"]), Ui.SecimRozeti(app, "izin", "durum", i["durum"])
@@ -168,7 +168,7 @@ namespace YurtPusula
             // Only the 20 latest movements, newest first. An alert of "yok" shows as a dash
             // instead of a badge.
             UIElement SonHareketler() => Ui.Tablo(new TabloSutunu[] { new("Zaman", false, "Auto"), new("Öğrenci", false, "1.5*"), new("Yön", false, "Auto"), new("Uyarı", false, "Auto"), "Kaynak" },
-                app.Listele("giris_cikis", new Kosul(), "zaman DESC", 20).Select(h => (IEnumerable<object>)new object[]
+                app.Listele("giris_cikis", new Kosul(), "zaman DESC", 20).Select(h => new object[]
                 {
                     Tr.TarihSaatBicim(h["zaman"]), app.GorunumAdi("ogrenci", h.Tam("ogrenci_id")),
                     Ui.SecimRozeti(app, "giris_cikis", "yon", h["yon"]),
@@ -219,9 +219,9 @@ namespace YurtPusula
                             b.Yenile();
                         }
                     });
-                    ekleyici.Children.Add(Ui.Form(((UIElement)tur, AlanGenisligi.Orta), ((UIElement)ogr, AlanGenisligi.Genis),
-                        ((UIElement)ad, AlanGenisligi.Orta), ((UIElement)tckn, AlanGenisligi.Orta), ((UIElement)tel, AlanGenisligi.Orta),
-                        ((UIElement)yatili, AlanGenisligi.Yari)));
+                    ekleyici.Children.Add(Ui.Form((tur, AlanGenisligi.Orta), (ogr, AlanGenisligi.Genis),
+                        (ad, AlanGenisligi.Orta), (tckn, AlanGenisligi.Orta), (tel, AlanGenisligi.Orta),
+                        (yatili, AlanGenisligi.Yari)));
                     ekleyici.Children.Add(Ui.Yatay(8, kaydet, Ui.Buton("Ayrıntılı kayıt", "hayalet", "ekle",
                         () => { if (Gezgin.YeniKayit("kapi_defteri") != null) b.Yenile(); })));
                 }
@@ -229,7 +229,7 @@ namespace YurtPusula
                 // first, so the longest-waiting ones come first.
                 var iceridekiler = app.Listele("kapi_defteri", new Kosul { ["kayit_turu"] = "ziyaretci", ["durum"] = "iceride" }, "giris_zamani DESC");
                 var kargolar = app.Listele("kapi_defteri", new Kosul { ["kayit_turu"] = "kargo_emanet", ["durum"] = "teslim_bekliyor" }, "giris_zamani ASC");
-                var icSatir = iceridekiler.Select(z => (IEnumerable<object>)new object[] { z.Metin("ziyaretci_ad_soyad"), app.GorunumAdi("ogrenci", z.Tam("ogrenci_id")),
+                var icSatir = iceridekiler.Select(z => new object[] { z.Metin("ziyaretci_ad_soyad"), app.GorunumAdi("ogrenci", z.Tam("ogrenci_id")),
                     Tr.TarihSaatBicim(z["giris_zamani"]), z.Bool("yatili") ? Ui.SecimRozeti(app, "kapi_defteri", "kbs_durumu", z["kbs_durumu"]) : "—",
                     yazar ? Ui.Buton("Çıkış", "hayalet", "cikis", () =>
                     {
@@ -242,7 +242,7 @@ namespace YurtPusula
                             b.Yenile();
                         }
                     }) : null }).ToList();
-                var kargoSatir = kargolar.Select(k => (IEnumerable<object>)new object[] { app.GorunumAdi("ogrenci", k.Tam("ogrenci_id")),
+                var kargoSatir = kargolar.Select(k => new object[] { app.GorunumAdi("ogrenci", k.Tam("ogrenci_id")),
                     k.Metin("kargo_firmasi") + (k.Metin("takip_no").Length > 0 ? " · " + k.Metin("takip_no") : string.Empty),
                     Tr.TarihSaatBicim(k["giris_zamani"]), Ui.Rozet(Yp.GunFark(k["giris_zamani"], Tr.Bugun()).ToString(Yp.Inv) + " gün", Yp.GunFark(k["giris_zamani"], Tr.Bugun()) >= 3 ? "kirmizi" : "gri", true),
                     yazar ? Ui.Buton("Teslim et", "hayalet", "onay", () =>
@@ -340,8 +340,7 @@ namespace YurtPusula
                 // most 180 high.
                 bmp.DecodePixelWidth = 240;
                 bmp.EndInit();
-                var resim = new Image { Source = bmp, MaxHeight = 180, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
-                return resim;
+                return new Image { Source = bmp, MaxHeight = 180, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
             }
             catch (Exception) { return null; }
         }

@@ -110,7 +110,7 @@ public static class KayitSihirbaziPaneli
         if (tarife.Count == 0)
         {
             return Ui.Dikey(10,
-                ogr, Ui.Form((donemSecim, 12)),
+                ogr, Ui.Form((donemSecim, AlanGenisligi.Tam)),
                 Ui.Uyari("Bu oda tipi (" + (OdaTipleri.TryGetValue(yb.Metin("oda_tipi"), out var od) ? od : yb.Metin("oda_tipi")) +
                          (yb.Tam("banyolu") == 1 ? ", banyolu" : "") + ") için " + secilenDonem.Metin("ad") + " tarifesi tanımlı değil.", "uyari"),
                 Ui.Buton("Hesapla", "hayalet", "hesap", () => DolulukSayfasi.Git(b, ("k_donem", donemSecim.SeciliDeger), ("ogrenci", ogr.SeciliDeger))));
@@ -138,7 +138,7 @@ public static class KayitSihirbaziPaneli
         var durumVar = M(b.Al("k_durum"));
         // Only the two known statuses are accepted from the page state; anything else, including
         // empty, falls back to "imzalandi".
-        var durumDef = durumVar is "taslak" or "imzalandi" ? M(b.Al("k_durum")) : "imzalandi";
+        var durumDef = durumVar is "taslak" or "imzalandi" ? durumVar : "imzalandi";
         var durum = Ui.Secim("Sözleşme", new[]
         {
             new SecimOgesi("imzalandi", "İmzalandı (ödeme planı üretilir)"),
@@ -160,7 +160,7 @@ public static class KayitSihirbaziPaneli
 
         // The preview and the create button both build their record here, so the record that is
         // previewed matches the one that is saved.
-        Kayit SihirModdanAl()
+        Kayit SozlesmeKaydiKur()
         {
             var kayit = new Kayit
             {
@@ -184,44 +184,44 @@ public static class KayitSihirbaziPaneli
 
         var panel = Ui.Dikey(12,
             Ui.Yatay(8, Ui.Yazi("Öğrenci seçin ya da", true), hizli), ogr,
-            Ui.Form((donemSecim, 12), (yemek, 12), (bas, 6), (durum, 6),
-                (taksitSayisi, 6), (pesinat, 6), (burs, 6), (ekInd, 6)));
+            Ui.Form((donemSecim, AlanGenisligi.Tam), (yemek, AlanGenisligi.Tam), (bas, AlanGenisligi.Yarim), (durum, AlanGenisligi.Yarim),
+                (taksitSayisi, AlanGenisligi.Yarim), (pesinat, AlanGenisligi.Yarim), (burs, AlanGenisligi.Yarim), (ekInd, AlanGenisligi.Yarim)));
 
         // Önizleme ve butonlar (sihirbazın motoruyla birebir).
-        var r = SihirModdanAl();
+        var r = SozlesmeKaydiKur();
         // With no student chosen, no preview is computed and a hint is shown instead.
         if (r.Tam("ogrenci_id") > 0)
         {
-            var on = SozlesmeOnizle(app, r);
-            if (on.Hata is not null)
-                panel.Children.Add(Ui.Uyari(on.Hata, "hata"));
+            var onizleme = SozlesmeOnizle(app, r);
+            if (onizleme.Hata is not null)
+                panel.Children.Add(Ui.Uyari(onizleme.Hata, "hata"));
             else
             {
-                var s = on.Sozlesme!;
+                var s = onizleme.Sozlesme!;
                 // Over the discount cap, or with any extra discount, the preview still shows; only
                 // saving as anything but a draft needs manager approval.
-                if (on.OnayGerekli)
+                if (onizleme.OnayGerekli)
                     panel.Children.Add(Ui.Uyari("Toplam indirim azami sınırı (%" + Tr.SayiKisa(s["azami_indirim"], 4) + ") aşıyor ya da ek indirim var: yönetici onayı olmadan yalnızca taslak kaydedilebilir.", "uyari"));
-                var ay = new List<string>();
-                if (s.Ondalik("erken_kayit_ind") > 0) ay.Add("erken kayıt %" + Tr.SayiKisa(s["erken_kayit_ind"], 4));
-                if (s.Ondalik("kardes_ind") > 0) ay.Add("kardeş %" + Tr.SayiKisa(s["kardes_ind"], 4));
-                if (s.Ondalik("pesin_ind") > 0) ay.Add("peşin %" + Tr.SayiKisa(s["pesin_ind"], 4));
+                var otoIndirimler = new List<string>();
+                if (s.Ondalik("erken_kayit_ind") > 0) otoIndirimler.Add("erken kayıt %" + Tr.SayiKisa(s["erken_kayit_ind"], 4));
+                if (s.Ondalik("kardes_ind") > 0) otoIndirimler.Add("kardeş %" + Tr.SayiKisa(s["kardes_ind"], 4));
+                if (s.Ondalik("pesin_ind") > 0) otoIndirimler.Add("peşin %" + Tr.SayiKisa(s["pesin_ind"], 4));
                 panel.Children.Add(Ui.TanimListesi(
                     ("Aylık ücret", P(s.Ondalik("aylik_ucret"))),
                     ("Ay sayısı", Tr.SayiKisa(s["ay_sayisi"], 2) + (s.Ondalik("ay_sayisi") % 1 != 0 ? " (kıst)" : "")),
                     ("Liste ücreti", P(s.Ondalik("liste_ucreti"))),
-                    ("Otomatik indirim", ay.Count > 0 ? string.Join(", ", ay) : "—"),
+                    ("Otomatik indirim", otoIndirimler.Count > 0 ? string.Join(", ", otoIndirimler) : "—"),
                     ("İndirim", P(s.Ondalik("indirim_tutari")) + " (%" + Tr.SayiKisa(s["toplam_ind_yuzde"], 4) + ")"),
                     ("KDV", P(s.Ondalik("kdv_tutari")) + " (%" + Tr.SayiKisa(s["kdv_orani"], 4) + (s.Tam("kdv_dahil") == 1 ? ", dahil" : ", hariç") + ")"),
                     ("Net ücret", Ui.Kalin(P(s.Ondalik("net_ucret")))),
                     ("Depozito", P(s.Ondalik("depozito")))));
-                var bi = on.Plan.Select(p => new object[]
+                var planSatirlari = onizleme.Plan.Select(p => new object[]
                 {
                     app.Goster("taksit", "tur", p["tur"]) + (p.Tam("sira_no") > 0 ? " " + p.Tam("sira_no").ToString(Inv) : ""),
                     Tr.TarihBicim(p["vade_tarihi"]), P(p.Ondalik("tutar")),
                 }).ToList();
                 panel.Children.Add(Ui.Tablo(new[] { "Satır", new TabloSutunu("Vade"), new TabloSutunu("Tutar", true) },
-                    bi, new object[] { "Toplam", "", P(on.Plan.Sum(p => p.Ondalik("tutar"))) }, null, "Plan yok (taslak sözleşme imzalanınca üretilir).", true));
+                    planSatirlari, new object[] { "Toplam", "", P(onizleme.Plan.Sum(p => p.Ondalik("tutar"))) }, null, "Plan yok (taslak sözleşme imzalanınca üretilir).", true));
             }
         }
         else
@@ -229,7 +229,7 @@ public static class KayitSihirbaziPaneli
 
         var onayla = Ui.Buton("Sözleşmeyi oluştur", "ana", "onay", () =>
         {
-            var k = SihirModdanAl();
+            var k = SozlesmeKaydiKur();
             // The record is built again from the current field values when the button is pressed,
             // so edits made after the last preview still reach the saved contract.
             if (k.Tam("ogrenci_id") <= 0) { app.Bildir("uyari", "Öğrenci seçin."); return; }

@@ -34,7 +34,7 @@ public static class KbsSayfasi
             // Colour bands by hours left: below 0 is overdue (red), 0 up to but not including 6 is
             // orange, 6 or more is yellow. The "6 saatten az kalan" tile uses the same 0 to 6
             // range.
-            string dus = s.KalanSaat < 0 ? "kirmizi" : s.KalanSaat < 6 ? "turuncu" : "sari";
+            string renk = s.KalanSaat < 0 ? "kirmizi" : s.KalanSaat < 6 ? "turuncu" : "sari";
             satirlar.Add(new object[]
             {
                 kutu,
@@ -42,7 +42,7 @@ public static class KbsSayfasi
                 s.Tur == "giris" ? "Giriş (yerleşim)" : s.Tur == "cikis" ? "Çıkış (ayrılış)" : "Yatılı misafir",
                 Tr.TarihSaatBicim(s.Zaman),
                 Tr.TarihSaatBicim(s.Son),
-                Ui.Rozet(YpArayuz.KalanMetni(s.KalanSaat), dus)
+                Ui.Rozet(YpArayuz.KalanMetni(s.KalanSaat), renk)
             });
         }
         // The selection survives page reloads as a "varlik:tur:id" key passed through the page
@@ -60,10 +60,9 @@ public static class KbsSayfasi
         }, satirlar,
             secimDegisti: i => DolulukSayfasi.Git(b, ("sec", SatirAnahtari(bekleyen[i]))),
             bosMetin: "KBS bildirimi bekleyen kayıt yok.");
-        // Although named like a select-all button, this marks the ticked rows as reported; the
-        // same instance is placed in both branches of the right card, and only one branch is used
-        // per render.
-        var tumunuSecBtn = Ui.Buton("Seçilenleri bildirildi işaretle", "basari", "onay", () =>
+        // Marks the ticked rows as reported; the same instance is placed in both branches of the
+        // right card, and only one branch is used per render.
+        var isaretleBtn = Ui.Buton("Seçilenleri bildirildi işaretle", "basari", "onay", () =>
         {
             var secili = secim.Where(x => x.Kutu.IsChecked == true).Select(x => x.S).ToList();
             if (secili.Count == 0) { app.Bildir("uyari", "Kayıt seçin."); return; }
@@ -84,7 +83,7 @@ public static class KbsSayfasi
         });
         // Applies to the bulk mark button only; the single-row mark button gets the same rule
         // further down.
-        tumunuSecBtn.IsEnabled = yazilir;
+        isaretleBtn.IsEnabled = yazilir;
         // Toplu seçim
         var tumunu = Ui.Buton("Tümünü seç", "hayalet", "tik", () =>
         {
@@ -99,8 +98,8 @@ public static class KbsSayfasi
             // names come from that record kind; guest rows are then written under those headers in
             // the order KbsAlanlari returns their values. First() is reached only with a non-empty
             // list, which the IsEnabled check on bekleyen.Count guarantees.
-            var bas = Yp.KbsAlanlari(app, seciliH.FirstOrDefault(s => s.Varlik == "yerlesim") ?? seciliH.First()).Select(a => a.Ad).ToList();
-            DisaAktar.Tablo(app, "kbs-bekleyen-" + Tr.Bugun(), "KBS", bas,
+            var basliklar = Yp.KbsAlanlari(app, seciliH.FirstOrDefault(s => s.Varlik == "yerlesim") ?? seciliH.First()).Select(a => a.Ad).ToList();
+            DisaAktar.Tablo(app, "kbs-bekleyen-" + Tr.Bugun(), "KBS", basliklar,
                 seciliH.Select(s => (IReadOnlyList<object>)Yp.KbsAlanlari(app, s).Select(a => (object)a.Deger).ToList()).ToList());
         });
         excelBtn.IsEnabled = bekleyen.Count > 0;
@@ -140,7 +139,7 @@ public static class KbsSayfasi
         {
             sag = Ui.Kart(Ui.Dikey(10,
                 Ui.Yazi("Satıra tıklayınca KBS ekranına girilecek alanlar burada gösterilir.", false, 13, soluk: true),
-                tumunuSecBtn,
+                isaretleBtn,
                 Ui.Ipucu("Bildirimi KBS ekranında yaptıktan sonra işaretleyin; işaret zaman damgası ve personel kaydeder. Uyum raporu bu işaretlere dayanır.")),
                 "KBS alanları");
         }
@@ -168,7 +167,7 @@ public static class KbsSayfasi
             sag = Ui.Kart(Ui.Dikey(10,
                 Ui.TanimListesi(alanlar.Select(a => new KeyValuePair<string, object>(a.Ad, a.Deger.Length > 0 ? a.Deger : "—"))),
                 YpRaporlar.Satir(kopya, bildirildi),
-                tumunuSecBtn), "KBS alanları");
+                isaretleBtn), "KBS alanları");
         }
         sag.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
         Grid.SetColumn(sag, 2);
@@ -188,12 +187,12 @@ public static class KbsSayfasi
     {
         // One timestamp is used for both bounds, so a stay counts when it started at or before now
         // and either has no exit or exits after now; an exit at exactly now is excluded.
-        string giris = Yp.Simdi();
+        string simdi = Yp.Simdi();
         string sql = "SELECT ye.`ogrenci_id`, ye.`giris_zamani`, y.`yatak_kodu`, o.`oda_no`, g.`ad`, g.`soyad`, g.`tckn`, " +
             "g.`pasaport_no`, g.`uyruk` FROM `yerlesim` ye JOIN `yatak` y ON y.`id` = ye.`yatak_id` " +
             "JOIN `oda` o ON o.`id` = y.`oda_id` JOIN `ogrenci` g ON g.`id` = ye.`ogrenci_id` " +
             "WHERE ye.`giris_zamani` <= ? AND (ye.`cikis_zamani` IS NULL OR ye.`cikis_zamani` > ?)";
-        var p = new List<object> { giris, giris };
+        var p = new List<object> { simdi, simdi };
         if (binaId > 0) { sql += " AND o.`bina_id` = ?"; p.Add(binaId); }
         var liste = app.Db.Satirlar(sql + " ORDER BY o.`oda_no`, y.`yatak_kodu`", p.ToArray())
             .Select(r => (r.Metin("ad") + " " + r.Metin("soyad"),

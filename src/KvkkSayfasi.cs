@@ -24,7 +24,7 @@ public static class KvkkSayfasi
         // the sector setting is absent.
         long saklama = app.SektorAyarTam("saklama_yil", 2);
 
-        var aday_tablo = aday.Select(o => new object?[]
+        var adaySatirlari = aday.Select(o => new object?[]
         {
             o.Metin("ad") + " " + o.Metin("soyad"), o.Metin("ogrenci_no"),
             Tr.TarihBicim(o["ayrilis_tarihi"]),
@@ -63,7 +63,7 @@ public static class KvkkSayfasi
                 Ui.Istatistik("Rıza işareti eksik", rizaEksik.Count.ToString(Yp.Inv), "saglik", rizaEksik.Count > 0 ? "sari" : "gri"),
                 Ui.Istatistik("Paneli açık, hesabı yok", portalBagsiz.ToString(Yp.Inv), "kullanicilar", "mavi", "Veli kullanıcısı bağlanmalı")
             }, hucreTaban: 200),
-            Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Öğrenci", Genislik: "1.5*"), new TabloSutunu("No"), new TabloSutunu("Ayrılış"), new TabloSutunu("") }, aday_tablo, null, null, "Saklama süresi dolan ayrılmış öğrenci yok."), "Saklama süresi dolan ayrılmış öğrenciler"),
+            Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Öğrenci", Genislik: "1.5*"), new TabloSutunu("No"), new TabloSutunu("Ayrılış"), new TabloSutunu("") }, adaySatirlari, null, null, "Saklama süresi dolan ayrılmış öğrenci yok."), "Saklama süresi dolan ayrılmış öğrenciler"),
             Ui.Kolonlar(
                 (Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Öğrenci"), new TabloSutunu("Durum"), new TabloSutunu("") }, aydinlatmasiz, null, null, "Eksik yok."), "Aydınlatma metni tarihi eksik"), 1),
                 (Ui.Kart(Ui.Tablo(new[] { "Öğrenci", "Durum" }, rizaEksik, null, null, "Eksik yok."), "Sağlık verisi açık rızası"), 1)),

@@ -31,9 +31,9 @@ public static class TopluYenidenKayitSayfasi
         var hSecim = Ui.Secim("Hedef dönem", ogeler, hedef.ToString(Yp.Inv));
         // Changing a selection reloads the page through navigation, so every figure below is
         // recomputed for the new pair.
-        kSecim.Degisti += (_, _) => DolulukSayfasi.Git(b, ("kaynak", (object)kSecim.SeciliDeger)); hSecim.Degisti += (_, _) => DolulukSayfasi.Git(b, ("hedef", (object)hSecim.SeciliDeger));
+        kSecim.Degisti += (_, _) => DolulukSayfasi.Git(b, ("kaynak", kSecim.SeciliDeger)); hSecim.Degisti += (_, _) => DolulukSayfasi.Git(b, ("hedef", hSecim.SeciliDeger));
 
-        var (aday, iptal, oran) = Yp.YenidenKayitOrani(app, kaynak, hedef);
+        var (aday, yapan, oran) = Yp.YenidenKayitOrani(app, kaynak, hedef);
         var adaylar = Yp.YenidenKayitAdaylari(app, kaynak, hedef);
         // First cannot fail here, because Tam only returns an id found in donemler.
         var hedefDonem = donemler.First(d => d.Id == hedef);
@@ -81,7 +81,7 @@ public static class TopluYenidenKayitSayfasi
             Ui.DengeliIzgara(new[]
             {
                 Ui.Istatistik("Kaynak dönem öğrencisi", aday.ToString(Yp.Inv), "kullanicilar", "mavi"),
-                Ui.Istatistik("Yeniden kayıt yapan", iptal.ToString(Yp.Inv), "onay", "yesil", "İmzalı sözleşmesi olan"),
+                Ui.Istatistik("Yeniden kayıt yapan", yapan.ToString(Yp.Inv), "onay", "yesil", "İmzalı sözleşmesi olan"),
                 Ui.Istatistik("Yeniden kayıt oranı", "%" + Tr.SayiKisa(oran, 1), "yenile", "mor"),
                 Ui.Istatistik("Aday", adaylar.Count(a => !a.HedefteVar).ToString(Yp.Inv), "kullanici_ekle", "sari", "Hedefte sözleşmesi olmayan")
             }, hucreTaban: 200),

@@ -133,18 +133,16 @@ public static class VeliPaneliSayfasi
             var kartlar = Ui.Dikey(8);
             foreach (var iz in izinBekliyor)
             {
-                // Copied into a local so each button's lambda captures its own request id.
-                long izId = iz.Id;
-                string ek = app.Goster("izin", "tur", iz["tur"]) + ": " + Tr.TarihSaatBicim(iz["cikis_planlanan"]) + " – " + Tr.TarihSaatBicim(iz["donus_planlanan"])
+                string izinOzeti = app.Goster("izin", "tur", iz["tur"]) + ": " + Tr.TarihSaatBicim(iz["cikis_planlanan"]) + " – " + Tr.TarihSaatBicim(iz["donus_planlanan"])
                     + (iz.Metin("gidilecek_adres").Length > 0 ? " · " + iz.Metin("gidilecek_adres") : "");
                 var eylem = Ui.Dikey(6);
                 // Approve and reject buttons appear only when the linked parent record has
                 // approval authority set to 1; otherwise a hint explains who approves.
                 if (velisi is not null && velisi.Tam("izin_onay_yetkisi") == 1)
-                    eylem.Children.Add(Ui.Yatay(8, Ui.Buton("Onayla", "basari", "onay", () => Karar(app, b, izId, "onaylandi")),
-                                                    Ui.Buton("Reddet", "tehlike", "daire_carpi", () => Karar(app, b, izId, "reddedildi"))));
+                    eylem.Children.Add(Ui.Yatay(8, Ui.Buton("Onayla", "basari", "onay", () => Karar(app, b, iz.Id, "onaylandi")),
+                                                    Ui.Buton("Reddet", "tehlike", "daire_carpi", () => Karar(app, b, iz.Id, "reddedildi"))));
                 else eylem.Children.Add(Ui.Ipucu("Onay, izin onay yetkili veliden alınır (veli paneli ya da telefonla)."));
-                kartlar.Children.Add(Ui.Uyari(ek, "uyari", "Onay bekleyen izin"));
+                kartlar.Children.Add(Ui.Uyari(izinOzeti, "uyari", "Onay bekleyen izin"));
                 kartlar.Children.Add(eylem);
             }
             kok.Children.Add(Ui.Kart(kartlar, "Onay bekleyen izinler"));
@@ -160,7 +158,7 @@ public static class VeliPaneliSayfasi
         var yoklamalar = app.Db.Satirlar("SELECT y.`tarih`, y.`tur`, k.`durum` FROM `yoklama_kalem` k JOIN `yoklama` y ON y.`id` = k.`yoklama_id` WHERE k.`ogrenci_id` = ? AND y.`tarih` >= ? ORDER BY y.`tarih` DESC",
             id, Tr.TarihEkle(Tr.Bugun(), -7)).Select(r => (object[])[Tr.TarihBicim(r["tarih"]),
             app.Goster("yoklama", "tur", r["tur"]),
-            Ui.Rozet(Yp.YoklamaDurum.TryGetValue(r.Metin("durum"), out var et) ? et : r.Metin("durum"), Yp.YoklamaRenk.TryGetValue(r.Metin("durum"), out var er) ? er : "gri")]).ToList();
+            Ui.Rozet(Yp.YoklamaDurum.TryGetValue(r.Metin("durum"), out var durumAdi) ? durumAdi : r.Metin("durum"), Yp.YoklamaRenk.TryGetValue(r.Metin("durum"), out var durumRengi) ? durumRengi : "gri")]).ToList();
         kok.Children.Add(Ui.Kolonlar(
             (Ui.Kart(Ui.Tablo(["Zaman", "Hareket", "Uyarı"], satirlar, bosMetin: "Son 7 günde kapı hareketi yok."), "Son 7 gün giriş-çıkış"), 1.0),
             (Ui.Kart(Ui.Tablo(["Tarih", "Yoklama", "Durum"], yoklamalar, bosMetin: "Son 7 günde yoklama kaydı yok."), "Yoklama özeti"), 1.0)));

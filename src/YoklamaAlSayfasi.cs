@@ -35,10 +35,10 @@ public static class YoklamaAlSayfasi
         {
             return Ui.Kart(Ui.Bos("Bina tanımlı değil.", "bina"));
         }
-        var binaniz = DolulukSayfasi.Tam(b, "bina");
+        var istenenBina = DolulukSayfasi.Tam(b, "bina");
         // If the requested building is not among the active ones (missing, zero or closed), the
         // first active building by name is used so the floor list always has a valid building.
-        var bina = binalar.Any(x => x.Id == binaniz) ? binaniz : binalar[0].Id;
+        var bina = binalar.Any(x => x.Id == istenenBina) ? istenenBina : binalar[0].Id;
         var binaAlan = Ui.Secim("Bina", binalar.Select(x => new SecimOgesi(x.Id.ToString(Yp.Inv), x.Metin("ad"))).ToList(), bina.ToString(Yp.Inv));
         var katlar = app.Db.KolonTam("SELECT DISTINCT `kat` FROM `oda` WHERE `bina_id` = ? ORDER BY `kat`", bina);
         var katAlan = Ui.Secim("Kat", new[] { new SecimOgesi("", "Tüm bina") }
@@ -49,7 +49,7 @@ public static class YoklamaAlSayfasi
         var turAlan = Ui.Secim("Tür", app.Varlik("yoklama").Alanlar["tur"].Secenekler
             .Select(t => new SecimOgesi(t.Key, t.Value)).ToList(), Yp.M(b.Al("tur")).Length > 0 ? Yp.M(b.Al("tur")) : "aksam");
         var tarihAlan = Ui.Tarih("Tarih", Saat.Bugun);
-        var izinli = app.Kimlik.Izin("yoklama", "yaz");
+        var yazabilir = app.Kimlik.Izin("yoklama", "yaz");
         var baslat = Ui.Buton("Yoklamayı başlat", "ana", "liste", () =>
         {
             // An empty date picker falls back to today, so the duplicate check and the insert
@@ -64,10 +64,10 @@ public static class YoklamaAlSayfasi
             var filtre = new Kosul { ["tarih"] = tarih, ["tur"] = kayit["tur"], ["bina_id"] = kayit["bina_id"], ["kat"] = kayit["kat"] };
             // Only the newest matching roll call is needed; any match means this combination has
             // already been started.
-            var var = app.Listele("yoklama", filtre, "id DESC", 1).FirstOrDefault();
-            if (var is not null)
+            var mevcut = app.Listele("yoklama", filtre, "id DESC", 1).FirstOrDefault();
+            if (mevcut is not null)
             {
-                DolulukSayfasi.Git(b, ("id", var.Id)); // aynı bina/kat/tarih/tür → var olan açılır
+                DolulukSayfasi.Git(b, ("id", mevcut.Id)); // aynı bina/kat/tarih/tür → var olan açılır
 
                 return;
             }
@@ -80,11 +80,11 @@ public static class YoklamaAlSayfasi
                 DolulukSayfasi.Git(b, ("id", yeni));
             }
         });
-        baslat.IsEnabled = izinli;
+        baslat.IsEnabled = yazabilir;
         // Lists roll calls from yesterday onward, newest first, capped at 20 rows; the click
         // handler indexes into this same list, so the row order must match the table.
-        var bugun = app.Listele("yoklama", new Kosul { ["tarih >="] = Tr.TarihEkle(Tr.Bugun(), -1, "day") }, "tarih DESC, id DESC", 20);
-        var tablo = bugun.Select(x => (object[])[
+        var sonYoklamalar = app.Listele("yoklama", new Kosul { ["tarih >="] = Tr.TarihEkle(Tr.Bugun(), -1, "day") }, "tarih DESC, id DESC", 20);
+        var tablo = sonYoklamalar.Select(x => (object[])[
             x.Metin("yoklama_no"), Tr.TarihBicim(x["tarih"]),
             app.GorunumAdi("bina", x.Tam("bina_id")) + (Cevir.NullVeyaBos(x["kat"]) ? "" : " · " + x.Tam("kat").ToString(Yp.Inv) + ". kat"),
             app.Goster("yoklama", "tur", x["tur"]),
@@ -93,7 +93,7 @@ public static class YoklamaAlSayfasi
         return new SayfaIcerigi(Ui.Dikey(16,
             Ui.Kart(Ui.Dikey(12, Ui.Form((binaAlan, AlanGenisligi.Yarim), (katAlan, AlanGenisligi.Yarim), (turAlan, AlanGenisligi.Yarim), (tarihAlan, AlanGenisligi.Yarim)), baslat, Ui.Ipucu("Liste kapsamdaki yerleşik öğrencilerle, son kapı hareketi ve onaylı izinlere göre önerilerle oluşur; aynı bina / kat / tarih / tür için ikinci yoklama açılmaz.")),
                 "Yeni yoklama"),
-            Ui.Kart(Ui.Tablo([new TabloSutunu("Yoklama", false, "Auto", 0, false), new TabloSutunu("Tarih", false, "Auto", 0, false), "Bina / kat", new TabloSutunu("Tür", false, "Auto", 0, false), "Sayım", new TabloSutunu("Durum", false, "Auto", 0, false)], tablo, null, i => DolulukSayfasi.Git(b, ("id", bugun[i].Id)), "Dün ve bugün yoklama yok."),
+            Ui.Kart(Ui.Tablo([new TabloSutunu("Yoklama", false, "Auto", 0, false), new TabloSutunu("Tarih", false, "Auto", 0, false), "Bina / kat", new TabloSutunu("Tür", false, "Auto", 0, false), "Sayım", new TabloSutunu("Durum", false, "Auto", 0, false)], tablo, null, i => DolulukSayfasi.Git(b, ("id", sonYoklamalar[i].Id)), "Dün ve bugün yoklama yok."),
                 "Dün ve bugünün yoklamaları")), "Akşam yoklaması");
     }
 
@@ -101,7 +101,7 @@ public static class YoklamaAlSayfasi
     {
         var id = y.Id;
         var kapali = y.Metin("durum") == "kapandi";
-        var izinli = app.Kimlik.Izin("yoklama", "yaz");
+        var yazabilir = app.Kimlik.Izin("yoklama", "yaz");
         var kalemler = app.Kalemler("yoklama", id);
         var odalar = app.Db.Satirlar("SELECT `id`, `oda_no`, `kat` FROM `oda`").ToDictionary(o => o.Id);
         // Rows are sorted by floor, then room number with ordinal comparison, so "10" sorts before
@@ -126,7 +126,7 @@ public static class YoklamaAlSayfasi
                 // YoklamaDurum would throw here and in the status badge.
                 var dugme = Ui.Buton(Yp.YoklamaDurum[s], s == durum ? (s == "yok" ? "tehlike" : "ana") : "hayalet", null, () => Kalem(k.Id, s));
                 dugme.Margin = new Thickness(0, 0, 4, 0);
-                dugme.IsEnabled = izinli;
+                dugme.IsEnabled = yazabilir;
                 hizli.Children.Add(dugme);
             }
             tablo.Add([
@@ -152,7 +152,7 @@ public static class YoklamaAlSayfasi
             }))) b.Yenile();
         };
         var aksiyonlar = new List<UIElement>();
-        if (!kapali && izinli)
+        if (!kapali && yazabilir)
         {
             var kapat = Ui.Buton("Yoklamayı kapat", "basari", "onay", () =>
             {
@@ -170,7 +170,7 @@ public static class YoklamaAlSayfasi
             aksiyonlar.Add(kapat);
             aksiyonlar.Add(Ui.Buton("Belirsizleri \"var\" yap", "hayalet", "tik", toplu));
         }
-        if (kapali && izinli)
+        if (kapali && yazabilir)
         {
             aksiyonlar.Add(Ui.Buton("Sonradan gelenleri işle", "hayalet", "yenile", () =>
             {
