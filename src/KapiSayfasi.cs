@@ -68,7 +68,7 @@ namespace YurtPusula
             var okutBtn = Ui.Buton("Okut", "ana", "giris", Okut);
             okutBtn.IsEnabled = yazar;
             var okutma = Ui.Kart(Ui.Dikey(10,
-                Ui.Form((kod, AlanGenisligi.Tam), (yonK, AlanGenisligi.Yari), (kapi, AlanGenisligi.Yari)),
+                Ui.Form((kod, AlanGenisligi.Tam), (yonK, AlanGenisligi.Yarim), (kapi, AlanGenisligi.Yarim)),
                 okutBtn), "Kart okutma");
 
             // --- Son okutma sonucu
@@ -221,7 +221,7 @@ namespace YurtPusula
                     });
                     ekleyici.Children.Add(Ui.Form((tur, AlanGenisligi.Orta), (ogr, AlanGenisligi.Genis),
                         (ad, AlanGenisligi.Orta), (tckn, AlanGenisligi.Orta), (tel, AlanGenisligi.Orta),
-                        (yatili, AlanGenisligi.Yari)));
+                        (yatili, AlanGenisligi.Yarim)));
                     ekleyici.Children.Add(Ui.Yatay(8, kaydet, Ui.Buton("Ayrıntılı kayıt", "hayalet", "ekle",
                         () => { if (Gezgin.YeniKayit("kapi_defteri") != null) b.Yenile(); })));
                 }

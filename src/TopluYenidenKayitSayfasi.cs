@@ -77,7 +77,7 @@ public static class TopluYenidenKayitSayfasi
         var hepsi = Ui.Buton("Tümünü seç", "hayalet", "tik", () => { foreach (var s in secililer.Where(s => s.Kb.IsEnabled)) s.Kb.IsChecked = true; });
 
         return Ui.Dikey(16,
-            Ui.Kart(Ui.Form((kSecim, AlanGenisligi.Yari), (hSecim, AlanGenisligi.Yari))),
+            Ui.Kart(Ui.Form((kSecim, AlanGenisligi.Yarim), (hSecim, AlanGenisligi.Yarim))),
             Ui.DengeliIzgara(new[]
             {
                 Ui.Istatistik("Kaynak dönem öğrencisi", aday.ToString(Yp.Inv), "kullanicilar", "mavi"),

@@ -199,8 +199,8 @@ internal sealed class GirisPenceresi : Window
         dugme.IsDefault = true;
         return Ui.Dikey(14, Ui.Baslik("İlk kurulum", 1),
             Ui.Ipucu(sektor.FirmaEtiketi + " adını ve yönetici hesabınızı girin; diğer kullanıcıları sonra Yönetim › Kullanıcılar'dan eklersiniz."),
-            Ui.Form(((UIElement)firma, AlanGenisligi.Tam), ((UIElement)ad, AlanGenisligi.Yari), ((UIElement)eposta, AlanGenisligi.Yari),
-                (p1Oge, AlanGenisligi.Yari), (p2Oge, AlanGenisligi.Yari)),
+            Ui.Form(((UIElement)firma, AlanGenisligi.Tam), ((UIElement)ad, AlanGenisligi.Yarim), ((UIElement)eposta, AlanGenisligi.Yarim),
+                (p1Oge, AlanGenisligi.Yarim), (p2Oge, AlanGenisligi.Yarim)),
             dugme);
     }
 }

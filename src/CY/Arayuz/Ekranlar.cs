@@ -145,8 +145,8 @@ internal sealed partial class AnaPencere
             var telefon = Ui.Metin("Telefon");
             var (parolaOge, parola) = Parola("Parola");
             var rol = Ui.Secim("Rol", roller, roller.FirstOrDefault()?.Deger);
-            var form = Ui.Form(((UIElement)ad, AlanGenisligi.Tam), ((UIElement)eposta, AlanGenisligi.Yari), ((UIElement)telefon, AlanGenisligi.Yari),
-                (parolaOge, AlanGenisligi.Yari), ((UIElement)rol, AlanGenisligi.Yari));
+            var form = Ui.Form(((UIElement)ad, AlanGenisligi.Tam), ((UIElement)eposta, AlanGenisligi.Yarim), ((UIElement)telefon, AlanGenisligi.Yarim),
+                (parolaOge, AlanGenisligi.Yarim), ((UIElement)rol, AlanGenisligi.Yarim));
             if (Ileti.Diyalog("Yeni kullanıcı", form, "Oluştur", "Vazgeç", () => KayitIslemleri.Dene(App, () =>
                 {
                     if (string.IsNullOrWhiteSpace(ad.Deger) || string.IsNullOrWhiteSpace(eposta.Deger)) throw new Hata("Ad soyad ve e-posta gerekli.");

@@ -22,7 +22,7 @@ internal sealed class AlanGirdileri(Uygulama app)
         var ad = etiketli ? a.Baslik : null;
         var e = etiketli && a.Zorunlu ? ad + " *" : ad;
         var m = Cevir.Metin(d);
-        var g = a.Tur == "uzun_metin" ? AlanGenisligi.Tam : AlanGenisligi.Yari;
+        var g = a.Tur == "uzun_metin" ? AlanGenisligi.Tam : AlanGenisligi.Yarim;
         decimal? sayi = Cevir.Bos(d) ? null : Cevir.Ondalik(d);
         if (a.Sanal || a.Tur == "numara")
         {

@@ -15,7 +15,6 @@ public sealed record SecimOgesi(string Deger, string Etiket);
 public enum AlanGenisligi
 {
     Orta = 4,
-    Yari = 6,
     Yarim = 6,
     Genis = 8,
     Tam = 12,
