@@ -87,7 +87,7 @@ public static partial class Ui
         ("mavi", "islemde disarida"),
         ("turuncu", "cikis bakimda kapanis_sonrasi izin_donus_gecikmesi"),
         ("kirmizi", "gecikti reddedildi feshedildi kara_liste izinsiz_gece_cikisi"),
-    }.SelectMany(x => x.Item2.Split(' ').Select(d => (d, x.Item1))).ToDictionary(x => x.d, x => x.Item1);
+    }.SelectMany(x => x.Item2.Split(' ').Select(d => (d, Renk: x.Item1))).ToDictionary(x => x.d, x => x.Renk);
 
     /// <summary>Seçim alanı değerinin etiketi (app.Goster), değere uyan renkte; boş değer "—".</summary>
     public static FrameworkElement SecimRozeti(Uygulama app, string varlik, string alan, object? deger)
