@@ -59,7 +59,7 @@ public static class KbsSayfasi
             new TabloSutunu("Kalan")
         }, satirlar,
             secimDegisti: i => DolulukSayfasi.Git(b, ("sec", SatirAnahtari(bekleyen[i]))),
-            bosMetin: "KBS bildirimi bekleyen kayıt yok.");
+            bosMesaj: "KBS bildirimi bekleyen kayıt yok.");
         // Marks the ticked rows as reported; the same instance is placed in both branches of the
         // right card, and only one branch is used per render.
         var isaretleBtn = Ui.Buton("Seçilenleri bildirildi işaretle", "basari", "onay", () =>

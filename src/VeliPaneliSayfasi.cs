@@ -160,8 +160,8 @@ public static class VeliPaneliSayfasi
             app.Goster("yoklama", "tur", r["tur"]),
             Ui.Rozet(Yp.YoklamaDurum.TryGetValue(r.Metin("durum"), out var durumAdi) ? durumAdi : r.Metin("durum"), Yp.YoklamaRenk.TryGetValue(r.Metin("durum"), out var durumRengi) ? durumRengi : "gri")]).ToList();
         kok.Children.Add(Ui.Kolonlar(
-            (Ui.Kart(Ui.Tablo(["Zaman", "Hareket", "Uyarı"], satirlar, bosMetin: "Son 7 günde kapı hareketi yok."), "Son 7 gün giriş-çıkış"), 1.0),
-            (Ui.Kart(Ui.Tablo(["Tarih", "Yoklama", "Durum"], yoklamalar, bosMetin: "Son 7 günde yoklama kaydı yok."), "Yoklama özeti"), 1.0)));
+            (Ui.Kart(Ui.Tablo(["Zaman", "Hareket", "Uyarı"], satirlar, bosMesaj: "Son 7 günde kapı hareketi yok."), "Son 7 gün giriş-çıkış"), 1.0),
+            (Ui.Kart(Ui.Tablo(["Tarih", "Yoklama", "Durum"], yoklamalar, bosMesaj: "Son 7 günde yoklama kaydı yok."), "Yoklama özeti"), 1.0)));
 
         // Ödeme planı, disiplin bildirimleri ve kargo/emanet
         var plan = app.Listele("taksit", new Kosul { ["ogrenci_id"] = id, ["durum !="] = "iptal" }, "vade_tarihi ASC");
@@ -170,13 +170,13 @@ public static class VeliPaneliSayfasi
         // The totals row is added only when the plan has rows; cancelled instalments are excluded
         // from both the rows and the sums.
         kok.Children.Add(Ui.Kart(Ui.Tablo([new TabloSutunu("Açıklama", false, "1.5*"), "Vade", new TabloSutunu("Tutar", true), new TabloSutunu("Ödenen", true), new TabloSutunu("Kalan", true), "Durum"], planSatirlari,
-            toplamSatiri: plan.Count > 0 ? ["Toplam", "", Tr.ParaBicim(plan.Sum(t => t.Ondalik("tutar"))), Tr.ParaBicim(plan.Sum(t => t.Ondalik("odenen"))), Tr.ParaBicim(plan.Sum(t => t.Ondalik("kalan"))), ""] : null, bosMetin: "Ödeme planı yok.", altToplam: true), "Ödeme planı", null, "IBAN: " + app.SektorAyarMetin("odeme_iban")));
+            toplamSatiri: plan.Count > 0 ? ["Toplam", "", Tr.ParaBicim(plan.Sum(t => t.Ondalik("tutar"))), Tr.ParaBicim(plan.Sum(t => t.Ondalik("odenen"))), Tr.ParaBicim(plan.Sum(t => t.Ondalik("kalan"))), ""] : null, bosMesaj: "Ödeme planı yok.", altToplam: true), "Ödeme planı", null, "IBAN: " + app.SektorAyarMetin("odeme_iban")));
         // Draft disciplinary records are never shown; only the ten most recent are listed.
         var disiplin = app.Listele("disiplin", new Kosul { ["ogrenci_id"] = id, ["durum !="] = "taslak" }, "olay_zamani DESC", 10);
         var kargoSatirlari = kargoBekliyor.Select(x => (object[])[Tr.TarihSaatBicim(x["giris_zamani"]), x.Metin("kargo_firmasi"), x.Tam("paket_adedi") + " paket"]).ToList();
         kok.Children.Add(Ui.Kolonlar(
-            (Ui.Kart(Ui.Tablo(["Tarih", "Olay", "Karar"], disiplin.Select(x => (object[])[Tr.TarihSaatBicim(x["olay_zamani"]), app.Goster("disiplin", "olay_turu", x["olay_turu"]), app.Goster("disiplin", "ceza_turu", x["ceza_turu"])]), bosMetin: "Disiplin bildirimi yok."), "Disiplin bildirimleri"), 1.0),
-            (Ui.Kart(Ui.Tablo(["Geliş", "Kargo", "Adet"], kargoSatirlari, bosMetin: "Teslim bekleyen kargo yok."), "Kargo / emanet"), 1.0)));
+            (Ui.Kart(Ui.Tablo(["Tarih", "Olay", "Karar"], disiplin.Select(x => (object[])[Tr.TarihSaatBicim(x["olay_zamani"]), app.Goster("disiplin", "olay_turu", x["olay_turu"]), app.Goster("disiplin", "ceza_turu", x["ceza_turu"])]), bosMesaj: "Disiplin bildirimi yok."), "Disiplin bildirimleri"), 1.0),
+            (Ui.Kart(Ui.Tablo(["Geliş", "Kargo", "Adet"], kargoSatirlari, bosMesaj: "Teslim bekleyen kargo yok."), "Kargo / emanet"), 1.0)));
         return kok;
     }
 

@@ -114,7 +114,7 @@ public static class YpRaporlar
         // The total row is shown only when something was counted. Otherwise the table shows the
         // empty message.
         return Ui.Kart(Ui.Tablo([baslik, new TabloSutunu("Sayı", true), new TabloSutunu("Pay", true)], sat,
-            toplam > 0 ? (object[])["Toplam", N(toplam), "%100"] : null, bos: bos), baslik);
+            toplam > 0 ? (object[])["Toplam", N(toplam), "%100"] : null, bosMesaj: bos), baslik);
     }
 
     public static object DolulukRaporu(Uygulama app, SayfaBaglami b)
@@ -178,9 +178,9 @@ public static class YpRaporlar
                 Ui.Istatistik("Doluluk", Yuzde(gen["dolu"], toplamAktif), "pasta", "yesil", N(gen["bos"]) + " boş yatak"),
             }),
             Ui.Kart(Ui.Tablo(["Bina", "Oda tipi", new TabloSutunu("Toplam", true), new TabloSutunu("Bakımda", true), new TabloSutunu("Dolu", true), new TabloSutunu("Rezerve", true), new TabloSutunu("Boş", true), new TabloSutunu("Doluluk", true)],
-                sat, ["Toplam", "", N(gen["toplam"]), N(gen["bakimda"]), N(gen["dolu"]), N(gen["rezerve"]), N(gen["bos"]), Yuzde(gen["dolu"], toplamAktif)], bos: "Kayıt bulunamadı.", satirSec: true),
+                sat, ["Toplam", "", N(gen["toplam"]), N(gen["bakimda"]), N(gen["dolu"]), N(gen["rezerve"]), N(gen["bos"]), Yuzde(gen["dolu"], toplamAktif)], bosMesaj: "Kayıt bulunamadı.", satirSec: true),
                 "Bina ve oda tipine göre (" + Tr.TarihBicim(tarih) + ")"),
-            Ui.Kart(Ui.Tablo(["Yatak", "Öğrenci", "Sözleşme bitişi"], ayrilacaklar, bos: "30 gün içinde boşalacak yatak yok."), "30 gün içinde boşalacak yataklar"),
+            Ui.Kart(Ui.Tablo(["Yatak", "Öğrenci", "Sözleşme bitişi"], ayrilacaklar, bosMesaj: "30 gün içinde boşalacak yatak yok."), "30 gün içinde boşalacak yataklar"),
         ]);
     }
 
@@ -236,7 +236,7 @@ public static class YpRaporlar
             ["Peşin ödeme indirimi", P(pesin)], ["Ek indirim (onaylı)", P(ek)], ["Net tahakkuk (fesihte hak edilen)", Ui.Kalin(P(net))],
             ["Tahsil edilen", P(tahsil)], ["Kalan", P(net - tahsil)],
         };
-        var ozetKart = Ui.Kart(Ui.Tablo(["Kalem", new TabloSutunu("Tutar", true)], sat, bos: "Kayıt bulunamadı."), "Gelir özeti (" + N(sozlesmeler.Count) + " sözleşme)");
+        var ozetKart = Ui.Kart(Ui.Tablo(["Kalem", new TabloSutunu("Tutar", true)], sat, bosMesaj: "Kayıt bulunamadı."), "Gelir özeti (" + N(sozlesmeler.Count) + " sözleşme)");
         var kirilimSat = kirilim.OrderBy((k) => k.Key, StringComparer.Ordinal)
             .Select((k) => (object[])[k.Key, N(k.Value.Sayi), P(k.Value.Net), P(k.Value.Ay > 0 ? Yp.Yuvarla(k.Value.Net / k.Value.Ay, 2) : 0m)]).ToList();
         return Ui.Dikey(16, [
@@ -249,7 +249,7 @@ public static class YpRaporlar
                 Ui.Istatistik("Yatak başı aylık", P(ay > 0 ? Yp.Yuvarla(net / ay, 2) : 0m), "yatak", "turkuaz"),
             }),
             Ui.Kolonlar((ozetKart, 1), (Ui.Kart(Ui.Tablo(["Oda tipi · yemek", new TabloSutunu("Sözleşme", true), new TabloSutunu("Net", true), new TabloSutunu("Aylık / yatak", true)],
-                kirilimSat, bos: "Bu dönemde imzalı sözleşme yok."), "Oda tipi ve yemek paketi kırılımı"), 1.4)),
+                kirilimSat, bosMesaj: "Bu dönemde imzalı sözleşme yok."), "Oda tipi ve yemek paketi kırılımı"), 1.4)),
         ]);
     }
 
@@ -370,10 +370,10 @@ public static class YpRaporlar
                 Ui.Istatistik("İptal", N(iptal.Count), "sil", iptal.Count > 0 ? "kirmizi" : "gri", P(iptal.Sum((t) => t.Ondalik("tutar")))),
             }),
             Ui.Kart(Ui.Tablo(["Gün", new TabloSutunu("Makbuz", true), new TabloSutunu("Nakit", true), new TabloSutunu("Banka / kart", true), new TabloSutunu("Gün sonu", true)], gunler,
-                gunler.Count > 0 ? (object[])["Toplam", N(gecerli.Count), "", "", P(toplam)] : null, bos: "Bu aralıkta tahsilat yok."), "Gün sonu toplamları"),
-            Ui.Kolonlar((Ui.Kart(Ui.Tablo(sutunlar, odemeYontemi, null, bos: "—"), "Ödeme yöntemine göre"), 1),
-                         (Ui.Kart(Ui.Tablo(sutunlar, personel, null, bos: "—"), "Tahsil eden personele göre"), 1)),
-            Ui.Kart(Ui.Tablo(["Makbuz", "Tarih", "Öğrenci", "Tutar:sag", "İptal nedeni"], iptalSat, bos: "İptal edilen makbuz yok."), "İptal edilen makbuzlar"),
+                gunler.Count > 0 ? (object[])["Toplam", N(gecerli.Count), "", "", P(toplam)] : null, bosMesaj: "Bu aralıkta tahsilat yok."), "Gün sonu toplamları"),
+            Ui.Kolonlar((Ui.Kart(Ui.Tablo(sutunlar, odemeYontemi, null, bosMesaj: "—"), "Ödeme yöntemine göre"), 1),
+                         (Ui.Kart(Ui.Tablo(sutunlar, personel, null, bosMesaj: "—"), "Tahsil eden personele göre"), 1)),
+            Ui.Kart(Ui.Tablo(["Makbuz", "Tarih", "Öğrenci", "Tutar:sag", "İptal nedeni"], iptalSat, bosMesaj: "İptal edilen makbuz yok."), "İptal edilen makbuzlar"),
         ]);
     }
 
@@ -464,8 +464,8 @@ public static class YpRaporlar
             Ui.Kart(Ui.Tablo([new TabloSutunu("Öğrenci", false, "2*"), new TabloSutunu("Yoklama", true), new TabloSutunu("Var", true), "Yok", new TabloSutunu("Geç geldi", true), new TabloSutunu("İzinli", true), new TabloSutunu("Raporlu", true)], sat, null, (i) => Gezgin.Ac("ogrenci", sirali[i].Key), "Bu aralıkta yoklama kaydı yok."), "Öğrenci bazında devamsızlık"),
             Ui.Kolonlar(
                 (Ui.Kart(Ui.Tablo(["Yoklama", "Tarih", "Bina", "Tür"], acikSat, null, (i) => Gezgin.Sayfa("yoklama-al", new { Id = acik[i].Id }), "Kapatılmamış geçmiş yoklama yok."), "Kapatılmamış yoklamalar"), 1),
-                (Ui.Kart(Ui.Tablo(["Tarih", "Bina", "Tür"], yapilmamis, null, bos: "Yapılmamış akşam yoklaması yok."), "Yapılmamış yoklamalar"), 1)),
-            Ui.Kart(Ui.Tablo(["Yoklamayı alan", "Yoklama:sag", "Kapatılan:sag"], yapan, bos: "—"), "Belletmen bazında"),
+                (Ui.Kart(Ui.Tablo(["Tarih", "Bina", "Tür"], yapilmamis, null, bosMesaj: "Yapılmamış akşam yoklaması yok."), "Yapılmamış yoklamalar"), 1)),
+            Ui.Kart(Ui.Tablo(["Yoklamayı alan", "Yoklama:sag", "Kapatılan:sag"], yapan, bosMesaj: "—"), "Belletmen bazında"),
         ]);
     }
 
@@ -504,9 +504,9 @@ public static class YpRaporlar
                 Ui.Istatistik("Geç dönüş", N(izinler.Count(i => i.Tam("gecikme_dk") > 0)), "uyari", izinler.Any((i) => i.Tam("gecikme_dk") > 0) ? "turuncu" : "gri", izinler.Any((i) => i.Tam("gecikme_dk") > 0) ? "Ort. " + Tr.SayiKisa(izinler.Where(i => i.Tam("gecikme_dk") > 0).Average(i => (decimal)i.Tam("gecikme_dk")), 0) + " dk" : null),
                 Ui.Istatistik("Reddedilen", N(red.Count), "daire_carpi", red.Count > 0 ? "kirmizi" : "gri"),
             }),
-            Ui.Kart(Ui.Tablo(["Tür", "İzin:sag", "Reddedilen:sag", "Geç dönüş:sag", "Ort. gecikme (dk):sag"], tur, bos: "Bu aralıkta izin yok."), "Tür bazında"),
-            Ui.Kart(Ui.Tablo(["Öğrenci", "Kapanış sonrası giriş:sag", "İzinsiz gece çıkışı", "En uzun gecikme:sag"], kapi, bos: "Kapanış sonrası giriş ya da izinsiz gece çıkışı yok."), "Öğrenci bazında kapı uyarıları"),
-            Ui.Kart(Ui.Tablo(["İzin", "Öğrenci", "Tür", "Çıkış", "Reddeden"], red, bos: "Reddedilen izin yok."), "Reddedilen izinler"),
+            Ui.Kart(Ui.Tablo(["Tür", "İzin:sag", "Reddedilen:sag", "Geç dönüş:sag", "Ort. gecikme (dk):sag"], tur, bosMesaj: "Bu aralıkta izin yok."), "Tür bazında"),
+            Ui.Kart(Ui.Tablo(["Öğrenci", "Kapanış sonrası giriş:sag", "İzinsiz gece çıkışı", "En uzun gecikme:sag"], kapi, bosMesaj: "Kapanış sonrası giriş ya da izinsiz gece çıkışı yok."), "Öğrenci bazında kapı uyarıları"),
+            Ui.Kart(Ui.Tablo(["İzin", "Öğrenci", "Tür", "Çıkış", "Reddeden"], red, bosMesaj: "Reddedilen izin yok."), "Reddedilen izinler"),
         ]);
     }
 
@@ -542,7 +542,7 @@ public static class YpRaporlar
                 Ui.Istatistik("Uyum", "%" + Tr.SayiKisa(u.Yuzde, 1), "yuzde", u.Yuzde >= 95 ? "yesil" : "turuncu", "Süre: " + N(Yp.KbsSure(app)) + " saat"),
             }),
             Ui.Kart(Ui.Tablo([new TabloSutunu("Kişi", false, "1.4*"), "Bildirim", new TabloSutunu("Hareket", false), new TabloSutunu("Son süre", false), new TabloSutunu("Bildirildi", false), "Bildiren", new TabloSutunu("Sonuç", false)],
-                sat, bos: "Bu aralıkta bildirim gerektiren hareket yok.", satirSec: true), "KBS bildirim dökümü"),
+                sat, bosMesaj: "Bu aralıkta bildirim gerektiren hareket yok.", satirSec: true), "KBS bildirim dökümü"),
             Ui.Ipucu("Bildirimler KBS ekranından elle yapılır; bu rapor YurtPusula'daki \"bildirildi\" işaretlerine ve zaman damgalarına dayanır. Son süre ayarı mevzuattaki güncel süreye göre doğrulanmalıdır (KBS web servis entegrasyonu yol haritasındadır)."),
         ]);
     }
@@ -579,9 +579,9 @@ public static class YpRaporlar
                 Ui.Istatistik("Malzeme maliyeti", P(liste.Sum((t) => t.Ondalik("malzeme_maliyeti"))), "para", "turuncu"),
                 Ui.Istatistik("Öğrenciye yansıtılan", P(liste.Where((t) => t.Bool("ogrenci_kusurlu")).Sum((t) => t.Ondalik("yansitilan_tutar"))), "cuzdan", "mor"),
             }),
-            Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Kategori" : s).ToList(), kategori, bos: "Bu aralıkta talep yok.", satirSec: true), "Kategori bazında"),
-            Ui.Kolonlar((Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Personel" : s).ToList(), personel, bos: "—", satirSec: true), "Atanan personel bazında"), 2),
-                         (Ui.Kart(Ui.Tablo(["Oda", "Talep:sag"], odalar, bos: "—"), "En çok talep gelen odalar"), 1)),
+            Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Kategori" : s).ToList(), kategori, bosMesaj: "Bu aralıkta talep yok.", satirSec: true), "Kategori bazında"),
+            Ui.Kolonlar((Ui.Kart(Ui.Tablo(sutunBasliklari.Select((s, i) => i == 0 ? (TabloSutunu)"Personel" : s).ToList(), personel, bosMesaj: "—", satirSec: true), "Atanan personel bazında"), 2),
+                         (Ui.Kart(Ui.Tablo(["Oda", "Talep:sag"], odalar, bosMesaj: "—"), "En çok talep gelen odalar"), 1)),
         ]);
     }
 
@@ -646,7 +646,7 @@ public static class YpRaporlar
             }),
             Ui.Kolonlar(
                 (Dagilim("Fesih nedeni", nedenSecenek.Select((n) => (n.Value, (long)fesihler.Count((f) => f.Metin("fesih_nedeni") == n.Key))), "Feshedilen sözleşme yok."), 1),
-                (Ui.Kart(Ui.Tablo(["Kaynak", "Başvuru:sag", "Sözleşme:sag", "Dönüşüm:sag"], kaynakSat, null, bos: "Kaynağı girilmiş öğrenci yok."), "Ön kayıt kaynağına göre dönüşüm"), 1)),
+                (Ui.Kart(Ui.Tablo(["Kaynak", "Başvuru:sag", "Sözleşme:sag", "Dönüşüm:sag"], kaynakSat, null, bosMesaj: "Kaynağı girilmiş öğrenci yok."), "Ön kayıt kaynağına göre dönüşüm"), 1)),
             Ui.Buton("Toplu yeniden kayıt", "ikincil", "yenile", () => Gezgin.Sayfa("doluluk", new { sekme = "yeniden" })),
         ]);
     }

@@ -12,10 +12,10 @@ public static partial class Ui
 
     /// <summary>Tablo: başlık satırı, satırlar (metin ya da olduğu gibi yerleşen bileşen hücreleri), kalın toplam satırı.
     /// satirTiklaninca ve secimDegisti verilen sıradaki satır numarasını alır; secimDegisti ve satirSec tıklanan satırı
-    /// vurgular. altToplam toplamı ayrı zeminli alt bant yapar. Satır yoksa boş metni (bosMesaj, bosMetin ya da bos) görünür.</summary>
+    /// vurgular. altToplam toplamı ayrı zeminli alt bant yapar. Satır yoksa boş metni (bosMesaj) görünür.</summary>
     public static FrameworkElement Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar,
         IEnumerable<object?>? toplamSatiri = null, Action<int>? satirTiklaninca = null, string? bosMesaj = null,
-        bool altToplam = false, Action<int>? secimDegisti = null, bool satirSec = false, string? bos = null, string? bosMetin = null)
+        bool altToplam = false, Action<int>? secimDegisti = null, bool satirSec = false)
     {
         var s = sutunlar.ToList();
         var veri = satirlar.Select(r => r.ToList()).ToList();
@@ -66,7 +66,7 @@ public static partial class Ui
         if (veri.Count == 0)
         {
             SatirZemini(1, null).BorderThickness = new Thickness(0);
-            var bosYazi = Yazi(bosMesaj ?? bosMetin ?? bos ?? "Kayıt yok.", true);
+            var bosYazi = Yazi(bosMesaj ?? "Kayıt yok.", true);
             bosYazi.Margin = new Thickness(8, 14, 8, 14);
             bosYazi.TextAlignment = TextAlignment.Center;
             Grid.SetRow(bosYazi, 1);
@@ -141,6 +141,6 @@ public static partial class Ui
     /// <summary>Sütunları yalnız başlık metni olan tablo ("Tutar:sag" sağa hizalı).</summary>
     public static FrameworkElement Tablo(IEnumerable<string> sutunlar, IEnumerable<IEnumerable<object?>> satirlar,
         IEnumerable<object?>? toplamSatiri = null, Action<int>? satirTiklaninca = null, string? bosMesaj = null,
-        bool altToplam = false, Action<int>? secimDegisti = null, bool satirSec = false, string? bos = null, string? bosMetin = null) =>
-        Tablo(sutunlar.Select(x => (TabloSutunu)x), satirlar, toplamSatiri, satirTiklaninca, bosMesaj, altToplam, secimDegisti, satirSec, bos, bosMetin);
+        bool altToplam = false, Action<int>? secimDegisti = null, bool satirSec = false) =>
+        Tablo(sutunlar.Select(x => (TabloSutunu)x), satirlar, toplamSatiri, satirTiklaninca, bosMesaj, altToplam, secimDegisti, satirSec);
 }
